@@ -1,0 +1,10 @@
+using Microsoft.VisualStudio.CommandBars;
+
+namespace TortaTec.ManagedAddIns.CommandBars
+{
+	public interface ICommandBarComboBox : ICommandBarControl
+	{
+		int Width{ get; set; }
+	}
+
+}

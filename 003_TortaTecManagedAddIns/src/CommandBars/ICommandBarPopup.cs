@@ -1,0 +1,10 @@
+using Microsoft.VisualStudio.CommandBars;
+
+namespace TortaTec.ManagedAddIns.CommandBars
+{
+	public interface ICommandBarPopup : ICommandBarControl
+	{
+		ICommandBar CommandBar{ get; }
+	}
+
+}

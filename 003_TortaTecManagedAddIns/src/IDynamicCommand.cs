@@ -1,0 +1,8 @@
+namespace TortaTec.ManagedAddIns
+{
+	public interface IDynamicCommand
+	{
+		bool Available
+		{ get; }
+	}
+}

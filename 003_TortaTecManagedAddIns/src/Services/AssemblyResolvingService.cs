@@ -1,0 +1,9 @@
+namespace TortaTec.ManagedAddIns.Services
+{
+	public class AssemblyResolvingService
+	{
+		public AssemblyResolvingService()
+		{
+		}
+	}
+}

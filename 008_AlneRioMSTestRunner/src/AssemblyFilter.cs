@@ -1,0 +1,10 @@
+namespace AlneRio.MSTestRunner
+{
+    internal class AssemblyFilter : IFilter
+    {
+        public bool Include(string humanReadableId)
+        {
+            return true;
+        }
+    }
+}

@@ -1,0 +1,5 @@
+namespace AlneRio.MSTestRunner {
+    internal interface IFilter {
+        bool Include(string humanReadableId);
+    }
+}

@@ -1,0 +1,9 @@
+namespace AlneRio
+{
+	public class AlneRioAddIn : NET
+	{
+		public AlneRioAddIn()
+		{						
+		}
+	}
+}

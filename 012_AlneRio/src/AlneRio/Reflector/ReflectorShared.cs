@@ -1,0 +1,5 @@
+namespace AlneRio.Reflector {
+	internal class ReflectorShared {
+		public const string WINDOW_HANDLE_VARIABLE_NAME = "DTE_MainWindow";
+	}
+}

@@ -1,0 +1,7 @@
+namespace AlneRio.Reflector {
+	public class SequencePoint {
+		public string File;
+		public int Line;
+		public int Column;
+	}
+}

@@ -1,0 +1,25 @@
+using System.Collections;
+
+using EnvDTE;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
+
+namespace AlneRio.Services.Build
+{
+	/// <summary>
+	/// Builds projects in the solution.
+	/// </summary>
+	public interface ISolutionBuilder
+	{
+		/// <summary>
+		/// Builds the projects. Throws BuildException on failure.
+		/// </summary>
+		/// <param name="projectNames"></param>
+		/// <param name="solutionConfiguration"></param>
+		/// <param name="properties">Solution level named properties.</param>
+		/// <param name="targetPaths">Output.</param>
+		/// <returns>True if building produced warnings.</returns> 
+		bool BuildProjects(string[] projectNames, string solutionConfiguration,
+			IDictionary properties, IDictionary targetPaths);
+	}
+}

@@ -1,0 +1,3 @@
+namespace AlneRio.Services.TestRunner
+{
+}
