@@ -6,6 +6,7 @@ using SystemTrace = System.Diagnostics.Trace;
 using Microsoft.VisualStudio.TestTools.Common;
 using Microsoft.VisualStudio.TestTools.Execution;
 using Microsoft.VisualStudio.TestTools.TestAdapter;
+using TestResult = Microsoft.VisualStudio.TestTools.Common.TestResult;
 using AlneRio.Framework;
 using AlneRio.Framework.Options;
 

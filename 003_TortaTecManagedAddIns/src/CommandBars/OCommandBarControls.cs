@@ -6,7 +6,7 @@ namespace TortaTec.ManagedAddIns.CommandBars
 	/// <summary>
 	/// Summary description for OCommandBarControls.
 	/// </summary>
-	internal class OCommandBarControls : ICommandBarControls
+	internal partial class OCommandBarControls : ICommandBarControls
 	{
 		private CommandBarControls _ocCommandBarControls;
 		public OCommandBarControls(CommandBarControls commandBarControls) 

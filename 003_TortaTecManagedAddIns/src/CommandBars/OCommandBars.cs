@@ -3,6 +3,7 @@ using Microsoft.Office.Core;
 
 namespace TortaTec.ManagedAddIns.CommandBars
 {
+	using CommandBars = Microsoft.Office.Core.CommandBars;
 	internal class OCommandBars : ICommandBars
 	{
 		private CommandBars _ocCommandBars;

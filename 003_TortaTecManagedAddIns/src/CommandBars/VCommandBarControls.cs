@@ -6,7 +6,7 @@ namespace TortaTec.ManagedAddIns.CommandBars
 	/// <summary>
 	/// Summary description for VCommandBarControls.
 	/// </summary>
-	internal class VCommandBarControls : ICommandBarControls
+	internal partial class VCommandBarControls : ICommandBarControls
 	{
 		private CommandBarControls _vcCommandBarControls;
 		public VCommandBarControls(CommandBarControls commandBarControls) 

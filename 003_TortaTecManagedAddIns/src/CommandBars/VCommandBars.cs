@@ -3,6 +3,7 @@ using Microsoft.VisualStudio.CommandBars;
 
 namespace TortaTec.ManagedAddIns.CommandBars
 {
+    using CommandBars = Microsoft.VisualStudio.CommandBars.CommandBars;
     internal class VCommandBars : ICommandBars
     {
 

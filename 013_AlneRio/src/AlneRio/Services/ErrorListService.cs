@@ -6,7 +6,7 @@ using System.IO;
 using EnvDTE;
 using TortaTec.EnvDte;
 using TortaTec.ManagedAddIns.Services;
-using AlneRio.Services.TestRunner.VSUtils;
+using static AlneRio.Services.TestRunner.VSUtils;
 
 namespace AlneRio.Services
 {

@@ -26,6 +26,16 @@ namespace AlneRio.Services {
 
 		public override ISite Site {
 			get { return base.Site; }
+			set {
+				base.Site = value;
+				if (value != null) {
+					dte = (DTE)GetService(typeof(DTE));
+					window = dte.Windows.Item("{4A9B7E51-AA16-11D0-A8C5-00A0C921A4D2}" /* TaskList */);
+					taskList = (TaskList)window.Object;
+					taskListEvents = dte.Events.get_TaskListEvents("");
+					taskListEvents.TaskNavigated += new _dispTaskListEvents_TaskNavigatedEventHandler(taskListEvents_TaskNavigated);
+				}
+			}
 		}
 
 		/// <summary>Clears all the tasks we have created.</summary>

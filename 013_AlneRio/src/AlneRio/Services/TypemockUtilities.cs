@@ -144,7 +144,7 @@ namespace AlneRio.Services
 			if (!is32Bit)
 				keyName = Path.Combine(keyName, @"Wow6432Node");
 			keyName = Path.Combine(keyName, string.Format(@"CLSID\{0}\InprocServer32", clsid));
-			return Utilities.RegistryValueExists(Registry.CurrentUser, keyName, null);
+			return Utilities.RegistryValueExists(Microsoft.Win32.Registry.CurrentUser, keyName, null);
 		}
 
 		public bool RunWithTypeMock(ProcessStartInfo startInfo, string profiler, bool is32Bit,

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using EnvDTE;
+using Thread = System.Threading.Thread;
 
 namespace TortaTec.EnvDte {
   internal partial class DebugUtils {

@@ -8,6 +8,7 @@ using TortaTec.EnvDte;
 using Process = System.Diagnostics.Process;
 using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
 using Solution = EnvDTE.Solution;
+using Thread = System.Threading.Thread;
 using System.Security.Permissions;
 
 namespace AlneRio.Services.Build

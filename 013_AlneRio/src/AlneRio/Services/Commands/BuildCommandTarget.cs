@@ -4,6 +4,7 @@ using System.ComponentModel.Design;
 using System.Diagnostics;
 using System.Threading;
 using EnvDTE;
+using Thread = System.Threading.Thread;
 using System.Security.Permissions;
 
 namespace AlneRio.Services.Commands

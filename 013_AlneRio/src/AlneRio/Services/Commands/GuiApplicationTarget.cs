@@ -1,5 +1,6 @@
 using System;
 using EnvDTE;
+using Process = System.Diagnostics.Process;
 using TortaTec.EnvDte;
 using System.ComponentModel;
 using System.Diagnostics;

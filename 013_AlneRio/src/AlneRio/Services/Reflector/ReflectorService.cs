@@ -18,6 +18,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using EnvDTE;
+using Process = System.Diagnostics.Process;
 using AlneRio.Options;
 
 namespace AlneRio.Services.Reflector
@@ -77,7 +78,7 @@ namespace AlneRio.Services.Reflector
 		/// </summary>
 		public void Start(IWarningStatusListener warningListener)
 		{
-			Start(warningListener, null, null);
+			Start(warningListener, (string[])null, null);
 		}
 
 		/// <summary>

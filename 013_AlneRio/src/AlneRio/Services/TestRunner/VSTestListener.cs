@@ -23,6 +23,23 @@ namespace AlneRio.Services.TestRunner {
 
   public override ISite Site {
    get { return base.Site; }
+   set {
+    base.Site = value;
+    if (value != null) {
+     dte = (DTE)GetService(typeof(DTE));
+     solutionBuilderService = (SolutionBuilderService)GetService(typeof(SolutionBuilderService));
+     outputWindowService = (OutputWindowService)GetService(typeof(OutputWindowService));
+     output = outputWindowService.TextWriter;
+     taskListService = (TaskListService)GetService(typeof(TaskListService));
+     errorListService = (ErrorListService)GetService(typeof(ErrorListService));
+     optionPageProperties = (OptionPageProperties)GetService(typeof(OptionPageProperties));
+     if (optionPageProperties == null) optionPageProperties = new OptionPageProperties("Software\\TortaTec\\AlneRio.NET\\Options");
+     vsTestRunner = (VSTestRunner)GetService(typeof(VSTestRunner));
+     vsTestRunner.AddListener(this);
+     buildEvents = dte.Events.BuildEvents;
+     buildEvents.OnBuildBegin += new _dispBuildEvents_OnBuildBeginEventHandler(BuildEvents_OnBuildBegin);
+    }
+   }
   }
 
   private void BuildEvents_OnBuildBegin(vsBuildScope Scope, vsBuildAction Action) {

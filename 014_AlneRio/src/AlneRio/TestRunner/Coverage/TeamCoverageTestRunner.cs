@@ -18,6 +18,8 @@ using AlneRio.Framework;
 using AlneRio.TestRunner.Framework;
 using AlneRio.TestRunner.Server;
 using ITestListener = AlneRio.TestRunner.Framework.ITestListener;
+using ITestRunner = AlneRio.TestRunner.Framework.ITestRunner;
+using Process = System.Diagnostics.Process;
 using AlneRio.Services;
 
 namespace AlneRio.TestRunner.Coverage {

@@ -1,0 +1,10 @@
+// Stand-in for Silverlight's System.Windows.Controls.UserControl: only the members SilverlightExecute.ProxyApplication's files call.
+using System;
+
+namespace System.Windows.Controls
+{
+	public class UserControl : UIElement
+	{
+		public event EventHandler Loaded;
+	}
+}

@@ -1,0 +1,12 @@
+// Stand-in for Visual Studio's automation API (EnvDTE): only the members AlneRio's files call.
+
+namespace EnvDTE
+{
+	public interface CodeNamespace
+	{
+		string Name { get; }
+		string FullName { get; }
+		string Language { get; }
+		CodeElements Members { get; }
+	}
+}

@@ -1,0 +1,12 @@
+// Stand-in for Visual Studio's automation API (EnvDTE): only the members AlneRio's files call.
+
+namespace EnvDTE
+{
+	public interface Configuration
+	{
+		string ConfigurationName { get; }
+		string PlatformName { get; }
+		Properties Properties { get; }
+		OutputGroups OutputGroups { get; }
+	}
+}

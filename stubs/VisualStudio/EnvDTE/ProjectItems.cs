@@ -1,0 +1,8 @@
+// Stand-in for Visual Studio's automation API (EnvDTE): only the members AlneRio's files call.
+
+namespace EnvDTE
+{
+	public interface ProjectItems : System.Collections.IEnumerable
+	{
+	}
+}

@@ -1,0 +1,11 @@
+// Stand-in for Visual Studio's automation API (EnvDTE): only the members AlneRio's files call.
+
+namespace EnvDTE
+{
+	public interface UIHierarchyItem
+	{
+		object Object { get; }
+		UIHierarchyItems UIHierarchyItems { get; }
+		void Select(vsUISelectionType How);
+	}
+}

@@ -1,0 +1,6 @@
+// Stand-in for Visual Studio's automation API (EnvDTE): only the members AlneRio's files call.
+
+namespace EnvDTE
+{
+	public delegate void _dispDebuggerEvents_OnEnterDesignModeEventHandler(dbgEventReason Reason);
+}

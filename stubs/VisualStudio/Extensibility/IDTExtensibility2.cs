@@ -1,0 +1,14 @@
+// Stand-in for Visual Studio's add-in entry interface (Extensibility): only the members AlneRio's files call.
+using System;
+
+namespace Extensibility
+{
+	public interface IDTExtensibility2
+	{
+		void OnConnection(object Application, ext_ConnectMode ConnectMode, object AddInInst, ref Array custom);
+		void OnDisconnection(ext_DisconnectMode RemoveMode, ref Array custom);
+		void OnAddInsUpdate(ref Array custom);
+		void OnStartupComplete(ref Array custom);
+		void OnBeginShutdown(ref Array custom);
+	}
+}

@@ -1,0 +1,9 @@
+// Stand-in for Visual Studio's project automation API (VSLangProj): only the members AlneRio's files call.
+
+namespace VSLangProj
+{
+	public interface VSProject
+	{
+		References References { get; }
+	}
+}
