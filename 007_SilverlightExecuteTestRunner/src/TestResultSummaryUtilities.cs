@@ -65,12 +65,12 @@ namespace SilverlightExecute.TestRunner
 		{
 			// Replaces line breaks so that a multi-line message or stack trace stays on the single
 			// line the reader expects.
-			return str.Replace(Environment.NewLine, "<<<NewLine>>>");
+			return str.Replace(Environment.NewLine, "<<<NewLine>>>").Replace("&", "<<<Ampersand>>>");
 		}
 
 		private static string unescapeNewLines(string line)
 		{
-			return line.Replace("<<<NewLine>>>", Environment.NewLine);
+			return line.Replace("<<<NewLine>>>", Environment.NewLine).Replace("<<<Ampersand>>>", "&");
 		}
 	}
 }

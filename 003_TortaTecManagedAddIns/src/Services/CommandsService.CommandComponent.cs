@@ -61,6 +61,11 @@ namespace TortaTec.ManagedAddIns.Services {
 					if (target == null) throw new ApplicationException("Handler '" + commandSection.handler + "' of command '" + commandSection.name + "' is not a command target");
 					return target;
 				}
+				if (commandSection.target != null) {
+					IDTCommandTarget target = Activator.CreateInstance(Type.GetType(commandSection.target, true)) as IDTCommandTarget;
+					if (target == null) throw new ApplicationException("Target '" + commandSection.target + "' of command '" + commandSection.name + "' is not a command target");
+					return target;
+				}
 				return new SectionCommandTarget(commandSection);
 			}
 		}

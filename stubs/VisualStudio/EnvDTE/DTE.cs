@@ -21,6 +21,7 @@ namespace EnvDTE
 		vsIDEMode Mode { get; }
 		SelectedItems SelectedItems { get; }
 		Solution Solution { get; }
+		SourceControl SourceControl { get; }
 		StatusBar StatusBar { get; }
 		Properties get_Properties(string Category, string Page);
 	}

@@ -5,5 +5,8 @@ namespace EnvDTE
 	public interface Debugger
 	{
 		StackFrame CurrentStackFrame { get; }
+		Processes LocalProcesses { get; }
+		void DetachAll();
+		void Go(bool WaitForBreakOrEnd = true);
 	}
 }

@@ -141,6 +141,10 @@ namespace EnvDTE
 	{
 		vsWindowTypeDocument,
 		vsWindowTypeSolutionExplorer,
+		vsWindowTypeOutput,
+		vsWindowTypeTaskList,
+		vsWindowTypeToolWindow,
+		vsWindowTypeMainWindow,
 	}
 
 	public enum dbgEventReason

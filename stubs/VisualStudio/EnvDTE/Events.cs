@@ -6,6 +6,7 @@ namespace EnvDTE
 	{
 		CommandEvents get_CommandEvents(string Guid, int ID);
 		BuildEvents BuildEvents { get; }
+		DebuggerEvents DebuggerEvents { get; }
 		TaskListEvents get_TaskListEvents(string Filter = "");
 	}
 }

@@ -4,5 +4,6 @@ namespace EnvDTE
 {
 	public interface Process
 	{
+		int ProcessID { get; }
 	}
 }

@@ -4,5 +4,7 @@ namespace EnvDTE
 {
 	public interface Processes
 	{
+		int Count { get; }
+		Process Item(object index);
 	}
 }

@@ -3,10 +3,12 @@ namespace Extensibility
 {
 	public enum ext_ConnectMode
 	{
+		ext_cm_Startup = 1,
 		ext_cm_UISetup = 5,
 	}
 
 	public enum ext_DisconnectMode
 	{
+		ext_dm_HostShutdown = 0,
 	}
 }

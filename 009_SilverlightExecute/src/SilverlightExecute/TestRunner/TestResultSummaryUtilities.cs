@@ -96,12 +96,12 @@ namespace SilverlightExecute.TestRunner
 
 		private static string escapeNewLines(string str)
 		{
-			return str.Replace(Environment.NewLine, "<<<NewLine>>>");
+			return str.Replace(Environment.NewLine, "<<<NewLine>>>").Replace("&", "<<<Ampersand>>>");
 		}
 
 		private static string unescapeNewLines(string line)
 		{
-			return line.Replace("<<<NewLine>>>",Environment.NewLine);
+			return line.Replace("<<<NewLine>>>",Environment.NewLine).Replace("<<<Ampersand>>>", "&");
 		}
     }
 }

@@ -211,7 +211,7 @@ namespace AlneRio.TestRunner {
 		delegate void ListenDelegate( string managerUrl, string testRunnerConfigPath );
 
 		static void Listen( string managerUrl, string testRunnerConfigPath ) {
-			SetEnvironmentVariable( "ComPlus_Version", null );
+			Environment.SetEnvironmentVariable( "ComPlus_Version", null );
 			new Server.TestRunnerServer( managerUrl, testRunnerConfigPath );
 		}
 		#endregion

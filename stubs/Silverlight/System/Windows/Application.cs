@@ -18,5 +18,11 @@ namespace System.Windows
 			get { return rootVisual; }
 			set { rootVisual = value; }
 		}
+
+		/// <summary>Raised by SilverlightPlugin once the application's assemblies are loaded.</summary>
+		internal void OnStartup()
+		{
+			if (Startup != null) Startup(this, new StartupEventArgs());
+		}
 	}
 }

@@ -68,7 +68,7 @@ namespace AlneRio.Services.Reflector
 		/// </summary>
 		static private void setWindowHandle(EnvDTE.DTE dte)
 		{
-			SetEnvironmentVariable("DTE_MainWindow", dte.MainWindow.HWnd.ToString());
+			Environment.SetEnvironmentVariable("DTE_MainWindow", dte.MainWindow.HWnd.ToString());
 		}
 
 		// public Methods

@@ -6,5 +6,11 @@ namespace System.Windows.Controls
 	public class UserControl : UIElement
 	{
 		public event EventHandler Loaded;
+
+		/// <summary>Raised by SilverlightPlugin when the control becomes the plug-in's root visual.</summary>
+		internal void OnLoaded()
+		{
+			if (Loaded != null) Loaded(this, EventArgs.Empty);
+		}
 	}
 }

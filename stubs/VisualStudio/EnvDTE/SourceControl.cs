@@ -1,0 +1,9 @@
+// Stand-in for Visual Studio's automation API (EnvDTE): only the members AlneRio's files call.
+
+namespace EnvDTE
+{
+	public interface SourceControl
+	{
+		bool IsItemUnderSCC(string ItemName);
+	}
+}

@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using AlneRio.TestRunner.Framework;
+
+namespace AlneRio.Tests.Run
+{
+	/// <summary>An automation object of the IDE answering the calls named in its table, null otherwise.</summary>
+	class Automation : RealProxy
+	{
+		readonly IDictionary<string, object> answers;
+
+		Automation(Type type, IDictionary<string, object> answers) : base(type)
+		{
+			this.answers = answers;
+		}
+
+		public static T Of<T>(IDictionary<string, object> answers)
+		{
+			return (T)new Automation(typeof(T), answers).GetTransparentProxy();
+		}
+
+		public override IMessage Invoke(IMessage msg)
+		{
+			IMethodCallMessage call = (IMethodCallMessage)msg;
+			object answer;
+			answers.TryGetValue(call.MethodName, out answer);
+			return new ReturnMessage(answer, null, 0, call.LogicalCallContext, call);
+		}
+	}
+
+	/// <summary>The add-in's container: serves the services its components ask for.</summary>
+	class AddInContainer : Container
+	{
+		public readonly Dictionary<Type, object> Services = new Dictionary<Type, object>();
+
+		public void AddService(IComponent component)
+		{
+			Services[component.GetType()] = component;
+			Add(component);
+		}
+
+		protected override object GetService(Type service)
+		{
+			object answer;
+			return Services.TryGetValue(service, out answer) ? answer : base.GetService(service);
+		}
+	}
+
+	/// <summary>The add-in's listeners of a run, as remote callers reach them.</summary>
+	class RunRecorder : MarshalByRefObject, ITestListener, ITraceListener
+	{
+		public readonly List<TestResultSummary> Summaries = new List<TestResultSummary>();
+		public readonly List<string> Lines = new List<string>();
+
+		public override object InitializeLifetimeService() { return null; }
+
+		public void TestFinished(TestResultSummary summary) { lock (Summaries) Summaries.Add(summary); }
+		public void Write(string text) { Write(text, null); }
+		public void WriteLine(string text) { WriteLine(text, null); }
+		public void Write(string text, string category) { lock (Lines) Lines.Add(category + ": " + text); }
+		public void WriteLine(string text, string category) { Write(text, category); }
+	}
+}
