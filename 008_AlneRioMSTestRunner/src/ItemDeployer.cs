@@ -86,8 +86,7 @@ namespace AlneRio.MSTestRunner
                 // Only copy the source file if it is different. This can happen in the authoring environment when:
                 // - The test project is linked as a solution folder into the test container project.
                 //
-                string targetPathLower = targetPath.ToLowerInvariant();
-                if (!DeployedFiles.Contains(targetPathLower))
+                if (!DeployedFiles.Contains(targetPath))
                 {
                     try
                     {
@@ -104,7 +103,7 @@ namespace AlneRio.MSTestRunner
                         errorMessage = string.Format("Deployment item issue. Could not copy '{0}' to '{1}'. {2}: {3}", sourcePath, targetPath, ex.GetType().FullName, ex.Message);
                         return false;
                     }
-                    DeployedFiles.Add(targetPathLower);
+                    DeployedFiles.Add(targetPath);
                 }
             }
             errorMessage = null;

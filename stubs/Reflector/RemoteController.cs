@@ -1,5 +1,9 @@
-// Stand-in for .NET Reflector's RemoteController (drives a running Reflector window): only the members AlneRio's files call.
+// Stand-in for .NET Reflector's RemoteController (drives a running Reflector window): only the members AlneRio's files
+// call. The real one sends its commands as window messages to Reflector's main window; this one appends them, one line
+// each ("<command>\t<value>"), to the file that the stand-in Reflector with that window handle reads
+// (RemoteController.CommandFile).
 using System;
+using System.IO;
 
 namespace Reflector
 {
@@ -12,39 +16,53 @@ namespace Reflector
 			this.windowHandle = windowHandle;
 		}
 
+		/// <summary>The file through which the stand-in Reflector with this window handle takes commands.</summary>
+		public static string CommandFile(IntPtr windowHandle)
+		{
+			return Path.Combine(Path.GetTempPath(), "Reflector." + windowHandle + ".commands");
+		}
+
+		private void send(string command, string value)
+		{
+			string file = CommandFile(windowHandle);
+			if (!File.Exists(file))
+				throw new InvalidOperationException("No .NET Reflector window " + windowHandle);
+			File.AppendAllText(file, command + "\t" + value + Environment.NewLine);
+		}
+
 		public void LoadAssembly(string fileName)
 		{
-			throw new NotImplementedException();
+			send("LoadAssembly", fileName);
 		}
 
 		public void UnloadAssembly(string fileName)
 		{
-			throw new NotImplementedException();
+			send("UnloadAssembly", fileName);
 		}
 
 		public void SelectTypeDeclaration(string value)
 		{
-			throw new NotImplementedException();
+			send("SelectTypeDeclaration", value);
 		}
 
 		public void SelectMethodDeclaration(string value)
 		{
-			throw new NotImplementedException();
+			send("SelectMethodDeclaration", value);
 		}
 
 		public void SelectPropertyDeclaration(string value)
 		{
-			throw new NotImplementedException();
+			send("SelectPropertyDeclaration", value);
 		}
 
 		public void SelectEventDeclaration(string value)
 		{
-			throw new NotImplementedException();
+			send("SelectEventDeclaration", value);
 		}
 
 		public void SelectFieldDeclaration(string value)
 		{
-			throw new NotImplementedException();
+			send("SelectFieldDeclaration", value);
 		}
 	}
 }

@@ -5,6 +5,7 @@ namespace EnvDTE
 	public interface _DTE
 	{
 		string Version { get; }
+		string Edition { get; }
 		string FileName { get; }
 		string RegistryRoot { get; }
 		Commands Commands { get; }

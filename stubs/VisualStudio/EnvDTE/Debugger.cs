@@ -5,6 +5,7 @@ namespace EnvDTE
 	public interface Debugger
 	{
 		StackFrame CurrentStackFrame { get; }
+		Breakpoints Breakpoints { get; }
 		Processes LocalProcesses { get; }
 		void DetachAll();
 		void Go(bool WaitForBreakOrEnd = true);

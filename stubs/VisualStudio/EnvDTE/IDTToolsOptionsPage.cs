@@ -4,5 +4,9 @@ namespace EnvDTE
 {
 	public interface IDTToolsOptionsPage
 	{
+		void OnAfterCreated(DTE DTEObject);
+		void GetProperties(ref object PropertiesObject);
+		void OnOK();
+		void OnCancel();
 	}
 }

@@ -4,6 +4,7 @@ namespace EnvDTE
 {
 	public interface ItemOperations
 	{
+		Window OpenFile(string FileName, string ViewKind = "{00000000-0000-0000-0000-000000000000}");
 		Window Navigate(string URL = "", vsNavigateOptions Options = vsNavigateOptions.vsNavigateOptionsDefault);
 	}
 }

@@ -7,5 +7,6 @@ namespace EnvDTE
 		TextPoint TopPoint { get; }
 		VirtualPoint ActivePoint { get; }
 		void MoveToPoint(TextPoint Point, bool Extend = false);
+		void MoveToLineAndOffset(int Line, int Offset, bool Extend = false);
 	}
 }

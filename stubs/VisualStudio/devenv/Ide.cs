@@ -7,7 +7,7 @@ using EnvDTE;
 namespace DevEnv
 {
 	/// <summary>The IDE: its DTE object, the add-ins it loaded, and the writer it reports to.</summary>
-	public class Ide : DTE
+	public partial class Ide : DTE
 	{
 		private readonly TextWriter output;
 		private readonly IdeCommands commands;
@@ -17,6 +17,9 @@ namespace DevEnv
 		private readonly IdeStatusBar statusBar;
 		private readonly List<IdeAddIn> addIns = new List<IdeAddIn>();
 		private readonly string fileName;
+		private readonly IdeDocuments documents;
+		private IdeSolution solution;
+		private readonly IdeDebugger debugger;
 
 		public Ide(TextWriter output) : this(output, typeof(Ide).Assembly.Location)
 		{
@@ -31,6 +34,9 @@ namespace DevEnv
 			windows = new IdeWindows(this);
 			commandBars = new IdeCommandBars();
 			statusBar = new IdeStatusBar(output);
+			documents = new IdeDocuments(this);
+			solution = new IdeSolution(this);
+			debugger = new IdeDebugger(this);
 		}
 
 		public TextWriter Output { get { return output; } }
@@ -39,8 +45,36 @@ namespace DevEnv
 		public IdeCommandBars IdeCommandBars { get { return commandBars; } }
 		public IdeEvents IdeEvents { get { return events; } }
 		public IdeWindows IdeWindows { get { return windows; } }
+		public IdeDocuments IdeDocuments { get { return documents; } }
+		public IdeSolutionExplorer SolutionExplorer { get { return (IdeSolutionExplorer) windows.Item(IdeWindows.SolutionExplorerKind).Object; } }
+
+		/// <summary>Opens a solution (.sln) in place of the open one.</summary>
+		public void OpenSolution(string slnFile)
+		{
+			solution = IdeSolution.Open(this, slnFile);
+			output.WriteLine("Solution: " + solution.FileName + " (" + solution.Count + " projects)");
+		}
+
+		/// <summary>The project item of a file in the open solution, or null.</summary>
+		public ProjectItem FindProjectItem(string path)
+		{
+			foreach (IdeProject project in solution.ProjectList)
+			{
+				Stack<IdeProjectItems> stack = new Stack<IdeProjectItems>();
+				stack.Push(project.IdeProjectItems);
+				while (stack.Count > 0)
+					foreach (IdeProjectItem item in stack.Pop().List)
+					{
+						if (item.Path == path) return item;
+						stack.Push(item.IdeProjectItems);
+					}
+			}
+			return null;
+		}
 
 		public string Version { get { return "10.0"; } }
+		/// <summary>The edition that Visual Studio's profiling tools require (Team editions answer "Enterprise").</summary>
+		public string Edition { get { return "Enterprise"; } }
 		public string FileName { get { return fileName; } }
 		public string RegistryRoot { get { return @"Software\Microsoft\VisualStudio\10.0"; } }
 		public Commands Commands { get { return commands; } }
@@ -51,7 +85,7 @@ namespace DevEnv
 		public object CommandBars { get { return commandBars; } }
 		public StatusBar StatusBar { get { return statusBar; } }
 		public vsIDEMode Mode { get { return vsIDEMode.vsIDEModeDesign; } }
-		public ItemOperations ItemOperations { get { return new IdeItemOperations(output); } }
+		public ItemOperations ItemOperations { get { return new IdeItemOperations(this); } }
 
 		/// <summary>Runs a command by its full name, as a menu click or the command window does.</summary>
 		public void ExecuteCommand(string CommandName, string CommandArgs = "")
@@ -59,29 +93,39 @@ namespace DevEnv
 			commands.Execute(CommandName, CommandArgs == "" ? null : CommandArgs);
 		}
 
-		// Solutions, projects, documents, selection and the code model come with a later step.
-		public Document ActiveDocument { get { throw later("ActiveDocument"); } }
-		public Debugger Debugger { get { throw later("Debugger"); } }
+		public Document ActiveDocument { get { return documents.Active; } }
+		public Debugger Debugger { get { return debugger; } }
+		public IdeDebugger IdeDebugger { get { return debugger; } }
 		public SourceControl SourceControl { get { throw later("SourceControl"); } }
-		public Documents Documents { get { throw later("Documents"); } }
-		public SelectedItems SelectedItems { get { throw later("SelectedItems"); } }
-		public Solution Solution { get { throw later("Solution"); } }
+		public Documents Documents { get { return documents; } }
+		public SelectedItems SelectedItems { get { return new IdeSelectedItems(SolutionExplorer); } }
+		public Solution Solution { get { return solution; } }
 		public Properties get_Properties(string Category, string Page) { throw later("Properties"); }
 
 		/// <summary>Opening a URL: the stand-in writes it instead of showing a browser.</summary>
 		private class IdeItemOperations : ItemOperations
 		{
 			private readonly TextWriter output;
+			private readonly Ide ide;
 
-			public IdeItemOperations(TextWriter output)
+			public IdeItemOperations(Ide ide)
 			{
-				this.output = output;
+				this.ide = ide;
+				output = ide.Output;
 			}
 
 			public Window Navigate(string URL = "", vsNavigateOptions Options = vsNavigateOptions.vsNavigateOptionsDefault)
 			{
 				output.WriteLine("Browser: " + URL);
 				return null;
+			}
+
+			/// <summary>Opens the file as the active document (TeamCoverageTestRunner opens its coverage file so).</summary>
+			public Window OpenFile(string FileName, string ViewKind = "{00000000-0000-0000-0000-000000000000}")
+			{
+				IdeDocument document = ide.IdeDocuments.Open(FileName, null);
+				document.Activate();
+				return document.Window;
 			}
 		}
 

@@ -68,7 +68,8 @@ namespace DevEnv
 		/// <summary>Creates the add-in's class and calls OnConnection.</summary>
 		public void Connect(Ide ide, ext_ConnectMode mode)
 		{
-			instance = Assembly.LoadFrom(assemblyPath).CreateInstance(fullClassName, false);
+			// By name (with the file as its code base): the add-in's own "Type, Assembly" names then find this same copy.
+			instance = Assembly.Load(AssemblyName.GetAssemblyName(assemblyPath)).CreateInstance(fullClassName, false);
 			if (instance == null) throw new ApplicationException("Couldn't find class " + fullClassName + " in " + assemblyPath);
 			Array custom = new object[0];
 			((IDTExtensibility2) instance).OnConnection(ide, mode, this, ref custom);

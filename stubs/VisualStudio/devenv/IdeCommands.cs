@@ -14,10 +14,12 @@ namespace DevEnv
 		private readonly Ide ide;
 		private readonly List<IdeCommand> commands = new List<IdeCommand>();
 		private int nextId = 1;
+		private readonly IdeCommand buildSelection;
 
 		public IdeCommands(Ide ide)
 		{
 			this.ide = ide;
+			buildSelection = new IdeCommand(this, null, "Build.BuildSelection", "Build", "Builds the selection", IdeBuilder.VSStd97CmdID, IdeBuilder.cmdidBuildCtx) { BuiltIn = () => ide.Builder.BuildSelection() };
 		}
 
 		public IEnumerator GetEnumerator()
@@ -34,6 +36,7 @@ namespace DevEnv
 
 		public Command Item(object index, int ID)
 		{
+			if (ID == buildSelection.ID && string.Equals(buildSelection.Guid, index as string, StringComparison.OrdinalIgnoreCase)) return buildSelection;
 			foreach (IdeCommand command in commands)
 			{
 				if (ID == -1 && index is string && string.Equals(command.Name, (string) index, StringComparison.OrdinalIgnoreCase)) return command;
@@ -94,6 +97,11 @@ namespace DevEnv
 		{
 			bool cancel = ide.IdeEvents.RaiseBeforeExecute(command.Guid, command.ID, argument, null);
 			if (cancel) return;
+			if (command.BuiltIn != null)
+			{
+				command.BuiltIn();
+				return;
+			}
 			if (!command.IsAvailable)
 			{
 				ide.Output.WriteLine("Command '" + command.Name + "' is not available");
@@ -143,6 +151,8 @@ namespace DevEnv
 		public IdeAddIn AddIn { get { return addIn; } }
 		public Commands Collection { get { return collection; } }
 		public object Bindings { get; set; }
+		/// <summary>What a command of the IDE itself (not of an add-in) does.</summary>
+		public Action BuiltIn { get; set; }
 
 		public void Delete()
 		{
@@ -169,7 +179,7 @@ namespace DevEnv
 
 		public bool IsAvailable
 		{
-			get { return (QueryStatus() & vsCommandStatus.vsCommandStatusEnabled) != 0; }
+			get { return BuiltIn != null || (QueryStatus() & vsCommandStatus.vsCommandStatusEnabled) != 0; }
 		}
 	}
 }

@@ -10,6 +10,7 @@ namespace DevEnv
 		private readonly List<IdeCommandEvents> commandEvents = new List<IdeCommandEvents>();
 		private readonly IdeBuildEvents buildEvents = new IdeBuildEvents();
 		private readonly IdeTaskListEvents taskListEvents = new IdeTaskListEvents();
+		private readonly IdeDebuggerEvents debuggerEvents = new IdeDebuggerEvents();
 
 		/// <summary>Events of one command, or of every command when Guid is null.</summary>
 		public CommandEvents get_CommandEvents(string Guid, int ID)
@@ -20,7 +21,8 @@ namespace DevEnv
 		}
 
 		public BuildEvents BuildEvents { get { return buildEvents; } }
-		public DebuggerEvents DebuggerEvents { get { throw new NotImplementedException("DebuggerEvents come with a later step."); } }
+		public DebuggerEvents DebuggerEvents { get { return debuggerEvents; } }
+		public IdeDebuggerEvents IdeDebuggerEvents { get { return debuggerEvents; } }
 		public IdeBuildEvents IdeBuildEvents { get { return buildEvents; } }
 
 		public TaskListEvents get_TaskListEvents(string Filter = "")

@@ -26,7 +26,7 @@ namespace DevEnv
 			windows.Add(new IdeWindow(this, OutputWindowKind, "Output", vsWindowType.vsWindowTypeOutput, new IdeOutputWindow(ide)));
 			windows.Add(new IdeWindow(this, TaskListKind, "Task List", vsWindowType.vsWindowTypeTaskList, new IdeTaskList(ide.Output)));
 			windows.Add(new IdeWindow(this, ErrorListKind, "Error List", vsWindowType.vsWindowTypeToolWindow, null));
-			windows.Add(new IdeWindow(this, SolutionExplorerKind, "Solution Explorer", vsWindowType.vsWindowTypeSolutionExplorer, null));
+			windows.Add(new IdeWindow(this, SolutionExplorerKind, "Solution Explorer", vsWindowType.vsWindowTypeSolutionExplorer, new IdeSolutionExplorer(ide)));
 			active = windows[0];
 		}
 
@@ -77,10 +77,14 @@ namespace DevEnv
 			TabPicture = Picture;
 		}
 
+		/// <summary>Raised when the window becomes the active one.</summary>
+		public event EventHandler Activated;
+
 		public void Activate()
 		{
 			Visible = true;
 			windows.Active = this;
+			if (Activated != null) Activated(this, EventArgs.Empty);
 		}
 	}
 
@@ -131,6 +135,7 @@ namespace DevEnv
 		private readonly string guid = System.Guid.NewGuid().ToString("B").ToUpperInvariant();
 		private readonly StringBuilder line = new StringBuilder();
 		private readonly StringBuilder text = new StringBuilder();
+		private IdeTextDocument textDocument;
 
 		public IdeOutputWindowPane(Ide ide, IdeOutputWindowPanes collection, string name)
 		{
@@ -186,7 +191,7 @@ namespace DevEnv
 
 		public TextDocument TextDocument
 		{
-			get { throw new NotImplementedException("The stand-in IDE has no text documents yet"); }
+			get { return textDocument ?? (textDocument = new IdeTextDocument(ide, name, () => Text)); }
 		}
 	}
 

@@ -11,6 +11,7 @@ namespace DevEnv
 	{
 		private readonly Ide ide;
 		private readonly string setupStateFile;
+		private IdeOptions options;
 
 		/// <param name="setupStateFile">Remembers the add-ins already set up (ext_cm_UISetup is for the first start only).</param>
 		public Shell(Ide ide, string setupStateFile)
@@ -102,14 +103,82 @@ namespace DevEnv
 					for (int i = 1; i <= items.Count; i++)
 						ide.Output.WriteLine(i + ". " + items[i].Description + (string.IsNullOrEmpty(items[i].FileName) ? "" : " (" + items[i].FileName + ")"));
 					break;
+				case "open":
+					open(rest);
+					break;
+				case "select":
+					select(rest);
+					break;
+				case "options":
+					if (options == null) options = new IdeOptions(ide);
+					if (rest.Length == 0 && !options.IsOpen)
+						foreach (string page in options.PageNames.Keys) ide.Output.WriteLine(page);
+					else options.Show(rest.Length == 0 ? null : rest);
+					break;
+				case "option":
+					if (options == null || rest.IndexOf(' ') < 0) ide.Output.WriteLine("Usage: option <ControlName> <true|false|text>");
+					else options.Set(rest.Substring(0, rest.IndexOf(' ')), rest.Substring(rest.IndexOf(' ') + 1));
+					break;
+				case "ok":
+				case "cancel":
+					if (options == null) ide.Output.WriteLine("The Options dialog is not open");
+					else options.Close(verb == "ok");
+					break;
+				case "wait":
+					WaitWhileBusy();
+					break;
+				case "navigate":
+					navigate(rest);
+					break;
 				case "help":
-					ide.Output.WriteLine("Commands: menus | commands | exec <Full.Command.Name> [argument] | tasks | quit");
+					ide.Output.WriteLine("Commands: menus | commands | exec <Full.Command.Name> [argument] | open <file> [line [column]] | select <Solution\\Project\\Folder\\File> | tasks | options [page] | option <ControlName> <value> | ok | cancel | quit");
 					break;
 				default:
 					ide.Output.WriteLine("Unknown input '" + verb + "'; type help");
 					break;
 			}
 			return true;
+		}
+
+		/// <summary>open &lt;file&gt; [line [column]]: opens the file (relative to the solution's folder or the current one) and puts the caret there.</summary>
+		private void open(string rest)
+		{
+			string[] parts = rest.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			int line = 1, column = 1;
+			if (parts.Length == 0 || parts.Length > 1 && !int.TryParse(parts[1], out line) || parts.Length > 2 && !int.TryParse(parts[2], out column))
+			{
+				ide.Output.WriteLine("Usage: open <file> [line [column]]");
+				return;
+			}
+			string path = parts[0];
+			if (!File.Exists(path) && ide.Solution.FileName.Length > 0) path = Path.Combine(Path.GetDirectoryName(ide.Solution.FileName), path);
+			if (!File.Exists(path))
+			{
+				ide.Output.WriteLine("No file " + parts[0]);
+				return;
+			}
+			IdeDocument document = ide.IdeDocuments.Open(path, null);
+			document.Activate();
+			((TextDocument) document.Object("TextDocument")).Selection.MoveToPoint(((IdeTextDocument) document.Object("TextDocument")).PointAt(line, column));
+		}
+
+		/// <summary>select &lt;path&gt;: selects an item of Solution Explorer by its names from the solution's (which may be left out) and activates Solution Explorer.</summary>
+		private void select(string path)
+		{
+			IdeSolutionExplorer explorer = ide.SolutionExplorer;
+			string solutionName = (string) ide.Solution.Properties.Item("Name").Value;
+			path = path.Replace('/', '\\').Trim('\\');
+			if (path != solutionName && !path.StartsWith(solutionName + "\\")) path = solutionName + (path.Length > 0 ? "\\" + path : "");
+			try
+			{
+				explorer.GetItem(path).Select(vsUISelectionType.vsUISelectionTypeSelect);
+				ide.Windows.Item(IdeWindows.SolutionExplorerKind).Activate();
+				ide.Output.WriteLine("Solution Explorer: " + path);
+			}
+			catch (ArgumentException e)
+			{
+				ide.Output.WriteLine(e.Message);
+			}
 		}
 
 		private void printBar(IdeCommandBar bar, string indent, string group = "")
@@ -127,9 +196,38 @@ namespace DevEnv
 			}
 		}
 
-		/// <summary>Shuts the add-ins down (OnBeginShutdown, OnDisconnection).</summary>
+		/// <summary>Waits (up to ten minutes) while an add-in is busy: while one of its commands named Abort is enabled, as during a test run.</summary>
+		public void WaitWhileBusy()
+		{
+			DateTime end = DateTime.Now.AddMinutes(10);
+			System.Threading.Thread.Sleep(200);
+			while (DateTime.Now < end && busy()) System.Threading.Thread.Sleep(100);
+		}
+
+		private bool busy()
+		{
+			foreach (IdeCommand command in ide.IdeCommands)
+				if (command.Name.EndsWith(".Abort") && command.IsAvailable) return true;
+			return false;
+		}
+
+		/// <summary>navigate &lt;n&gt;: navigates to the n-th item of the Task List, as a double-click on it does.</summary>
+		private void navigate(string rest)
+		{
+			IdeTaskItems items = (IdeTaskItems) ((TaskList) ide.Windows.Item(IdeWindows.TaskListKind).Object).TaskItems;
+			int n;
+			if (!int.TryParse(rest, out n) || n < 1 || n > items.Count)
+			{
+				ide.Output.WriteLine("Usage: navigate <n> (1 to " + items.Count + ", as tasks lists them)");
+				return;
+			}
+			ide.IdeEvents.IdeTaskListEvents.RaiseTaskNavigated(items[n]);
+		}
+
+		/// <summary>Shuts the add-ins down (OnBeginShutdown, OnDisconnection), once a test run has ended.</summary>
 		public void Quit()
 		{
+			WaitWhileBusy();
 			foreach (IdeAddIn addIn in ide.AddIns)
 			{
 				if (addIn.Object == null) continue;

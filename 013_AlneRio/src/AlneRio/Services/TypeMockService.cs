@@ -21,8 +21,26 @@ namespace AlneRio.Services
 		{
 			Unknown,
 			No,
-			Yes
+			Yes,
+			/// <summary>The profiler of another tool runs the tests (NCover): TypeMock is linked to it by TMockRunner.</summary>
+			Automatic
 		};
+
+		/// <summary>
+		/// As <see cref="DynamicallyDisable(StringDictionary, Project, IWarningListener)"/>, for a run that knows only
+		/// the tested assembly: the profiler is on if the assembly references a TypeMock assembly, off otherwise.
+		/// </summary>
+		public void DynamicallyDisable(StringDictionary environmentVariables, string assemblyPath)
+		{
+			if (TypeMockUtilities.Find(new TextWriterWarningListener(Console.Error)) == null)
+				return;
+
+			bool references = false;
+			foreach (System.Reflection.AssemblyName name in System.Reflection.Assembly.ReflectionOnlyLoadFrom(assemblyPath).GetReferencedAssemblies())
+				if (name.Name.Split('.')[0].ToLower() == "typemock")
+					references = true;
+			TypeMockUtilities.EnableProfiler(environmentVariables, references);
+		}
 
 		public void DynamicallyDisable(StringDictionary environmentVariables, Project project, IWarningListener warningListener)
 		{

@@ -36,7 +36,7 @@ namespace AlneRio.TestRunner
 			string previousComPlus_Version = Environment.GetEnvironmentVariable("ComPlus_Version");
 			try {
 				_thread = Thread.CurrentThread;
-				SetEnvironmentVariable("ComPlus_Version", RuntimeEnvironment.GetSystemVersion());
+				Environment.SetEnvironmentVariable("ComPlus_Version", RuntimeEnvironment.GetSystemVersion());
 
 				string testListenerUrl = RemotingServicesUtilities.GetUrl((MarshalByRefObject) testListener);	
 				string traceListenerUrl = RemotingServicesUtilities.GetUrl((MarshalByRefObject) traceListener);	
@@ -57,7 +57,7 @@ namespace AlneRio.TestRunner
 				}
 			}
 			finally {
-				SetEnvironmentVariable("ComPlus_Version", previousComPlus_Version);
+				Environment.SetEnvironmentVariable("ComPlus_Version", previousComPlus_Version);
 				_thread = null;
 			}
 		}
@@ -99,7 +99,7 @@ namespace AlneRio.TestRunner
 
 		private class OutOfProc {
 			internal static void Run(string testListenerUrl, string traceListenerUrl, string assemblyPath, string testPath, string testRunnerConfigPath) {
-				SetEnvironmentVariable("ComPlus_Version", null);
+				Environment.SetEnvironmentVariable("ComPlus_Version", null);
 				RemotingServicesUtilities.EnsureChannelRegistered();
 				ITestListener testListener = (ITestListener) Activator.GetObject(typeof(ITestListener), testListenerUrl);
 				ITraceListener traceListener = (ITraceListener) Activator.GetObject(typeof(ITraceListener), traceListenerUrl);

@@ -55,9 +55,11 @@ namespace TortaTec.EnvDte {
         return (int) dte.Solution.SolutionBuild.LastBuildInfo;
       }
 
+      bool inDesignMode;
+
       void WaitForDesignMode () {
         lock (this) {
-          Monitor.Wait (this);
+          while (!inDesignMode) Monitor.Wait (this);
         }
       }
 
@@ -67,6 +69,7 @@ namespace TortaTec.EnvDte {
           theOnEnterDesignModeEventHandler = null;
         } finally {
           lock (this) {
+            inDesignMode = true;
             Monitor.PulseAll (this);
           }
         }

@@ -130,7 +130,7 @@ namespace AlneRio.Services.Commands
                     // In root directory
                     return "";
                 }                
-                string prefix = containingProjectFolder + "\\";
+                string prefix = containingProjectFolder + Path.DirectorySeparatorChar;
                 if (projectItemFolder.StartsWith(prefix))
                 {
                     return projectItemFolder.Substring(prefix.Length);

@@ -401,7 +401,7 @@ namespace AlneRio.Services.TestRunner
                     if (targetPaths != null && targetPaths.Count > 0 && project != null)
                     {
                         if (project != null)
-                            assemblyPath = (string)targetPaths[project.Name];
+                            assemblyPath = (string)(targetPaths[project.Name] ?? targetPaths[Path.GetFileNameWithoutExtension(project.FileName)]); // MSBuild fills by project file name
                     }
 
                     if (assemblyPath == null)

@@ -44,10 +44,10 @@ namespace AlneRio.Services.TestRunner
 						wordsInLine = (string) getResourceString.Invoke(null, new object[] { "StackTrace_InFileLineNumber" });
 					}
 					
-					if (wordAt == null)
+					if (wordAt == null || wordAt == "Word_At")
 						wordAt = defaultWordAt;
 
-					if (wordsInLine == null)
+					if (wordsInLine == null || wordsInLine == "StackTrace_InFileLineNumber")
 						wordsInLine = defaultWordsInLine;
 					
 					provider = new StackFrameParser(wordAt, wordsInLine);
@@ -75,7 +75,7 @@ namespace AlneRio.Services.TestRunner
 				string fileInfoAlternation = "(" + wordsInLine + ")";
 				if (wordsInLine != defaultWordsInLine)
 					fileInfoAlternation += "|(in {0}:line {1})";
-				fileInfoAlternation += "|(dans {0}:ligne {1})";
+				fileInfoAlternation += "|(dans {0}:ligne {1})|(in {0}:{1} ?)";
 
 				fileInfoAlternation = String.Format(
 					fileInfoAlternation, "(?<fileName>.+)", @"(?<lineNumber>\d+)");

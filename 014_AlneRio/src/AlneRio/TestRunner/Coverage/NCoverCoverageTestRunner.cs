@@ -261,7 +261,7 @@ namespace AlneRio.TestRunner.Coverage {
 
         private class OutOfProc {
             internal static void Run(string testListenerUrl, string traceListenerUrl, string assemblyPath, string testPath, string testRunnerConfigPath) {
-                SetEnvironmentVariable("ComPlus_Version", null);
+                Environment.SetEnvironmentVariable("ComPlus_Version", null);
                 RemotingServicesUtilities.EnsureChannelRegistered();
                 ITestListener testListener = (ITestListener) Activator.GetObject(typeof(ITestListener), testListenerUrl);
                 ITraceListener traceListener = (ITraceListener) Activator.GetObject(typeof(ITraceListener), traceListenerUrl);

@@ -172,7 +172,7 @@ namespace AlneRio.TestRunner.Coverage {
 			string assemblyPath, string testPath,
 			string testRunnerConfigPath) {
 
-			SetEnvironmentVariable("ComPlus_Version", null);
+			Environment.SetEnvironmentVariable("ComPlus_Version", null);
 
 			RemotingServicesUtilities.EnsureChannelRegistered();
 
@@ -276,7 +276,7 @@ namespace AlneRio.TestRunner.Coverage {
 			string installDir = findInstallDir();
 			if (installDir == null) return null;
 			string toolsDir = Path.Combine(
-				installDir, @"..\..\Team Tools\Performance Tools");
+				installDir, @"..\..\Team Tools\Performance Tools".Replace('\\', Path.DirectorySeparatorChar));
 			if (!Directory.Exists(toolsDir)) return null;
 			return Path.GetFullPath(toolsDir);
 		}
@@ -325,6 +325,7 @@ namespace AlneRio.TestRunner.Coverage {
 		}
 
 		public void RunStarted(object sender, EventArgs e) {
+			if (!Available) return;
 
 			coverageFile = newCoverageFile();
 
@@ -335,6 +336,7 @@ namespace AlneRio.TestRunner.Coverage {
 		}
 
 		public void RunFinnished(object sender, EventArgs e) {
+			if (!Available) return;
 			string vsPerfCmd = getVSPerfCmd();
 			executeOutOfProc (null, vsPerfCmd, new string [] { "/SHUTDOWN" }, false);
 			if (File.Exists(coverageFile))

@@ -6,6 +6,7 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Lifetime;
 using System.Threading;
 using AlneRio.Configuration;
+using AlneRio.Options;
 using AlneRio.TestRunner.Framework;
 using TortaTec.Xml.Documentation;
 using FrameworkCategory = AlneRio.Framework.Category;
@@ -55,6 +56,7 @@ namespace AlneRio.TestRunner.Server {
 			Listeners listeners = new Listeners(testListener, traceListener);
 			AppDomain domain = AppDomain.CreateDomain("AlneRio.NET: " + Path.GetFileName(assemblyPath), null, setup);
 			try {
+				SetCategories(domain, new OptionPageProperties(OptionPageProperties.OptionsRegistryRoot));
 				worker = (Worker) domain.CreateInstanceFromAndUnwrap(typeof(Worker).Assembly.Location, typeof(Worker).FullName);
 				return worker.Run(listeners, assemblyPath, testPath);
 			} finally {
@@ -163,6 +165,16 @@ namespace AlneRio.TestRunner.Server {
 		}
 
 		/// <summary>
+		/// The General options' categories ("a, b" or "a; b"), included or excluded as CategoriesFilter says, handed to
+		/// the framework runners as the AppDomain data IncludeCategories/ExcludeCategories (string[]).
+		/// </summary>
+		static void SetCategories(AppDomain domain, OptionPageProperties options) {
+			string[] categories = options.Categories == null ? null : Array.ConvertAll(options.Categories.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries), category => category.Trim());
+			domain.SetData("IncludeCategories", options.CategoriesFilter == "include" ? categories : null);
+			domain.SetData("ExcludeCategories", options.CategoriesFilter == "exclude" ? categories : null);
+		}
+
+		/// <summary>
 		/// The cref chooses the run: none, the assembly; "N:", the namespace; else the member.
 		/// </summary>
 		public static TestRunState RunFramework(FrameworkTestRunner testRunner, FrameworkTestListener testListener, Assembly assembly, string testPath) {
@@ -246,6 +258,7 @@ namespace AlneRio.TestRunner.Server {
 			readonly Listeners listeners;
 			public int TotalTests;
 			public string TestRunnerName;
+			int finished;
 
 			public TestListener(Listeners listeners) {
 				this.listeners = listeners;
@@ -256,7 +269,8 @@ namespace AlneRio.TestRunner.Server {
 			}
 
 			public void TestFinished(FrameworkTestResult result) {
-				TotalTests += result.TotalTests;
+				// A result's TotalTests is the run's total so far (MSTest's runner) or 1 (one test per result).
+				TotalTests = Math.Max(++finished, result.TotalTests);
 				TestResultSummary summary = ToTestResultSummary(result);
 				if (summary.TestRunner == null)
 					summary.TestRunner = TestRunnerName;

@@ -1,0 +1,10 @@
+// Stand-in for Visual Studio's automation API of version 8.0 (EnvDTE80): only the members AlneRio's files reach.
+
+namespace EnvDTE80
+{
+	public interface Engines
+	{
+		int Count { get; }
+		Engine Item(object index);
+	}
+}

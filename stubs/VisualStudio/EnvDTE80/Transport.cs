@@ -1,0 +1,9 @@
+// Stand-in for Visual Studio's automation API of version 8.0 (EnvDTE80): only the members AlneRio's files reach.
+
+namespace EnvDTE80
+{
+	public interface Transport
+	{
+		Engines Engines { get; }
+	}
+}

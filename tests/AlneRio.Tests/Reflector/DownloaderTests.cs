@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using AlneRio.Services.Reflector;
+using Xunit;
+
+namespace AlneRio.Tests.Reflector
+{
+	/// <summary>
+	/// 013's Downloader and WebDownload getting Reflector: the version file, then the file it names. The machine's
+	/// proxy setting points at a server on the loopback address, which answers instead of the Internet.
+	/// </summary>
+	public class DownloaderTests : IDisposable
+	{
+		private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+		private readonly IWebProxy savedProxy = WebRequest.DefaultWebProxy;
+		private readonly List<string> requested = new List<string>();
+		private readonly byte[] zip = Encoding.ASCII.GetBytes("PK not really a zip, but bytes to download");
+
+		public DownloaderTests()
+		{
+			listener.Start();
+			new Thread(serve) { IsBackground = true }.Start();
+			WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint) listener.LocalEndpoint).Port);
+		}
+
+		public void Dispose()
+		{
+			WebRequest.DefaultWebProxy = savedProxy;
+			listener.Stop();
+		}
+
+		/// <summary>A proxy that answers itself: Reflector.version names the zip, and the zip.</summary>
+		private void serve()
+		{
+			try
+			{
+				while (true)
+					using (TcpClient client = listener.AcceptTcpClient())
+					{
+						NetworkStream stream = client.GetStream();
+						StreamReader reader = new StreamReader(stream, Encoding.ASCII);
+						string url = reader.ReadLine().Split(' ')[1];
+						while (reader.ReadLine().Length > 0) { }
+						lock (requested) requested.Add(url);
+						byte[] body = url.EndsWith("/Reflector.version")
+							? Encoding.ASCII.GetBytes("7.0.0.0\r\n7.0\r\nhttp://download.example/Reflector.zip?client={Client}&version={Version}\r\n")
+							: zip;
+						byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+						stream.Write(head, 0, head.Length);
+						stream.Write(body, 0, body.Length);
+					}
+			}
+			catch (SocketException)
+			{
+			}
+			catch (ObjectDisposedException)
+			{
+			}
+		}
+
+		[Fact]
+		public void Download_ReadsTheVersionFileThenDownloadsTheFileItNamesForThisClient()
+		{
+			Downloader downloader = new Downloader("AlneRio.Net", "3.0");
+			byte[] downloaded = null;
+			downloader.DownloadCompleted += delegate(byte[] data) { downloaded = data; };
+
+			downloader.Download();
+
+			Assert.Equal("7.0.0.0", downloader.Version);
+			Assert.Equal(new string[] { "http://reflector.red-gate.com/Reflector.version", "http://download.example/Reflector.zip?client=AlneRio.Net&version=3.0" }, requested.ToArray());
+			Assert.Equal(zip, downloaded);
+		}
+	}
+}
