@@ -83,15 +83,7 @@ namespace DevEnv
 			startInfo.WorkingDirectory = string.IsNullOrEmpty(workingDirectory) ? Path.GetDirectoryName(program) : workingDirectory;
 			ide.Output.WriteLine("Debugger: starting " + program + " " + arguments);
 
-			// The program's output goes to the IDE's output, as Visual Studio's Debug pane shows it.
-			startInfo.RedirectStandardOutput = true;
-			startInfo.RedirectStandardError = true;
-			System.Diagnostics.Process started = new System.Diagnostics.Process { StartInfo = startInfo };
-			started.OutputDataReceived += (sender, e) => { if (e.Data != null) ide.Output.WriteLine("Debug: " + e.Data); };
-			started.ErrorDataReceived += (sender, e) => { if (e.Data != null) ide.Output.WriteLine("Debug: " + e.Data); };
-			started.Start();
-			started.BeginOutputReadLine();
-			started.BeginErrorReadLine();
+			System.Diagnostics.Process started = System.Diagnostics.Process.Start(startInfo);
 			IdeProcess process = new IdeProcess(this, started.Id, Path.GetFileName(program));
 			process.Attach2(IdeEngines.ManagedID);
 			started.EnableRaisingEvents = true;
