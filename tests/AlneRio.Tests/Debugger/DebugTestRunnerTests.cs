@@ -32,7 +32,7 @@ namespace AlneRio.Tests.Debugger
 		readonly Ide ide;
 		readonly AddInContainer addIn = new AddInContainer();
 		readonly RunRecorder recorder = new RunRecorder();
-		readonly TestRunnersService testRunners = new TestRunnersService();
+		readonly TestRunnersService testRunners;
 		readonly Project project;
 
 		public DebugTestRunnerTests()
@@ -46,18 +46,10 @@ namespace AlneRio.Tests.Debugger
 
 			ide = new Ide(TextWriter.Synchronized(output));
 			project = Automation.Of<Project>(new Dictionary<string, object> { { "get_DTE", ide }, { "get_Name", "AdHocExample" } });
-			addIn.Services[typeof(EnvDTE.DTE)] = ide;
-			addIn.AddService(new ProcessManagerService());
-			addIn.AddService(new AnyCpuService());
-			addIn.AddService(new TypeMockService());
-			XmlDocument config = new XmlDocument();
-			config.LoadXml("<service><testRunners>"
-				+ "<testRunner name='Debug' assemblyFile='" + Path.Combine(Bin, "AlneRio.dll") + "' typeName='AlneRio.TestRunner.DebugTestRunner' />"
+			testRunners = addIn.AddRunServices(ide,
+				"<testRunner name='Debug' assemblyFile='" + Path.Combine(Bin, "AlneRio.dll") + "' typeName='AlneRio.TestRunner.DebugTestRunner' />"
 				+ "<testRunner name='Native' assemblyFile='" + Path.Combine(Bin, "AlneRio.dll") + "' typeName='AlneRio.TestRunner.DebugTestRunner' debugEngine='" + Native + "' />"
-				+ "<testRunner name='Unknown' assemblyFile='" + Path.Combine(Bin, "AlneRio.dll") + "' typeName='AlneRio.TestRunner.DebugTestRunner' debugEngine='{00000000-0000-0000-0000-000000000000}' />"
-				+ "</testRunners></service>");
-			testRunners.Create(null, null, config.DocumentElement);
-			addIn.AddService(testRunners);
+				+ "<testRunner name='Unknown' assemblyFile='" + Path.Combine(Bin, "AlneRio.dll") + "' typeName='AlneRio.TestRunner.DebugTestRunner' debugEngine='{00000000-0000-0000-0000-000000000000}' />");
 		}
 
 		public void Dispose()

@@ -53,15 +53,7 @@ namespace AlneRio.Tests.MSTest
 
 			DTE dte = Automation.Of<DTE>(new Dictionary<string, object> { { "get_Version", "9.0" } });
 			Project project = Automation.Of<Project>(new Dictionary<string, object> { { "get_DTE", dte }, { "get_Name", "MSTestExample" } });
-			addIn.Services[typeof(DTE)] = dte;
-			addIn.AddService(new ProcessManagerService());
-			addIn.AddService(new AnyCpuService());
-			addIn.AddService(new TypeMockService());
-			TestRunnersService testRunners = new TestRunnersService();
-			XmlDocument config = new XmlDocument();
-			config.LoadXml("<service><testRunners><testRunner name='Client' assemblyFile='" + Path.Combine(Bin, "AlneRio.dll") + "' typeName='AlneRio.TestRunner.ClientTestRunner' /></testRunners></service>");
-			testRunners.Create(null, null, config.DocumentElement);
-			addIn.AddService(testRunners);
+			TestRunnersService testRunners = addIn.AddRunServices(dte, "<testRunner name='Client' assemblyFile='" + Path.Combine(Bin, "AlneRio.dll") + "' typeName='AlneRio.TestRunner.ClientTestRunner' />");
 
 			runner = testRunners.GetTestRunner("Client");
 			((IProjectTestRunner)runner).CurrentProject = project;

@@ -49,15 +49,7 @@ namespace AlneRio.Tests.Run
 			Project project = Automation.Of<Project>(new Dictionary<string, object> { { "get_DTE", dte }, { "get_Object", vsProject }, { "get_Name", "Example" } });
 			customRunner = new AutoRegisterFrameworks(project);
 
-			addIn.Services[typeof(DTE)] = dte;
-			addIn.AddService(new ProcessManagerService());
-			addIn.AddService(new AnyCpuService());
-			addIn.AddService(new TypeMockService());
-			TestRunnersService testRunners = new TestRunnersService();
-			XmlDocument config = new XmlDocument();
-			config.LoadXml("<service><testRunners><testRunner name='Client' assemblyFile='" + Path.Combine(Bin, "AlneRio.dll") + "' typeName='AlneRio.TestRunner.ClientTestRunner' /></testRunners></service>");
-			testRunners.Create(null, null, config.DocumentElement);
-			addIn.AddService(testRunners);
+			TestRunnersService testRunners = addIn.AddRunServices(dte, "<testRunner name='Client' assemblyFile='" + Path.Combine(Bin, "AlneRio.dll") + "' typeName='AlneRio.TestRunner.ClientTestRunner' />");
 
 			runner = testRunners.GetTestRunner("Client");
 			((IProjectTestRunner)runner).CurrentProject = project;

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using System.Xml;
+using AlneRio.Services;
+using AlneRio.TestRunner;
 using AlneRio.TestRunner.Framework;
 
 namespace AlneRio.Tests.Run
@@ -40,6 +43,22 @@ namespace AlneRio.Tests.Run
 		{
 			Services[component.GetType()] = component;
 			Add(component);
+		}
+
+		/// <summary>The services a run asks its site for, with the DTE, and the TestRunnersService made from the given
+		/// <c>testRunner</c> elements, as the add-in's configuration gives them.</summary>
+		public TestRunnersService AddRunServices(EnvDTE.DTE dte, string testRunnerElements)
+		{
+			Services[typeof(EnvDTE.DTE)] = dte;
+			AddService(new ProcessManagerService());
+			AddService(new AnyCpuService());
+			AddService(new TypeMockService());
+			TestRunnersService testRunners = new TestRunnersService();
+			XmlDocument config = new XmlDocument();
+			config.LoadXml("<service><testRunners>" + testRunnerElements + "</testRunners></service>");
+			testRunners.Create(null, null, config.DocumentElement);
+			AddService(testRunners);
+			return testRunners;
 		}
 
 		protected override object GetService(Type service)
