@@ -121,6 +121,7 @@ namespace AlneRio.Services.Build
 
 			private void write(string text)
 			{
+				if (!text.EndsWith("\n")) text += Environment.NewLine; // Mono's ConsoleLogger writes lines without their end
 				BuildTask buildTask = BuildTask.TryParse(text);
 				if (buildTask == null) 
 				{
@@ -138,7 +139,7 @@ namespace AlneRio.Services.Build
 				for (int i = 0; i < projectItemNames.Length; i++)
 				{
 					string path = projectItemNames[i];
-					string name = Path.GetFileName(path);
+					string name = Path.GetFileName(path.Replace('\\', '/')); // "Solution\Project": Mono's Path splits at '/' only
 					names[i] = toTargetName(name);
 				}
 				return names;
@@ -176,8 +177,9 @@ namespace AlneRio.Services.Build
 
 			private static string findTargetPath(ProjectStartedEventArgs e)
 			{
-				ITaskItem taskItemPath = findTaskItem(e.Items, "_OutputPathItem");
-				ITaskItem taskItemOutput = findTaskItem(e.Items, "BuiltProjectOutputGroupKeyOutput");
+				// Mono's common targets have _OutDirItem and IntermediateAssembly where Microsoft's have the first two
+				ITaskItem taskItemPath = findTaskItem(e.Items, "_OutputPathItem") ?? findTaskItem(e.Items, "_OutDirItem");
+				ITaskItem taskItemOutput = findTaskItem(e.Items, "BuiltProjectOutputGroupKeyOutput") ?? findTaskItem(e.Items, "IntermediateAssembly");
 
 				if (taskItemPath == null || taskItemOutput == null)
 					return null;

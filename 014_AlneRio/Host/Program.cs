@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Runtime.Remoting.Channels;
 
 namespace AlneRio.TestRunner.Host {
 	/// <summary>
@@ -35,6 +36,11 @@ namespace AlneRio.TestRunner.Host {
 			} catch (TargetInvocationException e) {
 				Console.Error.WriteLine(e.InnerException);
 				return -1;
+			} finally {
+				// Close the method's remoting channels: under Mono, a listener thread still blocked in accept at the
+				// runtime's exit can keep the process from ever ending (and so the run that waits for it).
+				foreach (IChannel channel in ChannelServices.RegisteredChannels)
+					ChannelServices.UnregisterChannel(channel);
 			}
 			return 0;
 		}

@@ -23,5 +23,11 @@ namespace Example
 		{
 			Console.WriteLine("CalculatorTests.Main ran.");
 		}
+
+		/// <summary>A long test, run only when pointed at (to try Abort).</summary>
+		public void TakesAMinute()
+		{
+			System.Threading.Thread.Sleep(60000);
+		}
 	}
 }

@@ -19,6 +19,12 @@ namespace AdHocExample
 			throw new InvalidOperationException("Fails as expected.");
 		}
 
+		/// <summary>Test With TypeMock: writes the profiler variables that the run's process got.</summary>
+		public void WritesTheProfilerSetting()
+		{
+			Console.WriteLine("COR_ENABLE_PROFILING=" + Environment.GetEnvironmentVariable("COR_ENABLE_PROFILING") + " COR_PROFILER=" + Environment.GetEnvironmentVariable("COR_PROFILER"));
+		}
+
 		public void Sleeps()
 		{
 			Thread.Sleep(TimeSpan.FromMinutes(1));

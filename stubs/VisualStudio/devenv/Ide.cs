@@ -20,6 +20,7 @@ namespace DevEnv
 		private readonly IdeDocuments documents;
 		private IdeSolution solution;
 		private readonly IdeDebugger debugger;
+		private readonly IdeProperties projectsAndSolution = new IdeProperties();
 
 		public Ide(TextWriter output) : this(output, typeof(Ide).Assembly.Location)
 		{
@@ -37,6 +38,8 @@ namespace DevEnv
 			documents = new IdeDocuments(this);
 			solution = new IdeSolution(this);
 			debugger = new IdeDebugger(this);
+			// Options > Projects and Solutions > Build and Run: "MSBuild project build output verbosity", Minimal by default
+			projectsAndSolution.Set("MSBuildOutputVerbosity", 1);
 		}
 
 		public TextWriter Output { get { return output; } }
@@ -72,7 +75,8 @@ namespace DevEnv
 			return null;
 		}
 
-		public string Version { get { return "10.0"; } }
+		/// <summary>Visual Studio's version: 10.0 (2010) unless set, e.g. to 8.0 (2005, whose add-ins may build through MSBuild).</summary>
+		public string Version { get; set; } = "10.0";
 		/// <summary>The edition that Visual Studio's profiling tools require (Team editions answer "Enterprise").</summary>
 		public string Edition { get { return "Enterprise"; } }
 		public string FileName { get { return fileName; } }
@@ -100,7 +104,11 @@ namespace DevEnv
 		public Documents Documents { get { return documents; } }
 		public SelectedItems SelectedItems { get { return new IdeSelectedItems(SolutionExplorer); } }
 		public Solution Solution { get { return solution; } }
-		public Properties get_Properties(string Category, string Page) { throw later("Properties"); }
+		public Properties get_Properties(string Category, string Page)
+		{
+			if (Category == "Environment" && Page == "ProjectsAndSolution") return projectsAndSolution;
+			throw later("Properties");
+		}
 
 		/// <summary>Opening a URL: the stand-in writes it instead of showing a browser.</summary>
 		private class IdeItemOperations : ItemOperations

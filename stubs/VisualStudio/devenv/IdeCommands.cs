@@ -83,6 +83,7 @@ namespace DevEnv
 		/// <summary>Runs a command by its full name; an unknown name is reported.</summary>
 		public void Execute(string name, object argument)
 		{
+			if (string.Equals(name, "File.SaveAll", StringComparison.OrdinalIgnoreCase)) return; // the stand-in's documents are their files: always saved
 			IdeCommand command = Find(name);
 			if (command == null)
 			{

@@ -103,6 +103,21 @@ namespace DevEnv
 			ide.Output.WriteLine("Options: " + controlName + " = " + value);
 		}
 
+		/// <summary>Clicks a button of the shown page by name, as the user does.</summary>
+		public void Click(string buttonName)
+		{
+			Control[] found = current == null ? new Control[0] : current.Controls.Find(buttonName, true);
+			if (found.Length == 0 || !(found[0] is Button))
+			{
+				ide.Output.WriteLine("No button " + buttonName + (current == null ? " (no options page is open)" : " on " + current.Name));
+				return;
+			}
+			ide.Output.WriteLine("Options: click " + buttonName);
+			((Button) found[0]).PerformClick();
+			Application.DoEvents();
+			print(current);
+		}
+
 		/// <summary>Closes the dialog: OnOK (ok) or OnCancel on every page created, as Visual Studio does.</summary>
 		public void Close(bool ok)
 		{

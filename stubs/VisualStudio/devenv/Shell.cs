@@ -87,7 +87,7 @@ namespace DevEnv
 					break;
 				case "commands":
 					foreach (IdeCommand command in ide.IdeCommands)
-						ide.Output.WriteLine(command.Name + "  \"" + command.ButtonText + "\"" + (command.IsAvailable ? "" : "  (disabled)"));
+						ide.Output.WriteLine(command.Name + "  \"" + command.ButtonText + "\"" + (command.IsAvailable ? "" : (command.QueryStatus() & EnvDTE.vsCommandStatus.vsCommandStatusInvisible) != 0 ? "  (hidden)" : "  (disabled)"));
 					break;
 				case "exec":
 					if (rest.Length == 0) ide.Output.WriteLine("Usage: exec <Full.Command.Name> [argument]");
@@ -119,6 +119,10 @@ namespace DevEnv
 					if (options == null || rest.IndexOf(' ') < 0) ide.Output.WriteLine("Usage: option <ControlName> <true|false|text>");
 					else options.Set(rest.Substring(0, rest.IndexOf(' ')), rest.Substring(rest.IndexOf(' ') + 1));
 					break;
+				case "click":
+					if (options == null) ide.Output.WriteLine("The Options dialog is not open");
+					else options.Click(rest);
+					break;
 				case "ok":
 				case "cancel":
 					if (options == null) ide.Output.WriteLine("The Options dialog is not open");
@@ -131,7 +135,7 @@ namespace DevEnv
 					navigate(rest);
 					break;
 				case "help":
-					ide.Output.WriteLine("Commands: menus | commands | exec <Full.Command.Name> [argument] | open <file> [line [column]] | select <Solution\\Project\\Folder\\File> | tasks | options [page] | option <ControlName> <value> | ok | cancel | quit");
+					ide.Output.WriteLine("Commands: menus | commands | exec <Full.Command.Name> [argument] | open <file> [line [column]] | select <Solution\\Project\\Folder\\File> | tasks | options [page] | option <ControlName> <value> | click <ButtonName> | ok | cancel | quit");
 					break;
 				default:
 					ide.Output.WriteLine("Unknown input '" + verb + "'; type help");
@@ -191,7 +195,7 @@ namespace DevEnv
 				string mark = control.BeginGroup ? "---- " : "";
 				if (popup != null) printBar(popup.IdeCommandBar, indent + "  ", mark);
 				else if (button != null && button.Command != null)
-					ide.Output.WriteLine(indent + "  " + mark + control.Caption + "  [" + button.Command.Name + "]" + (button.Command.IsAvailable ? "" : " (disabled)"));
+					ide.Output.WriteLine(indent + "  " + mark + control.Caption + "  [" + button.Command.Name + "]" + (button.Command.IsAvailable ? "" : (button.Command.QueryStatus() & EnvDTE.vsCommandStatus.vsCommandStatusInvisible) != 0 ? " (hidden)" : " (disabled)"));
 				else ide.Output.WriteLine(indent + "  " + mark + control.Caption);
 			}
 		}

@@ -99,6 +99,49 @@ namespace AlneRio.Tests.Coverage
 			Assert.Contains(recorder.Lines, line => line.EndsWith(reason));
 		}
 
+		[Theory]
+		[InlineData("TeamCoverage", "instrumented for coverage.", "COVERAGE", ".coverage")]
+		[InlineData("VSCoverage", "instrumented for coverage.", "COVERAGE", ".coverage")]
+		[InlineData("VSPerformance", "instrumented for tracing.", "TRACE", ".vsp")]
+		public void InstrumentsRunsTheTestsAndOpensTheReportInTheIde(string name, string instrumented, string mode, string extension)
+		{
+			registerStandIns();
+			Directory.CreateDirectory(testDir);
+			foreach (string file in Directory.GetFiles(AdHocExampleDir, "AdHocExample.*"))
+				File.Copy(file, Path.Combine(testDir, Path.GetFileName(file)));
+			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AdHocKey))
+			{
+				TestRunnerInfo.Write(key, new TestRunnerInfo("Ad hoc", Path.Combine(Bin, "AlneRio.AdHoc.dll"), "AlneRio.AdHoc.TestRunner.AdHocTestRunner", TestRunnerType.Resident, null, TargetResolution.None, 100));
+				key.SetValue("TargetFrameworkAssemblyName", "*");
+			}
+			Component runner = site(name, "Enterprise");
+			string assembly = Path.Combine(testDir, "AdHocExample.dll");
+
+			TestRunResult result;
+			((ITestRunnerListener)runner).RunStarted(this, EventArgs.Empty);
+			try
+			{
+				result = ((ITestRunner)runner).Run(recorder, recorder, assembly, "M:AdHocExample.Examples.Passes");
+			}
+			finally
+			{
+				((ITestRunnerListener)runner).RunFinnished(this, EventArgs.Empty);
+			}
+
+			string lines = string.Join("\n", recorder.Lines);
+			Assert.True(result != null && result.IsExecuted, lines);
+			Assert.True(recorder.Summaries.Count == 1 && recorder.Summaries[0].IsSuccess, lines);
+			Assert.True(File.Exists(assembly + ".orig"), lines);
+			Assert.Contains("VSInstr: " + assembly + " " + instrumented, lines);
+			Assert.Contains("Verification entry added for assembly '*'", lines);
+			Assert.Contains("Verification entry for assembly '*' unregistered", lines);
+			string report = Assert.Single(opened.Files);
+			Assert.Equal(extension, Path.GetExtension(report));
+			XmlDocument collection = new XmlDocument();
+			collection.Load(report);
+			Assert.Equal(mode, collection.DocumentElement.GetAttribute("mode"));
+		}
+
 		[Fact]
 		public void PerformanceSetsTheProfilerOfTheVisualStudioVersion()
 		{

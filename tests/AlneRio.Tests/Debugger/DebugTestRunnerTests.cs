@@ -107,3 +107,57 @@ namespace AlneRio.Tests.Debugger
 		}
 	}
 }
+
+namespace AlneRio.Tests.Debugger
+{
+	/// <summary>
+	/// The version-1 path of Test With Debugger: DebugProjectTestRunner starts the test host as the project's start program
+	/// under the stand-in IDE's debugger (DebugUtils.DebugProgram) and waits for design mode.
+	/// </summary>
+	public class DebugProjectTestRunnerTests : IDisposable
+	{
+		static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+		static readonly string AdHocExample = Path.GetFullPath(Path.Combine(Bin, "..", "..", "AdHocExample", "bin", "AdHocExample.dll"));
+		static readonly string Example = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "example", "Example.sln"));
+		const string AdHocKey = AlneRioConfiguration.RegistryName + @"\AlneRio.Tests Debugger Ad hoc";
+
+		readonly StringWriter output = new StringWriter();
+		readonly AddInContainer addIn = new AddInContainer();
+		readonly RunRecorder recorder = new RunRecorder();
+
+		public DebugProjectTestRunnerTests()
+		{
+			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AdHocKey))
+			{
+				TestRunnerInfo.Write(key, new TestRunnerInfo("Ad hoc", Path.Combine(Bin, "AlneRio.AdHoc.dll"), "AlneRio.AdHoc.TestRunner.AdHocTestRunner", TestRunnerType.Resident, null, TargetResolution.None, 100));
+				key.SetValue("TargetFrameworkAssemblyName", "*");
+				key.Flush();
+			}
+		}
+
+		public void Dispose()
+		{
+			addIn.Dispose();
+			Registry.CurrentUser.DeleteSubKeyTree(AdHocKey, false);
+		}
+
+		[Fact]
+		public void RunsTheTestHostAsTheProjectsStartProgramUnderTheDebugger()
+		{
+			Ide ide = new Ide(TextWriter.Synchronized(output));
+			ide.OpenSolution(Example);
+			Project project = ide.Solution.Item(1);
+			ITestRunner testRunner = addIn.AddRunServices(ide, "<testRunner name='Debug' assemblyFile='" + Path.Combine(Bin, "AlneRio.dll") + "' typeName='AlneRio.TestRunner.DebugProjectTestRunner' />").GetTestRunner("Debug");
+			((IProjectTestRunner)testRunner).CurrentProject = project;
+
+			TestRunResult result = testRunner.Run(recorder, recorder, AdHocExample, "M:AdHocExample.Examples.Fails");
+
+			Assert.True(result.IsExecuted);
+			Assert.Equal("Fails as expected.", Assert.Single(recorder.Summaries).Message);
+			Assert.Matches(@"Debugger: starting mono .*AlneRio\.TestRunner\.Host\.exe", output.ToString());
+			Assert.Matches(@"Debugger: \d+ \(mono\) exited with code 0", output.ToString());
+			Assert.Equal("", project.ConfigurationManager.ActiveConfiguration.Properties.Item("StartProgram").Value);
+			Assert.Equal("", ide.Solution.Properties.Item("StartupProject").Value);
+		}
+	}
+}

@@ -36,7 +36,7 @@ namespace AlneRio.Tests.DevEnv
 
 			shell.Execute("menus");
 			Assert.Contains("Run Test(s)  [AlneRio.AlneRioAddIn.RunTests]", output.ToString());
-			Assert.Contains("Abort Test Run  [AlneRio.AlneRioAddIn.Abort] (disabled)", output.ToString());
+			Assert.Contains("Abort Test Run  [AlneRio.AlneRioAddIn.Abort] (hidden)", output.ToString());
 		}
 
 		[Fact]

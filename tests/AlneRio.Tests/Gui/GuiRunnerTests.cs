@@ -58,7 +58,7 @@ namespace AlneRio.Tests.Gui
 
 			shell.Execute("commands");
 
-			Assert.Contains("AlneRio.AlneRioAddIn.NUnitGui  \"NUnit GUI\"  (disabled)", output.ToString());
+			Assert.Contains("AlneRio.AlneRioAddIn.NUnitGui  \"NUnit GUI\"  (hidden)", output.ToString());
 		}
 	}
 }

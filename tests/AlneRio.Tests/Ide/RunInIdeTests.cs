@@ -134,6 +134,33 @@ namespace AlneRio.Tests.IdeRun
 		}
 
 		[Fact]
+		public void RunTests_OnTheMSTestProject_PrintsTheTotalsWithASkip_AndTheSkipsTaskOpensTheTest()
+		{
+			const string MSTestKey = AlneRioConfiguration.RegistryName + @"\AlneRio.Tests Ide MSTest";
+			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(MSTestKey))
+			{
+				key.SetValue(null, "50");
+				key.SetValue("AssemblyPath", Path.Combine(Bin, "AlneRio.MSTestRunner.dll"));
+				key.SetValue("TypeName", "AlneRio.MSTestRunner.TipUnitTestRunner");
+				key.SetValue("TargetFrameworkAssemblyName", "Microsoft.VisualStudio.QualityTools.UnitTestFramework");
+				key.Flush();
+			}
+			try
+			{
+				shell.Execute("select CalculatorMSTests");
+				run(null);
+				Assert.Contains("Test: 1 passed, 1 failed, 1 skipped (see 'Task List'), took ", output.ToString());
+
+				shell.Execute("navigate 2");
+				Assert.Contains("Editor: " + Path.Combine(copy, "CalculatorMSTests", "CalculatorMSTests.cs") + "(24,", output.ToString());
+			}
+			finally
+			{
+				Registry.CurrentUser.DeleteSubKeyTree(MSTestKey);
+			}
+		}
+
+		[Fact]
 		public void NavigatingASkippedTestsTask_OpensTheTest()
 		{
 			TaskListService taskList = (TaskListService) ((IServiceProvider) shell.Ide.AddIns[0].Object).GetService(typeof(TaskListService));

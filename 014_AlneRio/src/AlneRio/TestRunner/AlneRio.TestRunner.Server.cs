@@ -192,7 +192,8 @@ namespace AlneRio.TestRunner {
 				processStartInfo.UseShellExecute = false;
 				if (this.environmentVariables != null) {
 					foreach (DictionaryEntry entry in this.environmentVariables) {
-						processStartInfo.EnvironmentVariables[(string)entry.Key] = (string)entry.Value;
+						string name = (string)entry.Key; // a StringDictionary lower-cases its keys: Windows' names ignore case, Mono's don't
+						processStartInfo.EnvironmentVariables[processStartInfo.EnvironmentVariables.ContainsKey(name) ? name : name.ToUpperInvariant()] = (string)entry.Value;
 					}
 				}
 				processStartInfo.EnvironmentVariables["ComPlus_Version"] = this.frameworkVersion;

@@ -145,8 +145,10 @@ namespace AlneRio.TestRunner {
 		ProcessManagerService _processManagerService;
 		AnyCpuService _anyCpuService;
 		ITestRunner _testRunner;
+		bool _aborted;
 
 		public Framework.TestRunResult Run(Framework.ITestListener testListener, Framework.ITraceListener traceListener, string assemblyPath, string testPath) {
+			_aborted = false;
 			try {
 				bool is32bit = this._require32bit || _anyCpuService.Is32Bit( assemblyPath );
 				StringDictionary environmentVariables = combineEnvironmentVariables( _environmentVariables );
@@ -177,6 +179,7 @@ namespace AlneRio.TestRunner {
 				}
 			}
 			catch( Exception exception ) {
+				if( _aborted ) System.Threading.Thread.CurrentThread.Abort(); // Mono's TCP channel turns the abort into its own error
 				traceListener.WriteLine( exception.Message );
 				return null;
 			}
@@ -200,6 +203,7 @@ namespace AlneRio.TestRunner {
 		}
 
 		public void Abort() {
+			_aborted = true;
 			if( _debugger != null )
 				_debugger.Stop();
 

@@ -557,6 +557,43 @@ namespace AlneRio.Services.Reflector
 			}
 			
 			/// <summary>
+			/// Registers Red Gate's Reflector Pro add-in, which the given Reflector.exe holds, with
+			/// Visual Studio as Visual Studio finds add-ins: an .AddIn file naming the assembly and the
+			/// add-in's class (CodeMenuTweak.ReflectorAddInName) in the user's shared Addins folder.
+			/// </summary>
+			static public void RegisterApplication(string application)
+			{
+				string addInFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+					"Microsoft", "MSEnvShared", "Addins", "RedGate.Reflector.Addin.Connect.AddIn");
+				Directory.CreateDirectory(Path.GetDirectoryName(addInFile));
+				File.WriteAllText(addInFile,
+					"<?xml version=\"1.0\" encoding=\"utf-8\" standalone=\"no\"?>\r\n" +
+					"<Extensibility xmlns=\"http://schemas.microsoft.com/AutomationExtensibility\">\r\n" +
+					"\t<HostApplication>\r\n" +
+					"\t\t<Name>Microsoft Visual Studio</Name>\r\n" +
+					"\t\t<Version>10.0</Version>\r\n" +
+					"\t</HostApplication>\r\n" +
+					"\t<Addin>\r\n" +
+					"\t\t<FriendlyName>.NET Reflector</FriendlyName>\r\n" +
+					"\t\t<Assembly>" + System.Security.SecurityElement.Escape(application) + "</Assembly>\r\n" +
+					"\t\t<FullClassName>RedGate.Reflector.Addin.Connect</FullClassName>\r\n" +
+					"\t\t<LoadBehavior>1</LoadBehavior>\r\n" +
+					"\t\t<CommandPreload>1</CommandPreload>\r\n" +
+					"\t\t<CommandLineSafe>0</CommandLineSafe>\r\n" +
+					"\t</Addin>\r\n" +
+					"</Extensibility>\r\n");
+			}
+
+			/// <summary>
+			/// Removes the .AddIn file that RegisterApplication writes; nothing happens when there is none.
+			/// </summary>
+			static public void UnregisterApplication(string application)
+			{
+				File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+					"Microsoft", "MSEnvShared", "Addins", "RedGate.Reflector.Addin.Connect.AddIn"));
+			}
+
+			/// <summary>
 			/// The dialog is owned by the given host window. Cancel yields null; otherwise the
 			/// chosen path is returned unchecked.
 			/// </summary>

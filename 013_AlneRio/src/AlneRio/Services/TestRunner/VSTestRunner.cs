@@ -536,8 +536,8 @@ namespace AlneRio.Services.TestRunner
                 Trace.WriteLine("Start VSTestRunner.Abort");
                 lock (this)
                 {
-                    threadRunner.Abort();
-                    if (runner != null) runner.Abort();
+                    try { if (runner != null) runner.Abort(); } // the test first: Mono's TCP channel loses a thread abort that hits its read
+                    finally { threadRunner.Abort(); } // even when the runner can't abort (Silverlight's throws)
                 }
             }
             catch (Exception ex)
