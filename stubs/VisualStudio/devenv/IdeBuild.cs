@@ -101,7 +101,6 @@ namespace DevEnv
 			// A host that runs MSBuild itself (dotnet test) leaves its MSBuild paths in the environment.
 			foreach (string name in new List<string>(toKeys(info.EnvironmentVariables.Keys)))
 				if (name.StartsWith("MSBuild", StringComparison.OrdinalIgnoreCase) || name.StartsWith("MSBUILD", StringComparison.Ordinal)) info.EnvironmentVariables.Remove(name);
-			TaskItems taskItems = ((TaskList) ide.Windows.Item(IdeWindows.TaskListKind).Object).TaskItems;
 			HashSet<string> reported = new HashSet<string>(); // MSBuild repeats the errors in its summary
 			using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(info))
 			{
@@ -110,10 +109,10 @@ namespace DevEnv
 				string line;
 				while ((line = process.StandardOutput.ReadLine()) != null)
 				{
-					pane.OutputString(line + "\n");
 					Match m = diagnostic.Match(line);
-					if (m.Success && reported.Add(m.Value))
-						taskItems.Add("BuildCompile", "BuildCompile", m.Groups["code"].Value + ": " + m.Groups["text"].Value, m.Groups["kind"].Value == "error" ? vsTaskPriority.vsTaskPriorityHigh : vsTaskPriority.vsTaskPriorityMedium, vsTaskIcon.vsTaskIconCompile, false, m.Groups["file"].Value.Trim(), int.Parse(m.Groups["line"].Value), true, true);
+					if (m.Success && reported.Add(m.Value)) // an item of the pane: the next build's Clear removes it
+						pane.OutputTaskItemString(line + "\n", m.Groups["kind"].Value == "error" ? vsTaskPriority.vsTaskPriorityHigh : vsTaskPriority.vsTaskPriorityMedium, "BuildCompile", vsTaskIcon.vsTaskIconCompile, m.Groups["file"].Value.Trim(), int.Parse(m.Groups["line"].Value), m.Groups["code"].Value + ": " + m.Groups["text"].Value, true);
+					else pane.OutputString(line + "\n");
 				}
 				process.WaitForExit();
 				return process.ExitCode == 0;

@@ -135,6 +135,7 @@ namespace DevEnv
 		private readonly string guid = System.Guid.NewGuid().ToString("B").ToUpperInvariant();
 		private readonly StringBuilder line = new StringBuilder();
 		private readonly StringBuilder text = new StringBuilder();
+		private readonly List<IdeTaskItem> taskItems = new List<IdeTaskItem>();
 		private IdeTextDocument textDocument;
 
 		public IdeOutputWindowPane(Ide ide, IdeOutputWindowPanes collection, string name)
@@ -155,9 +156,15 @@ namespace DevEnv
 		{
 		}
 
+		/// <summary>Clears the text and, as Visual Studio does, the task items the pane added.</summary>
 		public void Clear()
 		{
 			text.Length = 0;
+			lock (taskItems)
+			{
+				foreach (IdeTaskItem item in taskItems) item.Delete();
+				taskItems.Clear();
+			}
 		}
 
 		public void ForceItemsToTaskList()
@@ -186,7 +193,9 @@ namespace DevEnv
 		{
 			OutputString(Text);
 			IdeTaskList taskList = (IdeTaskList) ((IdeWindow) ide.Windows.Item(IdeWindows.TaskListKind)).Object;
-			taskList.TaskItems.Add(SubCategory, SubCategory, Description, Priority, Icon, false, FileName, Line, true, true);
+			IdeTaskItem item = (IdeTaskItem) taskList.TaskItems.Add(SubCategory, SubCategory, Description, Priority, Icon, false, FileName, Line, true, true);
+			item.OpensItsFile = true;
+			lock (taskItems) taskItems.Add(item);
 		}
 
 		public TextDocument TextDocument
@@ -256,6 +265,8 @@ namespace DevEnv
 		public string Description { get; private set; }
 		public string FileName { get; private set; }
 		public int Line { get; private set; }
+		/// <summary>An item of a pane or of the compiler (Visual Studio's Error List): navigating it opens its file at its line, no TaskNavigated.</summary>
+		public bool OpensItsFile { get; set; }
 
 		public void Delete()
 		{

@@ -225,7 +225,14 @@ namespace DevEnv
 				ide.Output.WriteLine("Usage: navigate <n> (1 to " + items.Count + ", as tasks lists them)");
 				return;
 			}
-			ide.IdeEvents.IdeTaskListEvents.RaiseTaskNavigated(items[n]);
+			if (!items[n].OpensItsFile)
+			{
+				ide.IdeEvents.IdeTaskListEvents.RaiseTaskNavigated(items[n]);
+				return;
+			}
+			IdeDocument document = ide.IdeDocuments.Open(items[n].FileName, null);
+			document.Activate();
+			((TextDocument) document.Object("TextDocument")).Selection.MoveToPoint(((IdeTextDocument) document.Object("TextDocument")).PointAt(items[n].Line, 1));
 		}
 
 		/// <summary>Shuts the add-ins down (OnBeginShutdown, OnDisconnection), once a test run has ended.</summary>

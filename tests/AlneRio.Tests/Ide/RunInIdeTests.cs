@@ -123,6 +123,19 @@ namespace AlneRio.Tests.IdeRun
 		}
 
 		[Fact]
+		public void Abort_StopsALongTest()
+		{
+			shell.Execute("open CalculatorTests/CalculatorTests.cs 30 5");
+			shell.Execute("exec AlneRio.AlneRioAddIn.RunTests");
+			for (DateTime end = DateTime.Now.AddSeconds(30); !output.ToString().Contains("Test started") && DateTime.Now < end; )
+				System.Threading.Thread.Sleep(100);
+			shell.Execute("exec AlneRio.AlneRioAddIn.Abort");
+			shell.WaitWhileBusy();
+
+			Assert.Contains("Status: Test(s) Aborted", output.ToString());
+		}
+
+		[Fact]
 		public void Build_BuildsTheSelectedProject()
 		{
 			shell.Execute("select Calculator");
