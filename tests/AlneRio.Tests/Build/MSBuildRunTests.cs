@@ -28,12 +28,7 @@ namespace AlneRio.Tests.Build
 
 		public MSBuildRunTests()
 		{
-			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AdHocKey))
-			{
-				TestRunnerInfo.Write(key, new TestRunnerInfo("Ad hoc", Path.Combine(Bin, "AlneRio.AdHoc.dll"), "AlneRio.AdHoc.TestRunner.AdHocTestRunner", TestRunnerType.Resident, null, TargetResolution.None, 100));
-				key.SetValue("TargetFrameworkAssemblyName", "*");
-				key.Flush();
-			}
+			AlneRio.Tests.Run.AddInContainer.RegisterAdHocRunner(AdHocKey);
 			Directory.CreateDirectory(copy);
 			foreach (string file in Directory.GetFiles(Example))
 				File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));

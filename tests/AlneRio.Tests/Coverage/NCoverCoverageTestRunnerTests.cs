@@ -79,11 +79,7 @@ namespace AlneRio.Tests.Coverage
 		public void RunsTheTestsUnderNCoverAndWritesTheCoverageOfTheAssembliesWithPdbs()
 		{
 			registerStandIns();
-			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AdHocKey))
-			{
-				TestRunnerInfo.Write(key, new TestRunnerInfo("Ad hoc", Path.Combine(Bin, "AlneRio.AdHoc.dll"), "AlneRio.AdHoc.TestRunner.AdHocTestRunner", TestRunnerType.Resident, null, TargetResolution.None, 100));
-				key.SetValue("TargetFrameworkAssemblyName", "*");
-			}
+			AlneRio.Tests.Run.AddInContainer.RegisterAdHocRunner(AdHocKey);
 
 			runner.RunStarted(this, EventArgs.Empty);
 			TestRunResult result = runner.Run(recorder, recorder, AdHocExample, "M:AdHocExample.Examples.Passes");

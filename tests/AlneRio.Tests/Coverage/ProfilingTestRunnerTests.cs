@@ -109,11 +109,7 @@ namespace AlneRio.Tests.Coverage
 			Directory.CreateDirectory(testDir);
 			foreach (string file in Directory.GetFiles(AdHocExampleDir, "AdHocExample.*"))
 				File.Copy(file, Path.Combine(testDir, Path.GetFileName(file)));
-			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AdHocKey))
-			{
-				TestRunnerInfo.Write(key, new TestRunnerInfo("Ad hoc", Path.Combine(Bin, "AlneRio.AdHoc.dll"), "AlneRio.AdHoc.TestRunner.AdHocTestRunner", TestRunnerType.Resident, null, TargetResolution.None, 100));
-				key.SetValue("TargetFrameworkAssemblyName", "*");
-			}
+			AlneRio.Tests.Run.AddInContainer.RegisterAdHocRunner(AdHocKey);
 			Component runner = site(name, "Enterprise");
 			string assembly = Path.Combine(testDir, "AdHocExample.dll");
 

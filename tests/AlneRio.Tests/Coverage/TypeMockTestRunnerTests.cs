@@ -81,12 +81,7 @@ namespace AlneRio.Tests.Coverage
 		public void RunsTheTestsWithTheProfilerOnForAProjectThatReferencesTypeMock()
 		{
 			installTypeMock();
-			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AdHocKey))
-			{
-				TestRunnerInfo.Write(key, new TestRunnerInfo("Ad hoc", Path.Combine(Bin, "AlneRio.AdHoc.dll"), "AlneRio.AdHoc.TestRunner.AdHocTestRunner", TestRunnerType.Resident, null, TargetResolution.None, 100));
-				key.SetValue("TargetFrameworkAssemblyName", "*");
-				key.Flush();
-			}
+			AlneRio.Tests.Run.AddInContainer.RegisterAdHocRunner(AdHocKey);
 			ITestRunner typeMock = addIn.AddRunServices(dte, "<testRunner name='TypeMock' assemblyFile='" + Path.Combine(Bin, "AlneRio.dll") + "' typeName='AlneRio.TestRunner.TypeMockTestRunner' />").GetTestRunner("TypeMock");
 			((IProjectTestRunner)typeMock).CurrentProject = project("TypeMock", "");
 

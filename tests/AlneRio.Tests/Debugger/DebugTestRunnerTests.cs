@@ -37,12 +37,7 @@ namespace AlneRio.Tests.Debugger
 
 		public DebugTestRunnerTests()
 		{
-			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AdHocKey))
-			{
-				TestRunnerInfo.Write(key, new TestRunnerInfo("Ad hoc", Path.Combine(Bin, "AlneRio.AdHoc.dll"), "AlneRio.AdHoc.TestRunner.AdHocTestRunner", TestRunnerType.Resident, null, TargetResolution.None, 100));
-				key.SetValue("TargetFrameworkAssemblyName", "*");
-				key.Flush();
-			}
+			AlneRio.Tests.Run.AddInContainer.RegisterAdHocRunner(AdHocKey);
 
 			ide = new Ide(TextWriter.Synchronized(output));
 			project = Automation.Of<Project>(new Dictionary<string, object> { { "get_DTE", ide }, { "get_Name", "AdHocExample" } });
@@ -127,12 +122,7 @@ namespace AlneRio.Tests.Debugger
 
 		public DebugProjectTestRunnerTests()
 		{
-			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AdHocKey))
-			{
-				TestRunnerInfo.Write(key, new TestRunnerInfo("Ad hoc", Path.Combine(Bin, "AlneRio.AdHoc.dll"), "AlneRio.AdHoc.TestRunner.AdHocTestRunner", TestRunnerType.Resident, null, TargetResolution.None, 100));
-				key.SetValue("TargetFrameworkAssemblyName", "*");
-				key.Flush();
-			}
+			AlneRio.Tests.Run.AddInContainer.RegisterAdHocRunner(AdHocKey);
 		}
 
 		public void Dispose()

@@ -26,12 +26,7 @@ namespace AlneRio.Tests.IdeRun
 
 		public RunInIdeTests()
 		{
-			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AdHocKey))
-			{
-				TestRunnerInfo.Write(key, new TestRunnerInfo("Ad hoc", Path.Combine(Bin, "AlneRio.AdHoc.dll"), "AlneRio.AdHoc.TestRunner.AdHocTestRunner", TestRunnerType.Resident, null, TargetResolution.None, 100));
-				key.SetValue("TargetFrameworkAssemblyName", "*");
-				key.Flush();
-			}
+			AlneRio.Tests.Run.AddInContainer.RegisterAdHocRunner(AdHocKey);
 			foreach (string file in Directory.GetFiles(Example, "*", SearchOption.AllDirectories))
 			{
 				string relative = file.Substring(Example.Length + 1);

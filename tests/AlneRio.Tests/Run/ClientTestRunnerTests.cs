@@ -33,12 +33,7 @@ namespace AlneRio.Tests.Run
 
 		public ClientTestRunnerTests()
 		{
-			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AdHocKey))
-			{
-				TestRunnerInfo.Write(key, new TestRunnerInfo("Ad hoc", Path.Combine(Bin, "AlneRio.AdHoc.dll"), "AlneRio.AdHoc.TestRunner.AdHocTestRunner", TestRunnerType.Resident, null, TargetResolution.None, 100));
-				key.SetValue("TargetFrameworkAssemblyName", "*");
-				key.Flush();
-			}
+			AddInContainer.RegisterAdHocRunner(AdHocKey);
 
 			DTE dte = Automation.Of<DTE>(new Dictionary<string, object> { { "get_Version", "9.0" } });
 			var reference = Automation.Of<VSLangProj.Reference>(new Dictionary<string, object> {

@@ -45,6 +45,18 @@ namespace AlneRio.Tests.Run
 			Add(component);
 		}
 
+		/// <summary>Registers the ad-hoc runner under the key, for every assembly, as the README's setup script does.</summary>
+		public static void RegisterAdHocRunner(string key)
+		{
+			using (Microsoft.Win32.RegistryKey runner = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(key))
+			{
+				string bin = AppDomain.CurrentDomain.BaseDirectory;
+				AlneRio.Configuration.TestRunnerInfo.Write(runner, new AlneRio.Configuration.TestRunnerInfo("Ad hoc", System.IO.Path.Combine(bin, "AlneRio.AdHoc.dll"), "AlneRio.AdHoc.TestRunner.AdHocTestRunner", AlneRio.Configuration.TestRunnerType.Resident, null, AlneRio.Configuration.TargetResolution.None, 100));
+				runner.SetValue("TargetFrameworkAssemblyName", "*");
+				runner.Flush();
+			}
+		}
+
 		/// <summary>The services a run asks its site for, with the DTE, and the TestRunnersService made from the given
 		/// <c>testRunner</c> elements, as the add-in's configuration gives them.</summary>
 		public TestRunnersService AddRunServices(EnvDTE.DTE dte, string testRunnerElements)
