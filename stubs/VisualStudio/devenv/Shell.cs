@@ -87,7 +87,7 @@ namespace DevEnv
 					break;
 				case "commands":
 					foreach (IdeCommand command in ide.IdeCommands)
-						ide.Output.WriteLine(command.Name + "  \"" + command.ButtonText + "\"" + (command.IsAvailable ? "" : (command.QueryStatus() & EnvDTE.vsCommandStatus.vsCommandStatusInvisible) != 0 ? "  (hidden)" : "  (disabled)"));
+						ide.Output.WriteLine(command.Name + "  \"" + command.ButtonText + "\"" + (command.IsAvailable ? "" : "  " + unavailable(command)));
 					break;
 				case "exec":
 					if (rest.Length == 0) ide.Output.WriteLine("Usage: exec <Full.Command.Name> [argument]");
@@ -161,9 +161,21 @@ namespace DevEnv
 				ide.Output.WriteLine("No file " + parts[0]);
 				return;
 			}
+			openAt(path, line, column);
+		}
+
+		/// <summary>Opens the file as the active document with the caret at the line and column.</summary>
+		private void openAt(string path, int line, int column)
+		{
 			IdeDocument document = ide.IdeDocuments.Open(path, null);
 			document.Activate();
 			((TextDocument) document.Object("TextDocument")).Selection.MoveToPoint(((IdeTextDocument) document.Object("TextDocument")).PointAt(line, column));
+		}
+
+		/// <summary>How menus and commands mark a command that QueryStatus doesn't enable.</summary>
+		private static string unavailable(IdeCommand command)
+		{
+			return (command.QueryStatus() & EnvDTE.vsCommandStatus.vsCommandStatusInvisible) != 0 ? "(hidden)" : "(disabled)";
 		}
 
 		/// <summary>select &lt;path&gt;: selects an item of Solution Explorer by its names from the solution's (which may be left out) and activates Solution Explorer.</summary>
@@ -195,7 +207,7 @@ namespace DevEnv
 				string mark = control.BeginGroup ? "---- " : "";
 				if (popup != null) printBar(popup.IdeCommandBar, indent + "  ", mark);
 				else if (button != null && button.Command != null)
-					ide.Output.WriteLine(indent + "  " + mark + control.Caption + "  [" + button.Command.Name + "]" + (button.Command.IsAvailable ? "" : (button.Command.QueryStatus() & EnvDTE.vsCommandStatus.vsCommandStatusInvisible) != 0 ? " (hidden)" : " (disabled)"));
+					ide.Output.WriteLine(indent + "  " + mark + control.Caption + "  [" + button.Command.Name + "]" + (button.Command.IsAvailable ? "" : " " + unavailable(button.Command)));
 				else ide.Output.WriteLine(indent + "  " + mark + control.Caption);
 			}
 		}
@@ -225,14 +237,8 @@ namespace DevEnv
 				ide.Output.WriteLine("Usage: navigate <n> (1 to " + items.Count + ", as tasks lists them)");
 				return;
 			}
-			if (!items[n].OpensItsFile)
-			{
-				ide.IdeEvents.IdeTaskListEvents.RaiseTaskNavigated(items[n]);
-				return;
-			}
-			IdeDocument document = ide.IdeDocuments.Open(items[n].FileName, null);
-			document.Activate();
-			((TextDocument) document.Object("TextDocument")).Selection.MoveToPoint(((IdeTextDocument) document.Object("TextDocument")).PointAt(items[n].Line, 1));
+			if (items[n].OpensItsFile) openAt(items[n].FileName, items[n].Line, 1);
+			else ide.IdeEvents.IdeTaskListEvents.RaiseTaskNavigated(items[n]);
 		}
 
 		/// <summary>Shuts the add-ins down (OnBeginShutdown, OnDisconnection), once a test run has ended.</summary>

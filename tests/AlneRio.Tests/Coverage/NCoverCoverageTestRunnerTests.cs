@@ -79,7 +79,7 @@ namespace AlneRio.Tests.Coverage
 		public void RunsTheTestsUnderNCoverAndWritesTheCoverageOfTheAssembliesWithPdbs()
 		{
 			registerStandIns();
-			AlneRio.Tests.Run.AddInContainer.RegisterAdHocRunner(AdHocKey);
+			AddInContainer.RegisterAdHocRunner(AdHocKey);
 
 			runner.RunStarted(this, EventArgs.Empty);
 			TestRunResult result = runner.Run(recorder, recorder, AdHocExample, "M:AdHocExample.Examples.Passes");

@@ -109,7 +109,7 @@ namespace AlneRio.Tests.Coverage
 			Directory.CreateDirectory(testDir);
 			foreach (string file in Directory.GetFiles(AdHocExampleDir, "AdHocExample.*"))
 				File.Copy(file, Path.Combine(testDir, Path.GetFileName(file)));
-			AlneRio.Tests.Run.AddInContainer.RegisterAdHocRunner(AdHocKey);
+			AddInContainer.RegisterAdHocRunner(AdHocKey);
 			Component runner = site(name, "Enterprise");
 			string assembly = Path.Combine(testDir, "AdHocExample.dll");
 

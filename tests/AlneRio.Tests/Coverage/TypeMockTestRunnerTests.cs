@@ -81,7 +81,7 @@ namespace AlneRio.Tests.Coverage
 		public void RunsTheTestsWithTheProfilerOnForAProjectThatReferencesTypeMock()
 		{
 			installTypeMock();
-			AlneRio.Tests.Run.AddInContainer.RegisterAdHocRunner(AdHocKey);
+			AddInContainer.RegisterAdHocRunner(AdHocKey);
 			ITestRunner typeMock = addIn.AddRunServices(dte, "<testRunner name='TypeMock' assemblyFile='" + Path.Combine(Bin, "AlneRio.dll") + "' typeName='AlneRio.TestRunner.TypeMockTestRunner' />").GetTestRunner("TypeMock");
 			((IProjectTestRunner)typeMock).CurrentProject = project("TypeMock", "");
 

@@ -37,7 +37,7 @@ namespace AlneRio.Tests.Debugger
 
 		public DebugTestRunnerTests()
 		{
-			AlneRio.Tests.Run.AddInContainer.RegisterAdHocRunner(AdHocKey);
+			AddInContainer.RegisterAdHocRunner(AdHocKey);
 
 			ide = new Ide(TextWriter.Synchronized(output));
 			project = Automation.Of<Project>(new Dictionary<string, object> { { "get_DTE", ide }, { "get_Name", "AdHocExample" } });
@@ -122,7 +122,7 @@ namespace AlneRio.Tests.Debugger
 
 		public DebugProjectTestRunnerTests()
 		{
-			AlneRio.Tests.Run.AddInContainer.RegisterAdHocRunner(AdHocKey);
+			AddInContainer.RegisterAdHocRunner(AdHocKey);
 		}
 
 		public void Dispose()

@@ -145,14 +145,7 @@ namespace AlneRio.Tests.IdeRun
 		public void RunTests_OnTheMSTestProject_PrintsTheTotalsWithASkip_AndTheSkipsTaskOpensTheTest()
 		{
 			const string MSTestKey = AlneRioConfiguration.RegistryName + @"\AlneRio.Tests Ide MSTest";
-			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(MSTestKey))
-			{
-				key.SetValue(null, "50");
-				key.SetValue("AssemblyPath", Path.Combine(Bin, "AlneRio.MSTestRunner.dll"));
-				key.SetValue("TypeName", "AlneRio.MSTestRunner.TipUnitTestRunner");
-				key.SetValue("TargetFrameworkAssemblyName", "Microsoft.VisualStudio.QualityTools.UnitTestFramework");
-				key.Flush();
-			}
+			AlneRio.Tests.Run.AddInContainer.RegisterMSTestRunner(MSTestKey);
 			try
 			{
 				shell.Execute("select CalculatorMSTests");

@@ -39,15 +39,7 @@ namespace AlneRio.Tests.MSTest
 
 		public OutOfProcessTests()
 		{
-			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(MSTestKey))
-			{
-				key.SetValue(null, "50");
-				key.SetValue("FriendlyName", "MSTest");
-				key.SetValue("AssemblyPath", Path.Combine(Bin, "AlneRio.MSTestRunner.dll"));
-				key.SetValue("TypeName", "AlneRio.MSTestRunner.TipUnitTestRunner");
-				key.SetValue("TargetFrameworkAssemblyName", "Microsoft.VisualStudio.QualityTools.UnitTestFramework");
-				key.Flush();
-			}
+			AddInContainer.RegisterMSTestRunner(MSTestKey);
 			categories = options.Categories;
 			categoriesFilter = options.CategoriesFilter;
 

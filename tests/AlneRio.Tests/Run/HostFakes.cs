@@ -57,6 +57,21 @@ namespace AlneRio.Tests.Run
 			}
 		}
 
+		/// <summary>Registers 008's TipUnitTestRunner under the key for assemblies that use MSTest's attributes, as the
+		/// README's setup script does.</summary>
+		public static void RegisterMSTestRunner(string key)
+		{
+			using (Microsoft.Win32.RegistryKey runner = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(key))
+			{
+				runner.SetValue(null, "50");
+				runner.SetValue("FriendlyName", "MSTest");
+				runner.SetValue("AssemblyPath", System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AlneRio.MSTestRunner.dll"));
+				runner.SetValue("TypeName", "AlneRio.MSTestRunner.TipUnitTestRunner");
+				runner.SetValue("TargetFrameworkAssemblyName", "Microsoft.VisualStudio.QualityTools.UnitTestFramework");
+				runner.Flush();
+			}
+		}
+
 		/// <summary>The services a run asks its site for, with the DTE, and the TestRunnersService made from the given
 		/// <c>testRunner</c> elements, as the add-in's configuration gives them.</summary>
 		public TestRunnersService AddRunServices(EnvDTE.DTE dte, string testRunnerElements)

@@ -563,10 +563,8 @@ namespace AlneRio.Services.Reflector
 			/// </summary>
 			static public void RegisterApplication(string application)
 			{
-				string addInFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-					"Microsoft", "MSEnvShared", "Addins", "RedGate.Reflector.Addin.Connect.AddIn");
-				Directory.CreateDirectory(Path.GetDirectoryName(addInFile));
-				File.WriteAllText(addInFile,
+				Directory.CreateDirectory(Path.GetDirectoryName(reflectorProAddInFile()));
+				File.WriteAllText(reflectorProAddInFile(),
 					"<?xml version=\"1.0\" encoding=\"utf-8\" standalone=\"no\"?>\r\n" +
 					"<Extensibility xmlns=\"http://schemas.microsoft.com/AutomationExtensibility\">\r\n" +
 					"\t<HostApplication>\r\n" +
@@ -589,8 +587,13 @@ namespace AlneRio.Services.Reflector
 			/// </summary>
 			static public void UnregisterApplication(string application)
 			{
-				File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-					"Microsoft", "MSEnvShared", "Addins", "RedGate.Reflector.Addin.Connect.AddIn"));
+				File.Delete(reflectorProAddInFile());
+			}
+
+			static string reflectorProAddInFile()
+			{
+				return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+					"Microsoft", "MSEnvShared", "Addins", "RedGate.Reflector.Addin.Connect.AddIn");
 			}
 
 			/// <summary>
