@@ -9,7 +9,7 @@ namespace DevEnv
 	/// <summary>The IDE: its DTE object, the add-ins it loaded, and the writer it reports to.</summary>
 	public partial class Ide : DTE
 	{
-		private readonly TextWriter output;
+		private readonly IdeOutput output;
 		private readonly IdeCommands commands;
 		private readonly IdeWindows windows;
 		private readonly IdeEvents events;
@@ -28,13 +28,13 @@ namespace DevEnv
 
 		public Ide(TextWriter output, string fileName)
 		{
-			this.output = output;
+			this.output = new IdeOutput(output);
 			this.fileName = fileName;
 			events = new IdeEvents();
 			commands = new IdeCommands(this);
 			windows = new IdeWindows(this);
 			commandBars = new IdeCommandBars();
-			statusBar = new IdeStatusBar(output);
+			statusBar = new IdeStatusBar(this.output);
 			documents = new IdeDocuments(this);
 			solution = new IdeSolution(this);
 			debugger = new IdeDebugger(this);
@@ -43,6 +43,7 @@ namespace DevEnv
 		}
 
 		public TextWriter Output { get { return output; } }
+		public IdeOutput IdeOutput { get { return output; } }
 		public IList<IdeAddIn> AddIns { get { return addIns; } }
 		public IdeCommands IdeCommands { get { return commands; } }
 		public IdeCommandBars IdeCommandBars { get { return commandBars; } }

@@ -212,12 +212,15 @@ namespace DevEnv
 			}
 		}
 
-		/// <summary>Waits (up to ten minutes) while an add-in is busy: while one of its commands named Abort is enabled, as during a test run.</summary>
+		/// <summary>
+		/// Waits (up to ten minutes) while an add-in is busy: while one of its commands named Abort is enabled, as during a
+		/// test run, and then until the add-in's threads that wrote have ended (their last lines written).
+		/// </summary>
 		public void WaitWhileBusy()
 		{
 			DateTime end = DateTime.Now.AddMinutes(10);
 			System.Threading.Thread.Sleep(200);
-			while (DateTime.Now < end && busy()) System.Threading.Thread.Sleep(100);
+			while (DateTime.Now < end && (busy() || ide.IdeOutput.WritersRunning(System.Threading.Thread.CurrentThread))) System.Threading.Thread.Sleep(100);
 		}
 
 		private bool busy()

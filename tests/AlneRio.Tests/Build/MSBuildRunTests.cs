@@ -22,7 +22,7 @@ namespace AlneRio.Tests.Build
 		static readonly string Example = Path.GetFullPath(Path.Combine(Bin, "..", "..", "MSBuildExample"));
 		const string AdHocKey = AlneRioConfiguration.RegistryName + @"\AlneRio.Tests MSBuild Ad hoc";
 
-		private readonly StringWriter output = new StringWriter();
+		private readonly IdeText output = new IdeText();
 		private readonly string copy = Path.Combine(Path.GetTempPath(), "AlneRio.Tests.MSBuild-" + Guid.NewGuid());
 		private readonly Shell shell;
 
@@ -72,7 +72,7 @@ namespace AlneRio.Tests.Build
 			Assert.Contains("Expected 2 + 2 to be 5, was 4", output.ToString());
 
 			File.WriteAllText(ExamplesFile, File.ReadAllText(ExamplesFile).Replace("sum != 5", "sum != 4"));
-			output.GetStringBuilder().Length = 0;
+			output.Clear();
 			runTests();
 
 			Assert.Contains("Status: 1 Passed, 0 Failed, 0 Skipped", output.ToString());

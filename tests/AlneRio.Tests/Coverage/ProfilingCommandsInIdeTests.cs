@@ -21,7 +21,7 @@ namespace AlneRio.Tests.Coverage
 			string ide = Path.Combine(Stubs, "VisualStudio", "Common7", "IDE");
 			Directory.CreateDirectory(ide);
 			string setupState = Path.Combine(Path.GetTempPath(), "AlneRio.Tests.Profiling-" + Guid.NewGuid() + ".txt");
-			StringWriter output = new StringWriter();
+			IdeText output = new IdeText();
 			using (new RegistryEntries()
 				.Set(Registry.LocalMachine, @"Software\Microsoft\VisualStudio\10.0", "InstallDir", registered ? ide : null)
 				.Set(Registry.LocalMachine, @"SOFTWARE\Microsoft\.NETFramework", "sdkInstallRootv2.0", registered ? Path.Combine(Stubs, "SDK") : null))

@@ -28,7 +28,7 @@ namespace AlneRio.Tests.Debugger
 		const string AdHocKey = AlneRioConfiguration.RegistryName + @"\AlneRio.Tests Debugger Ad hoc";
 		const string Native = "{3B476D35-A401-11D2-AAD4-00C04F990171}";
 
-		readonly StringWriter output = new StringWriter();
+		readonly IdeText output = new IdeText();
 		readonly Ide ide;
 		readonly AddInContainer addIn = new AddInContainer();
 		readonly RunRecorder recorder = new RunRecorder();
@@ -116,7 +116,7 @@ namespace AlneRio.Tests.Debugger
 		static readonly string Example = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "example", "Example.sln"));
 		const string AdHocKey = AlneRioConfiguration.RegistryName + @"\AlneRio.Tests Debugger Ad hoc";
 
-		readonly StringWriter output = new StringWriter();
+		readonly IdeText output = new IdeText();
 		readonly AddInContainer addIn = new AddInContainer();
 		readonly RunRecorder recorder = new RunRecorder();
 

@@ -9,7 +9,7 @@ namespace AlneRio.Tests.DevEnv
 	/// <summary>The add-in started as Visual Studio starts it: from AlneRio.AddIn, with its AlneRio.dll.config.</summary>
 	public class AddInStartTests : IDisposable
 	{
-		private readonly StringWriter output = new StringWriter();
+		private readonly IdeText output = new IdeText();
 		private readonly string setupState = Path.Combine(Path.GetTempPath(), "AlneRio.Tests.DevEnv-" + Guid.NewGuid() + ".txt");
 		private readonly Shell shell;
 

@@ -12,7 +12,7 @@ namespace AlneRio.Tests.DevEnv
 	{
 		static readonly string Example = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "example"));
 
-		private readonly StringWriter output = new StringWriter();
+		private readonly IdeText output = new IdeText();
 		private readonly string setupState = Path.Combine(Path.GetTempPath(), "AlneRio.Tests.DevEnv-" + Guid.NewGuid() + ".txt");
 		private readonly Shell shell;
 		private readonly TestTargetService testTargets;

@@ -15,7 +15,7 @@ namespace AlneRio.Tests.GoTo
 		static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
 		static readonly string Example = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "example"));
 
-		private readonly StringWriter output = new StringWriter();
+		private readonly IdeText output = new IdeText();
 		private readonly string copy = Path.Combine(Path.GetTempPath(), "AlneRio.Tests.GoTo-" + Guid.NewGuid());
 		private Shell shell;
 

@@ -14,7 +14,7 @@ namespace AlneRio.Tests.Gui
 		static readonly string TestGui = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "bin", "stubs", "TestGui", "TestGui.exe"));
 		const string NUnitKey = @"SOFTWARE\TortaTec\AlneRio.NET\TestRunners\NUnit";
 
-		private readonly StringWriter output = new StringWriter();
+		private readonly IdeText output = new IdeText();
 		private readonly string setupState = Path.Combine(Path.GetTempPath(), "AlneRio.Tests.Gui-" + Guid.NewGuid() + ".txt");
 		private readonly string log = Path.Combine(Path.GetTempPath(), "AlneRio.Tests.Gui-" + Guid.NewGuid() + ".log");
 		private readonly RegistryEntries registry = new RegistryEntries();

@@ -19,7 +19,7 @@ namespace AlneRio.Tests.IdeRun
 		static readonly string Example = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", "example"));
 		const string AdHocKey = AlneRioConfiguration.RegistryName + @"\AlneRio.Tests Ide Ad hoc";
 
-		private readonly StringWriter output = new StringWriter();
+		private readonly IdeText output = new IdeText();
 		private readonly string copy = Path.Combine(Path.GetTempPath(), "AlneRio.Tests.Ide-" + Guid.NewGuid());
 		private readonly string setupState;
 		private readonly Shell shell;
@@ -98,7 +98,7 @@ namespace AlneRio.Tests.IdeRun
 
 			File.WriteAllText(TestsFile, File.ReadAllText(TestsFile).Replace("Square(3);", "Square(3)"));
 			File.SetLastWriteTimeUtc(TestsFile, DateTime.UtcNow.AddSeconds(4));
-			output.GetStringBuilder().Length = 0;
+			output.Clear();
 			run("16 5");
 
 			Assert.Contains("error CS1002", output.ToString());
@@ -110,7 +110,7 @@ namespace AlneRio.Tests.IdeRun
 		public void RepeatTestRun_RunsTheLastTargetsWhereverTheCaretIs()
 		{
 			run("10 5");
-			output.GetStringBuilder().Length = 0;
+			output.Clear();
 			run("16 5", "RepeatTestRun");
 
 			Assert.Contains("Status: M:Example.CalculatorTests.AddsTwoNumbers (passed)", output.ToString());

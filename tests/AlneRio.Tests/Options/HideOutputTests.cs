@@ -13,7 +13,7 @@ namespace AlneRio.Tests.Options
 	/// <summary>The HideOutput option on a run: VSTestRunner hides a run's trace output for a whole project, not for one test.</summary>
 	public class HideOutputTests : IDisposable
 	{
-		private readonly StringWriter output = new StringWriter();
+		private readonly IdeText output = new IdeText();
 		private readonly string setupState = Path.Combine(Path.GetTempPath(), "AlneRio.Tests.HideOutput-" + Guid.NewGuid() + ".txt");
 		private readonly RegistryEntries registry = new RegistryEntries();
 		private readonly Shell shell;

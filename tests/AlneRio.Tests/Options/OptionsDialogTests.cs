@@ -12,7 +12,7 @@ namespace AlneRio.Tests.Options
 	public class OptionsDialogTests : IDisposable
 	{
 		private const string General = OptionPageProperties.OptionsRegistryRoot + @"\" + OptionPageProperties.GeneralCategory;
-		private readonly StringWriter output = new StringWriter();
+		private readonly IdeText output = new IdeText();
 		private readonly string setupState = Path.Combine(Path.GetTempPath(), "AlneRio.Tests.Options-" + Guid.NewGuid() + ".txt");
 		private readonly RegistryEntries registry = new RegistryEntries();
 		private readonly OptionPageProperties properties = new OptionPageProperties(OptionPageProperties.OptionsRegistryRoot);

@@ -12,7 +12,7 @@ namespace AlneRio.Tests.Options
 	/// <summary>Tools > Options > AlneRio.NET > Reflector in the stand-in IDE: the stored Reflector application, Unregister and the Reflector Pro add-in file.</summary>
 	public class ReflectorOptionsPageTests : IDisposable
 	{
-		private readonly StringWriter output = new StringWriter();
+		private readonly IdeText output = new IdeText();
 		private readonly string setupState = Path.Combine(Path.GetTempPath(), "AlneRio.Tests.Options-" + Guid.NewGuid() + ".txt");
 		private readonly string reflector = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Reflector.exe");
 		private readonly string addInFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "MSEnvShared", "Addins", "RedGate.Reflector.Addin.Connect.AddIn");

@@ -21,7 +21,7 @@ namespace AlneRio.Tests.Reflector
 		const string OptionsKey = @"Software\TortaTec\AlneRio.NET\Options\Reflector";
 		const string ApplicationValue = "Application7";
 
-		private readonly StringWriter output = new StringWriter();
+		private readonly IdeText output = new IdeText();
 		private readonly string setupState = Path.Combine(Path.GetTempPath(), "AlneRio.Tests.Reflector-" + Guid.NewGuid() + ".txt");
 		private readonly string folder = Path.Combine(Path.GetTempPath(), "AlneRio.Tests.Reflector-" + Guid.NewGuid());
 		private readonly object savedApplication;
