@@ -34,6 +34,7 @@ namespace DevEnv
 			commands = new IdeCommands(this);
 			windows = new IdeWindows(this);
 			commandBars = new IdeCommandBars();
+			commands.Item("Edit.GoToDefinition", -1).AddControl(commandBars["Code Window"], 1); // the editor's context menu holds Visual Studio's own commands too
 			statusBar = new IdeStatusBar(this.output);
 			documents = new IdeDocuments(this);
 			solution = new IdeSolution(this);

@@ -75,6 +75,12 @@ namespace DevEnv
 			((IDTExtensibility2) instance).OnConnection(ide, mode, this, ref custom);
 		}
 
+		public void AddInsUpdate()
+		{
+			Array custom = new object[0];
+			((IDTExtensibility2) instance).OnAddInsUpdate(ref custom);
+		}
+
 		public void StartupComplete()
 		{
 			Array custom = new object[0];

@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using EnvDTE;
 
 namespace DevEnv
@@ -14,13 +15,18 @@ namespace DevEnv
 		private readonly Ide ide;
 		private readonly List<IdeCommand> commands = new List<IdeCommand>();
 		private int nextId = 1;
-		private readonly IdeCommand buildSelection;
+		/// <summary>Visual Studio's own commands that add-ins use (not listed among the add-ins' commands).</summary>
+		private readonly List<IdeCommand> builtIns = new List<IdeCommand>();
 
 		public IdeCommands(Ide ide)
 		{
 			this.ide = ide;
-			buildSelection = new IdeCommand(this, null, "Build.BuildSelection", "Build", "Builds the selection", IdeBuilder.VSStd97CmdID, IdeBuilder.cmdidBuildCtx) { BuiltIn = () => ide.Builder.BuildSelection() };
+			builtIns.Add(new IdeCommand(this, null, "Build.BuildSelection", "Build", "Builds the selection", IdeBuilder.VSStd97CmdID, IdeBuilder.cmdidBuildCtx) { BuiltIn = () => ide.Builder.BuildSelection() });
+			builtIns.Add(new IdeCommand(this, null, "Edit.GoToDefinition", "Go To Definition", "Goes to the definition", IdeBuilder.VSStd97CmdID, cmdidGotoDefn) { BuiltIn = () => ide.Output.WriteLine("The stand-in IDE doesn't go to definitions") });
 		}
+
+		/// <summary>Edit.GoToDefinition's ID in the VSStd97 command group.</summary>
+		public const int cmdidGotoDefn = 935;
 
 		public IEnumerator GetEnumerator()
 		{
@@ -36,8 +42,7 @@ namespace DevEnv
 
 		public Command Item(object index, int ID)
 		{
-			if (ID == buildSelection.ID && string.Equals(buildSelection.Guid, index as string, StringComparison.OrdinalIgnoreCase)) return buildSelection;
-			foreach (IdeCommand command in commands)
+			foreach (IdeCommand command in builtIns.Concat(commands))
 			{
 				if (ID == -1 && index is string && string.Equals(command.Name, (string) index, StringComparison.OrdinalIgnoreCase)) return command;
 				if (ID != -1 && index is string && string.Equals(command.Guid, (string) index, StringComparison.OrdinalIgnoreCase) && command.ID == ID) return command;
@@ -49,9 +54,8 @@ namespace DevEnv
 		public void CommandInfo(object CommandBarControl, out string Guid, out int ID)
 		{
 			IdeCommandBarButton button = CommandBarControl as IdeCommandBarButton;
-			if (button == null || button.Command == null) throw new ArgumentException("The control runs no command");
-			Guid = button.Command.Guid;
-			ID = button.Command.ID;
+			Guid = button == null || button.Command == null ? null : button.Command.Guid; // none for a control that runs no command
+			ID = button == null || button.Command == null ? 0 : button.Command.ID;
 		}
 
 		public Command AddNamedCommand(AddIn AddInInstance, string Name, string ButtonText, string Tooltip, bool MSOButton, int Bitmap, ref object[] ContextUIGUIDs, int vsCommandDisabledFlagsValue)

@@ -27,7 +27,7 @@ namespace DevEnv
 			get { return Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "devenv"), "AddInsSetUp.txt"); }
 		}
 
-		/// <summary>Loads each add-in, calls OnConnection for all and then OnStartupComplete; a failing add-in is reported.</summary>
+		/// <summary>Loads each add-in, calls OnConnection (and OnAddInsUpdate on those connected) for all and then OnStartupComplete; a failing add-in is reported.</summary>
 		public void LoadAddIns(IEnumerable<string> addInFiles)
 		{
 			List<string> setUp = new List<string>(File.Exists(setupStateFile) ? File.ReadAllLines(setupStateFile) : new string[0]);
@@ -43,6 +43,7 @@ namespace DevEnv
 					ide.AddIns.Add(addIn);
 					addIn.Connect(ide, mode);
 					connected.Add(addIn);
+					addInsUpdate(connected);
 					if (!setUp.Contains(key))
 					{
 						setUp.Add(key);
@@ -64,6 +65,22 @@ namespace DevEnv
 				catch (Exception e)
 				{
 					ide.Output.WriteLine("Add-in " + addIn.ProgID + " failed in OnStartupComplete: " + e);
+				}
+			}
+		}
+
+		/// <summary>As Visual Studio, when the set of loaded add-ins changes: OnAddInsUpdate on each connected add-in.</summary>
+		private void addInsUpdate(List<IdeAddIn> connected)
+		{
+			foreach (IdeAddIn addIn in connected)
+			{
+				try
+				{
+					addIn.AddInsUpdate();
+				}
+				catch (Exception e)
+				{
+					ide.Output.WriteLine("Add-in " + addIn.ProgID + " failed in OnAddInsUpdate: " + e);
 				}
 			}
 		}
