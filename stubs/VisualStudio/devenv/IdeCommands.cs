@@ -54,8 +54,9 @@ namespace DevEnv
 		public void CommandInfo(object CommandBarControl, out string Guid, out int ID)
 		{
 			IdeCommandBarButton button = CommandBarControl as IdeCommandBarButton;
-			Guid = button == null || button.Command == null ? null : button.Command.Guid; // none for a control that runs no command
-			ID = button == null || button.Command == null ? 0 : button.Command.ID;
+			IdeCommand command = button == null ? null : button.Command;
+			Guid = command == null ? null : command.Guid; // none for a control that runs no command
+			ID = command == null ? 0 : command.ID;
 		}
 
 		public Command AddNamedCommand(AddIn AddInInstance, string Name, string ButtonText, string Tooltip, bool MSOButton, int Bitmap, ref object[] ContextUIGUIDs, int vsCommandDisabledFlagsValue)
