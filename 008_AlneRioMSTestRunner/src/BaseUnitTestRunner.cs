@@ -497,13 +497,13 @@ namespace AlneRio.MSTestRunner
                 switch (testOutcome)
                 {
                     case TestOutcome.Failed:
+                    case TestOutcome.Error:
                         IsFailure = true;
                         return TestState.Failed;
 
                     case TestOutcome.Passed:
                         return TestState.Passed;
 
-                    case TestOutcome.Error:
                     case TestOutcome.Inconclusive:
                     case TestOutcome.NotRunnable:
                         return TestState.Ignored;

@@ -37,6 +37,16 @@ namespace AlneRio.Tests.MSTest
 		}
 
 		[Fact]
+		public void AnErrorFailsTheTestAndTheRun()
+		{
+			Recorder recorder = run((r, l) => r.RunMember(l, assembly, typeof(MSTestExample.Errors.WrongSignature)), TestRunState.Failure);
+
+			TestResult error = recorder.Result("MSTestExample.Errors.WrongSignature.TakesAnArgument");
+			Assert.Equal(TestState.Failed, error.State);
+			Assert.Contains("could not be loaded", error.Message);
+		}
+
+		[Fact]
 		public void IgnoredInconclusiveAndUndeployableTestsAreIgnored()
 		{
 			Recorder recorder = run((r, l) => r.RunMember(l, assembly, typeof(Outcomes)), TestRunState.Failure);
