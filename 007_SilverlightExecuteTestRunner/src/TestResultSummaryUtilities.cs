@@ -18,11 +18,11 @@ namespace SilverlightExecute.TestRunner
 			// success gives
 			// "TestResultSummary?Name=T&IsSuccess=True&IsFailure=False&IsExecuted=True&TestRunner=R".
 			string result =	prefix +
-				"Name=" + testResultSummary.Name +
+				"Name=" + escapeNewLines(testResultSummary.Name) +
 				"&IsSuccess=" + testResultSummary.IsSuccess +
 				"&IsFailure=" + testResultSummary.IsFailure +
 				"&IsExecuted=" + testResultSummary.IsExecuted +
-				"&TestRunner=" + testResultSummary.TestRunner;
+				"&TestRunner=" + escapeNewLines(testResultSummary.TestRunner);
 			// Message and StackTrace are written only when they are non-null, so a decoded summary
 			// leaves them null when they were absent.
 			if (testResultSummary.Message != null) {
@@ -49,7 +49,7 @@ namespace SilverlightExecute.TestRunner
 				string name = parts[0];
 				string value = parts[1];
 				switch (name) {
-					case "Name": result.Name = value; break;
+					case "Name": result.Name = unescapeNewLines(value); break;
 					case "IsExecuted": result.IsExecuted = bool.Parse(value); break;
 					case "IsSuccess": result.IsSuccess = bool.Parse(value); break;
 					case "IsFailure": result.IsFailure = bool.Parse(value); break;
@@ -64,7 +64,7 @@ namespace SilverlightExecute.TestRunner
 		private static string escapeNewLines(string str)
 		{
 			// Replaces line breaks so that a multi-line message or stack trace stays on the single
-			// line the reader expects.
+			// line the reader expects, and ampersands so that a value can't end its field early.
 			return str.Replace(Environment.NewLine, "<<<NewLine>>>").Replace("&", "<<<Ampersand>>>");
 		}
 

@@ -26,11 +26,11 @@ namespace SilverlightExecute.TestRunner
 		{
 			string line =
 				prefix +
-				"Name=" + testResultSummary.Name +
+				"Name=" + escapeNewLines(testResultSummary.Name) +
 				"&IsSuccess=" + testResultSummary.IsSuccess +
 				"&IsFailure=" + testResultSummary.IsFailure +
 				"&IsExecuted=" + testResultSummary.IsExecuted +
-				"&TestRunner=" + testResultSummary.TestRunner;
+				"&TestRunner=" + escapeNewLines(testResultSummary.TestRunner);
 
 			if (testResultSummary.Message != null)
 			{
@@ -63,13 +63,13 @@ namespace SilverlightExecute.TestRunner
 			string[] parts = lineWithoutPrefix.Split("&".ToCharArray());
 			foreach (string part in parts)
 			{
-				string[] nameValue = part.Split("=".ToCharArray());
+				string[] nameValue = part.Split("=".ToCharArray(), 2);
 				string memberName = nameValue[0];
 				string value = nameValue[1];
 				switch (memberName)
 				{
 					case "Name":
-						testResultSummary.Name = value;
+						testResultSummary.Name = unescapeNewLines(value);
 						break;
 					case "IsExecuted":
 						testResultSummary.IsExecuted = bool.Parse(value);
