@@ -1,6 +1,6 @@
 /*
- * Decorated test case that records the test's name under the TestName key of the shared context's
- * properties just before running the wrapped case.
+ * Decorated test case that gives the fixture its TestContext property and records the test's name
+ * under the TestName key of the shared context's properties just before running the wrapped case.
  */
 using System.Reflection;
 
@@ -19,6 +19,7 @@ namespace AlneRio.UnitTesting.Frameworks.VSTT
 
 		public override void Run(object fixture)
 		{
+			this.testContextProperty.SetValue(fixture, this.testContext, null);
 			this.testContext.Properties["TestName"] = this.Name;
 			TestCase.Run( fixture );
 		}
