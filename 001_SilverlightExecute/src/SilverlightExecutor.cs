@@ -163,6 +163,7 @@ namespace SilverlightExecute
       catch (Exception exception)
       {
         System.Diagnostics.Trace.WriteLine(exception);
+        exitCode = 1;
       }
 
       Application.Exit();

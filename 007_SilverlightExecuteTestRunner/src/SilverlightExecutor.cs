@@ -133,6 +133,7 @@ namespace SilverlightExecute.TestRunner
 				exitCode = Convert.ToInt32(result);
 			} catch (Exception ex) {
 				System.Diagnostics.Trace.WriteLine(ex);
+				exitCode = 1;
 			}
 			Application.Exit();
 		}
