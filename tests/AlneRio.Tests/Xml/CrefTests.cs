@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using TortaTec.Xml.Documentation;
 using Xunit;
@@ -14,6 +15,7 @@ namespace AlneRio.Tests.Xml
 			{
 				public void Add(int a, string b) { }
 				public void Add(int a) { }
+				public void Put(Dictionary<string, List<int>> map, int[,] grid) { }
 			}
 		}
 
@@ -27,6 +29,15 @@ namespace AlneRio.Tests.Xml
 
 			Assert.Equal("M:AlneRio.Tests.Xml.CrefTests.Outer.Inner.Add(System.Int32,System.String)", cref);
 			Assert.Same(method, MemberInfoUtilities.FindMemberInfo(assembly, cref));
+		}
+
+		[Fact]
+		public void CommasInsideAParameterTypeDontSplitIt()
+		{
+			string cref = MemberInfoUtilities.GetNameForMember(typeof(Outer.Inner).GetMethod("Put"));
+
+			Assert.Equal(new[] { "System.Collections.Generic.Dictionary{System.String,System.Collections.Generic.List{System.Int32}}", "System.Int32[0:,0:]" },
+				XmlDocumentationUtilities.ParseXmlName(cref).Parameters);
 		}
 
 		[Fact]

@@ -75,7 +75,17 @@ namespace TortaTec.Xml.Documentation
                     {
                         string parameterString = xmlName.Substring(parameterStart + 1,
                             parameterEnd - parameterStart - 1);
-                        parameters = parameterString.Split(',');
+                        // Only commas outside a generic type's {} and an array's [] end a parameter:
+                        // those become the '\0' that the parameters are split at.
+                        char[] parameterChars = parameterString.ToCharArray();
+                        int depth = 0;
+                        for (int i = 0; i < parameterChars.Length; i++)
+                        {
+                            if (parameterChars[i] == '{' || parameterChars[i] == '[') depth++;
+                            else if (parameterChars[i] == '}' || parameterChars[i] == ']') depth--;
+                            else if (parameterChars[i] == ',' && depth == 0) parameterChars[i] = '\0';
+                        }
+                        parameters = new string(parameterChars).Split('\0');
                     }
                     else
                     {
