@@ -61,7 +61,8 @@ namespace TortaTec.Xml.Documentation
             switch (typeCode)
             {
                 case 'N':
-                    // No Member or Type - just a namespace
+                    // No Member or Type - just a namespace, held in the type name
+                    typeName = xmlName;
                     break;
                 case 'T':
                     // Just a type - no member
