@@ -83,11 +83,12 @@ namespace SilverlightExecute
       {
         string proxyApplicationAssemblyFileName = "SilverlightExecute.ProxyApplication.dll";
 
-        Stream proxyApplicationAssemblyStream = GetType().Assembly.GetManifestResourceStream(
+        using (Stream proxyApplicationAssemblyStream = GetType().Assembly.GetManifestResourceStream(
           GetType(),
-          proxyApplicationAssemblyFileName);
-
-        xapFile.AddAssembly(proxyApplicationAssemblyStream, proxyApplicationAssemblyFileName);
+          proxyApplicationAssemblyFileName))
+        {
+          xapFile.AddAssembly(proxyApplicationAssemblyStream, proxyApplicationAssemblyFileName);
+        }
 
         foreach (string assemblyFile in Directory.GetFiles(outputPath, "*.dll"))
         {

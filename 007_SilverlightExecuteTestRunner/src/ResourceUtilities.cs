@@ -14,8 +14,9 @@ namespace SilverlightExecute.TestRunner
 		internal static string ReadAllText(Type type, string resourceName)
 		{
 			Stream stream = type.Assembly.GetManifestResourceStream(type, resourceName);
-			StreamReader streamReader = new StreamReader(stream);
-			return streamReader.ReadToEnd();
+			using (StreamReader streamReader = new StreamReader(stream)) {
+				return streamReader.ReadToEnd();
+			}
 		}
 
 		internal static void Copy(Type type, string resourceName, string path)
@@ -24,6 +25,7 @@ namespace SilverlightExecute.TestRunner
 			byte[] buffer = new byte[1024];
 			// FileMode.Create overwrites an existing file; the copy runs in 1 KB chunks until Read
 			// returns 0.
+			using (stream)
 			using (FileStream fileStream = new FileStream(path, FileMode.Create)) {
 				while (true) {
 					int bytesRead = stream.Read(buffer, 0, buffer.Length);

@@ -78,8 +78,9 @@ namespace SilverlightExecute.TestRunner
 				"SilverlightExecute.ProxyApplication", 
                                 "SilverlightExecute.ProxyApplication.App", runtimeVersion)) {
 				string proxyApplicationAssembly = "SilverlightExecute.ProxyApplication.dll";
-				Stream assemblyStream = GetType().Assembly.GetManifestResourceStream(GetType(), proxyApplicationAssembly);
-				xapFile.AddAssembly(assemblyStream, proxyApplicationAssembly);
+				using (Stream assemblyStream = GetType().Assembly.GetManifestResourceStream(GetType(), proxyApplicationAssembly)) {
+					xapFile.AddAssembly(assemblyStream, proxyApplicationAssembly);
+				}
 				
 				// The test assembly itself lies in this directory, so these scans add it along
 				// with its dependencies.

@@ -52,6 +52,7 @@ namespace SilverlightExecute.TestRunner
 			
 			process.WaitForExit();
 			int exitCode = process.ExitCode;
+			process.Close();
 			
 			TestRunResult testRunResult = new TestRunResult();
 			testRunResult.IsExecuted = true;

@@ -8,9 +8,10 @@ namespace SilverlightExecute.TestRunner
     internal static string ReadAllText(Type type, string resourceName)
     {
       Stream stream = type.Assembly.GetManifestResourceStream(type, resourceName);
-      StreamReader streamReader = new StreamReader(stream);
-
-      return streamReader.ReadToEnd();
+      using (StreamReader streamReader = new StreamReader(stream))
+      {
+        return streamReader.ReadToEnd();
+      }
     }
 
     internal static void Copy(Type type, string resourceName, string path)
@@ -18,6 +19,7 @@ namespace SilverlightExecute.TestRunner
       Stream stream = type.Assembly.GetManifestResourceStream(type, resourceName);
       byte[] buffer = new byte[1024];
 
+      using (stream)
       using (FileStream fileStream = new FileStream(path, FileMode.Create))
       {
         while (true)
