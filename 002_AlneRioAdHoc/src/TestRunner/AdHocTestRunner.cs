@@ -174,8 +174,9 @@ namespace AlneRio.AdHoc.TestRunner
 
 		public void Abort()
 		{
-			if (_thread != null)
-				_thread.Abort();
+			Thread thread = _thread;
+			if (thread != null)
+				thread.Abort();
 		}
 	}
 }
