@@ -32,6 +32,9 @@ namespace TortaTec.ManagedAddIns.CommandBars
 
 		public static ICommandBarControl Wrap(CommandBarControl control)
 		{
+			if(control==null)
+				return null;
+
 			CommandBarButton ocCommandBarButton=control as CommandBarButton;
 			if(ocCommandBarButton!=null)
 				return new OCommandBarButton(ocCommandBarButton);

@@ -30,6 +30,9 @@ namespace TortaTec.ManagedAddIns.CommandBars
         }
 		public static ICommandBarControl Wrap(CommandBarControl control)
 		{
+			if(control==null)
+				return null;
+
 			CommandBarButton vcCommandBarButton=control as CommandBarButton;
 			if(vcCommandBarButton!=null)
 				return new VCommandBarButton(vcCommandBarButton);

@@ -35,14 +35,14 @@ namespace TortaTec.ManagedAddIns.Services
 
 		public void AddService (Type serviceType, ServiceCreatorCallback callback, bool promote) 
 		{
-			ServiceResolver resolver = new ServiceResolver(callback);
+			ServiceResolver resolver = new ServiceResolver(this, callback);
 			ServiceCreatorCallback wrapperCallback = new ServiceCreatorCallback(resolver.ResolvingServiceCreator);
 			_serviceContainer.AddService(serviceType,wrapperCallback,promote);
 		}
 
 		public void AddService (Type serviceType, ServiceCreatorCallback callback) 
 		{
-			ServiceResolver resolver = new ServiceResolver(callback);
+			ServiceResolver resolver = new ServiceResolver(this, callback);
 			ServiceCreatorCallback wrapperCallback = new ServiceCreatorCallback(resolver.ResolvingServiceCreator);
 			_serviceContainer.AddService(serviceType,wrapperCallback);
 		}
@@ -85,8 +85,9 @@ namespace TortaTec.ManagedAddIns.Services
 				_serviceInstance = serviceInstance;
 			}
 
-			public ServiceResolver(ServiceCreatorCallback callback)
+			public ServiceResolver(IContainer container, ServiceCreatorCallback callback)
 			{
+				_container = container;
 				_callback = callback;
 			}
 

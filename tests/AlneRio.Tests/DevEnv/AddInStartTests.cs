@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using DevEnv;
+using TortaTec.ManagedAddIns.CommandBars;
+using TortaTec.ManagedAddIns.Services;
 using Xunit;
 
 namespace AlneRio.Tests.DevEnv
@@ -47,6 +50,29 @@ namespace AlneRio.Tests.DevEnv
 
 			Assert.Contains("Browser: http://www.product-help.example/addinhelp.htm", output.ToString());
 			Assert.Contains("Unknown command 'AlneRio.AlneRioAddIn.NoSuchCommand'", output.ToString());
+		}
+
+		[Fact]
+		public void FindControl_GivesNullWhenNoControlMatches()
+		{
+			CommandBarsService commandBars = (CommandBarsService) ((IServiceProvider) shell.Ide.AddIns[0].Object).GetService(typeof(CommandBarsService));
+			ICommandBars dteBars = (ICommandBars) typeof(CommandBarsService).Assembly.GetType("TortaTec.ManagedAddIns.CommandBars.CommandBarsFactory").GetMethod("Wrap").Invoke(null, new object[] { shell.Ide });
+
+			Assert.Null(commandBars.FindCommandBar("Code Window").FindControl(Type.Missing, Type.Missing, "no such tag", Type.Missing, true));
+			Assert.Null(dteBars.FindControl(Type.Missing, Type.Missing, "no such tag", Type.Missing));
+		}
+
+		[Fact]
+		public void ServiceContainer_SitesAComponentThatACallbackCreates()
+		{
+			using (ResolvingServiceContainer container = new ResolvingServiceContainer())
+			{
+				container.AddService(typeof(Component), delegate { return new Component(); });
+				IComponent service = (IComponent) ((IServiceProvider) container).GetService(typeof(Component));
+
+				Assert.NotNull(service.Site);
+				Assert.Same(container, service.Site.Container);
+			}
 		}
 	}
 }
