@@ -178,11 +178,11 @@ namespace AlneRio.Configuration {
                     testRunnerKey.SetValue("TypeName_Resident", testRunner.TypeName);
                     break;
                 default:
-                    testRunnerKey.SetValue("TypeName", testRunner.TypeName);
+                    setValue(testRunnerKey, "TypeName", testRunner.TypeName);
                     break;
             }
             // The clause text comes from TargetFrameworkInfo.ToString, and the value name carries
-            // the resolution mode. None and Hybrid both use the plain name, and nothing is written
+            // the resolution mode. None and Hybrid both use the plain name, and "*" is written
             // when there is no framework.
             var targetFrameworkAssemblyName = testRunner.TargetFramework;
             if (targetFrameworkAssemblyName != null) {
@@ -198,6 +198,8 @@ namespace AlneRio.Configuration {
                         testRunnerKey.SetValue("TargetFrameworkAssemblyName", targetFramework);
                         break;
                 }
+            } else {
+                testRunnerKey.SetValue("TargetFrameworkAssemblyName", "*");
             }
 
             // Unknown writes nothing, so a later read leaves the field at its default.

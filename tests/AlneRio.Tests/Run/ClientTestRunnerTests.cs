@@ -118,5 +118,26 @@ namespace AlneRio.Tests.Run
 
 			Assert.True(run.Join(TimeSpan.FromSeconds(20)));
 		}
+
+		[Fact]
+		public void ARunnerForEveryAssemblyReadsBackAsWritten()
+		{
+			const string key = @"SOFTWARE\AlneRio.Tests TestRunnerInfo";
+			try
+			{
+				using (RegistryKey runnerKey = Registry.CurrentUser.CreateSubKey(key))
+				{
+					TestRunnerInfo.Write(runnerKey, new TestRunnerInfo("Ad hoc", Path.Combine(Bin, "AlneRio.AdHoc.dll"), "AlneRio.AdHoc.TestRunner.AdHocTestRunner", TestRunnerType.Resident, null, TargetResolution.None, 100));
+					TestRunnerInfo read = TestRunnerInfo.Create(runnerKey, "Ad hoc");
+
+					Assert.Null(read.TargetFramework);
+					Assert.Equal(TargetResolution.None, read.TargetResolution);
+				}
+			}
+			finally
+			{
+				Registry.CurrentUser.DeleteSubKeyTree(key);
+			}
+		}
 	}
 }
