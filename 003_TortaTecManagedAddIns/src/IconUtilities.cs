@@ -19,6 +19,8 @@ namespace TortaTec.ManagedAddIns
 	{
 		[DllImport("shell32.dll", CharSet = CharSet.Auto)]   
 		private static extern IntPtr SHGetFileInfo(string pszPath, int dwFileAttributes, ref SHFILEINFO psfi, int cbFileInfo, int uFlags);
+		[DllImport("user32.dll")]
+		private static extern bool DestroyIcon(IntPtr hIcon);
 		[DllImport("oleaut32.dll",CharSet=CharSet.Auto,SetLastError=true)]   
 		internal static extern int OleLoadPictureFile([In] Object fileName,[In,Out,MarshalAs(UnmanagedType.IDispatch)] ref Object iPictureDisp);
 
@@ -79,6 +81,7 @@ namespace TortaTec.ManagedAddIns
 				}
 			}
 
+			source.Dispose();
 			return result;
 		}                                                                        
 		                                                                         
@@ -109,6 +112,7 @@ namespace TortaTec.ManagedAddIns
 				}
 			}                                                       
 
+			source.Dispose();
 			return result;
 		}
 
@@ -136,6 +140,7 @@ namespace TortaTec.ManagedAddIns
 				}
 			}                                                       
 
+			source.Dispose();
 			return result;
 		}
 
@@ -169,8 +174,10 @@ namespace TortaTec.ManagedAddIns
 		public static Icon GetIconFromFile(string path)                            
 		{                                                                        
 			SHFILEINFO shinfo = new SHFILEINFO();                                
-			IconUtilities.SHGetFileInfo(path, IconUtilities.FILE_ATTRIBUTE_NORMAL, ref shinfo, Marshal.SizeOf(shinfo), IconUtilities.SHGFI_ICON | IconUtilities.SHGFI_SMALLICON | IconUtilities.SHGFI_USEFILEATTRIBUTES);     
-			return Icon.FromHandle(shinfo.hIcon);                                
+			IconUtilities.SHGetFileInfo(path, IconUtilities.FILE_ATTRIBUTE_NORMAL, ref shinfo, Marshal.SizeOf(shinfo), IconUtilities.SHGFI_ICON | IconUtilities.SHGFI_SMALLICON);     
+			Icon icon = (Icon) Icon.FromHandle(shinfo.hIcon).Clone();
+			IconUtilities.DestroyIcon(shinfo.hIcon);
+			return icon;
 		}                                          
 
 		public static stdole.StdPicture ImageToStdPicture(Image image)
@@ -227,7 +234,7 @@ namespace TortaTec.ManagedAddIns
 		public static object OleLoadPictureFile(string fileName)                   
 		{                                                                        
 			Object picture = null;                                   
-			OleLoadPictureFile(fileName, ref picture);
+			Marshal.ThrowExceptionForHR(OleLoadPictureFile(fileName, ref picture));
 			return picture;
 		}                                          
 		                                                                         
@@ -236,6 +243,7 @@ namespace TortaTec.ManagedAddIns
 			string fileName = System.IO.Path.GetTempFileName();                  
 			image.Save(fileName, System.Drawing.Imaging.ImageFormat.Bmp);        
 			stdole.IPictureDisp disp = (stdole.IPictureDisp) OleLoadPictureFile(fileName);     
+			File.Delete(fileName);
 			return disp;
 		} 
 
