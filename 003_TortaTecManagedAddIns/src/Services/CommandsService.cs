@@ -469,7 +469,7 @@ namespace TortaTec.ManagedAddIns.Services {
 					if (_target != null && _commandSection.method != null) {
 					Type type = _target.GetType();
 					MethodInfo meth = type.GetMethod(_commandSection.method);
-					if (meth != null) StatusOption = vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusLatched | vsCommandStatus.vsCommandStatusNinched;
+					if (meth != null) StatusOption = vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled;
 				}
 			}
 		}//End SectionCommandTarget

@@ -98,7 +98,7 @@ namespace TortaTec.ManagedAddIns.Services
 			Type serviceType;
 			try
 			{
-				serviceType = Type.GetType(typeAttribute.Value);
+				serviceType = Type.GetType(typeAttribute.Value, true);
 			}
 			catch (Exception error)
 			{
