@@ -38,7 +38,7 @@ namespace AlneRio.Services.Build
 			{
 				try
 				{
-					addBuildTask(taskItem.Description, taskItem.Line);
+					addBuildTask(taskItem.FileName, taskItem.Description, taskItem.Line);
 				}
 				catch (NotImplementedException)
 				{
@@ -50,7 +50,7 @@ namespace AlneRio.Services.Build
 
 		public void LogBuildTask(string text, BuildTask buildTask)
 		{
-			bool added = addBuildTask(buildTask.Description, buildTask.Line);
+			bool added = addBuildTask(buildTask.File, buildTask.Description, buildTask.Line);
 			if (added)
 			{
 				this.outputWindowPane.OutputTaskItemString(text, toTaskPriority(buildTask.Type),
@@ -84,9 +84,9 @@ namespace AlneRio.Services.Build
 		#endregion
 
 		// Returns false iff the build task has already been seen
-		private bool addBuildTask(string description, int line)
+		private bool addBuildTask(string file, string description, int line)
 		{
-			string key = line + "#" + description;
+			string key = file + "(" + line + ")#" + description;
 			if (uniqueTasks[key] != null)
 				return false;
 
