@@ -51,6 +51,8 @@ namespace AlneRio.Reflector
 					
 						r = oldBinder.GetReaderForFile(metadata, location, null, out reader);
 					}
+					else
+						throw;
 				}
 				
 				if (r == -2140340204)
@@ -151,6 +153,11 @@ namespace AlneRio.Reflector
 			char[] url = new char[capacity];
 		
 			document.GetURL(capacity, out length, url);
+			if (length > capacity)
+			{
+				url = new char[length];
+				document.GetURL(length, out length, url);
+			}
 			return new string(url, 0, (int) length - 1);
 		}
 

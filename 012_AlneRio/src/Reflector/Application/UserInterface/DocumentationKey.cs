@@ -618,9 +618,9 @@ namespace Reflector.Application.UserInterface
             ITypeDeclaration declaringTypeDeclaration = null;
             // nested type
             int nestedTypeIndex = resolutionScope.LastIndexOf('.');
-            if (nestedTypeIndex != -1)
+            if (resolutionScope.Length > 0)
             {
-                string nestedScope = resolutionScope.Substring(0, nestedTypeIndex);
+                string nestedScope = nestedTypeIndex != -1 ? resolutionScope.Substring(0, nestedTypeIndex) : string.Empty;
                 string nestedType = resolutionScope.Substring(nestedTypeIndex + 1);
                 declaringTypeDeclaration = ResolveType(module, nestedScope, nestedType);
                 if (declaringTypeDeclaration != null)
