@@ -49,8 +49,12 @@ namespace AlneRio.Tests.Reflector
 						lock (requested) requested.Add(url);
 						byte[] body = url.EndsWith("/Reflector.version")
 							? Encoding.ASCII.GetBytes("7.0.0.0\r\n7.0\r\nhttp://download.example/Reflector.zip?client={Client}&version={Version}\r\n")
-							: zip;
-						byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+							: url.EndsWith("/large") ? new byte[5000] : zip;
+						// "/missing" is not found; "/broken" sends a chunk that is not one
+						string status = url.EndsWith("/missing") ? "404 Not Found" : "200 OK";
+						string length = url.EndsWith("/broken") ? "Transfer-Encoding: chunked" : "Content-Length: " + body.Length;
+						if (url.EndsWith("/broken")) body = Encoding.ASCII.GetBytes("5\r\nbytes\r\nnot a chunk\r\n");
+						byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\n" + length + "\r\nConnection: close\r\n\r\n");
 						stream.Write(head, 0, head.Length);
 						stream.Write(body, 0, body.Length);
 					}
@@ -75,6 +79,39 @@ namespace AlneRio.Tests.Reflector
 			Assert.Equal("7.0.0.0", downloader.Version);
 			Assert.Equal(new string[] { "http://reflector.red-gate.com/Reflector.version", "http://download.example/Reflector.zip?client=AlneRio.Net&version=3.0" }, requested.ToArray());
 			Assert.Equal(zip, downloaded);
+		}
+
+		/// <summary>Runs a download on its own thread; false when it is still waiting after 20 s.</summary>
+		private bool downloadEnds(ThreadStart download)
+		{
+			Thread thread = new Thread(download) { IsBackground = true };
+			thread.Start();
+			return thread.Join(20000);
+		}
+
+		[Fact]
+		public void Download_AFailedResponseOrReadIsReportedAndReturnsNoData()
+		{
+			foreach (string url in new string[] { "http://download.example/missing", "http://download.example/broken" })
+			{
+				WebDownload download = new WebDownload();
+				Exception failure = null;
+				byte[] data = new byte[0];
+
+				Assert.True(downloadEnds(delegate { data = download.Download(url, null, delegate(Exception ex) { failure = ex; }); }), url);
+				Assert.True(failure != null, url);
+				Assert.Null(data);
+			}
+		}
+
+		[Fact]
+		public void CancelDownload_EndsTheDownloadWithNoData()
+		{
+			WebDownload download = new WebDownload();
+			byte[] data = new byte[0];
+
+			Assert.True(downloadEnds(delegate { data = download.Download("http://download.example/large", delegate { download.CancelDownload(); }, null); }));
+			Assert.Null(data);
 		}
 	}
 }

@@ -25,6 +25,8 @@ namespace AlneRio.Services.Reflector {
 		/// <summary>Length announced by the response; -1 while unknown.</summary>
 		public int dataLength = -1;
 		public int bytesProcessed;
+		/// <summary>Set when the response or a read failed; the download then returns no data.</summary>
+		public bool failed;
 
 		public Stream ResponseStream;
 		public byte[] BufferRead = new byte[BUFFER_SIZE];

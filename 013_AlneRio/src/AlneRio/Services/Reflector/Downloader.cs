@@ -45,7 +45,7 @@ namespace AlneRio.Services.Reflector {
 			if (downloadUrl != null && downloadUrl.Length > 0) {
 				webDownload = Utilities.CreateWebDownload();
 				byte[] data = webDownload.Download(downloadUrl, ProgressUpdated, DownloadFailed);
-				if (DownloadCompleted != null)
+				if (DownloadCompleted != null && data != null)
 					DownloadCompleted(data);
 			}
 		}
@@ -69,6 +69,7 @@ namespace AlneRio.Services.Reflector {
 						DownloadFailed(ex);
 						return;
 					}
+					throw;
 				}
 			}
 		}

@@ -48,6 +48,10 @@ namespace AlneRio.Services.Reflector {
 
             manualResetEvent.WaitOne();
 
+			if (isCancelled || info.failed) {
+				return null;
+			}
+
 			if (info.useFastBuffers) {
 				return info.dataBufferFast;
 			} else {
@@ -86,6 +90,8 @@ namespace AlneRio.Services.Reflector {
 			} catch (Exception ex) {
 				if (streamInfo != null && streamInfo.ExceptionCallback != null) {
 					streamInfo.ExceptionCallback(ex);
+					streamInfo.failed = true;
+					manualResetEvent.Set();
 				} else {
 					throw;
 				}
@@ -94,6 +100,8 @@ namespace AlneRio.Services.Reflector {
 
 		private void onReadCallBack(IAsyncResult asyncResult) {
 			if (isCancelled) {
+				((DownloadInfo) asyncResult.AsyncState).ResponseStream.Close();
+				manualResetEvent.Set();
 				return;
 			}
 			DownloadInfo streamInfo = (DownloadInfo) asyncResult.AsyncState;
@@ -130,6 +138,9 @@ namespace AlneRio.Services.Reflector {
 			} catch (Exception ex) {
 				if (streamInfo != null && streamInfo.ExceptionCallback != null) {
 					streamInfo.ExceptionCallback(ex);
+					streamInfo.ResponseStream.Close();
+					streamInfo.failed = true;
+					manualResetEvent.Set();
 				} else {
 					throw;
 				}
