@@ -86,6 +86,14 @@ namespace AlneRio.Tests.GoTo
 		}
 
 		[Fact]
+		public void GoToAssociatedCode_WithNoDocumentOpenIsUnavailable()
+		{
+			start("exec AlneRio.AlneRioAddIn.GoToAssociatedCode");
+
+			Assert.Contains("GoToAssociatedCode' is not available", output.ToString());
+		}
+
+		[Fact]
 		public void GoToAssociatedCode_PrefersTheTestInTheSameFolder()
 		{
 			addClass("Calculator/Shapes/Circle.cs", "Circle");

@@ -243,7 +243,10 @@ namespace AlneRio.Services.Commands
 
         public void QueryStatus(string CmdName, EnvDTE.vsCommandStatusTextWanted NeededText, ref EnvDTE.vsCommandStatus StatusOption, ref object CommandText)
         {
-            StatusOption = vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled;
+            DTE dte = (DTE)GetService(typeof(DTE));
+            StatusOption = dte.ActiveDocument != null
+                ? vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled
+                : vsCommandStatus.vsCommandStatusSupported;
         }
 
         private class SearchVisitor
@@ -302,7 +305,7 @@ namespace AlneRio.Services.Commands
             {
                 string name = Path.GetFileNameWithoutExtension(projectItem.Name);
                 foreach (string testName in names)
-                    if (name == testName)
+                    if (name.ToLower(CultureInfo.InvariantCulture).Equals(testName.ToLower(CultureInfo.InvariantCulture)))
                     {
                         foundProjectItemList.Add(projectItem);
                         break;
