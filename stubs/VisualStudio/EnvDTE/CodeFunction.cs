@@ -11,5 +11,6 @@ namespace EnvDTE
 		vsCMFunction FunctionKind { get; }
 		bool IsShared { get; }
 		CodeElements Parameters { get; }
+		CodeTypeRef Type { get; }
 	}
 }

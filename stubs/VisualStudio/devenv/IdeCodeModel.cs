@@ -337,7 +337,7 @@ namespace DevEnv
 
 		public override vsCMElement Kind { get { return vsCMElement.vsCMElementFunction; } }
 
-		/// <summary>The method's name (with the interface of an explicit implementation, "IFoo.M"); a constructor's is its class's.</summary>
+		/// <summary>The method's name (with the interface of an explicit implementation, "IFoo.M"; a conversion operator's "implicit operator int"); a constructor's is its class's.</summary>
 		public override string Name
 		{
 			get
@@ -345,7 +345,7 @@ namespace DevEnv
 				MethodDeclarationSyntax method = node as MethodDeclarationSyntax;
 				if (method != null) return (method.ExplicitInterfaceSpecifier != null ? method.ExplicitInterfaceSpecifier.Name + "." : "") + method.Identifier.ValueText;
 				if (node is OperatorDeclarationSyntax) return "operator " + ((OperatorDeclarationSyntax) node).OperatorToken.Text;
-				if (node is ConversionOperatorDeclarationSyntax) return "operator " + ((ConversionOperatorDeclarationSyntax) node).Type;
+				if (node is ConversionOperatorDeclarationSyntax) return ((ConversionOperatorDeclarationSyntax) node).ImplicitOrExplicitKeyword.Text + " operator " + ((ConversionOperatorDeclarationSyntax) node).Type;
 				return ((IdeCodeElement) Parent).Name;
 			}
 		}
@@ -373,6 +373,7 @@ namespace DevEnv
 		}
 
 		public bool IsShared { get { return ((BaseMethodDeclarationSyntax) node).Modifiers.Any(SyntaxKind.StaticKeyword); } }
+		public CodeTypeRef Type { get { return new IdeCodeTypeRef(((IMethodSymbol) Symbol).ReturnType); } }
 
 		public CodeElements Parameters
 		{

@@ -158,6 +158,10 @@ namespace AlneRio.Services {
    return previous;
   }
   private static string getNamespaceFromCref(string cref) {
+   if (cref.StartsWith("N:")) {
+    //a folder's target is its namespace already
+    return cref.Substring(2);
+   }
    int dotIndex = cref.LastIndexOf('.');
    if (dotIndex == -1) {
     //global namespace

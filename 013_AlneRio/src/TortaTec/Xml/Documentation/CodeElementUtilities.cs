@@ -149,7 +149,7 @@ namespace TortaTec.Xml.Documentation
 
             foreach (CodeInterface codeInterface in visitor.CodeInterfaces)
             {
-                if (interfaceBareName != codeInterface.Name)
+                if (interfaceBareName != codeInterface.Name && interfaceBareName != codeInterface.FullName)
                     continue;
 
                 if (codeInterface.Language == EnvDteLanguage.CPlusPlus)
@@ -300,6 +300,12 @@ namespace TortaTec.Xml.Documentation
                     if (name.StartsWith("implicit"))
                         return "op_Implicit";
 
+                    if (name.EndsWith("true"))
+                        return "op_True";
+
+                    if (name.EndsWith("false"))
+                        return "op_False";
+
                     throw new ApplicationException("Unknown Unary operator '" + name + "'");
 
                 case 2: // binary
@@ -340,7 +346,7 @@ namespace TortaTec.Xml.Documentation
                     if (opName.EndsWith("^="))
                         return "op_ExclusiveOrAssignment";
                     if (opName.EndsWith("%="))
-                        return "op_ModulousAssignment";
+                        return "op_ModulusAssignment";
                     if (opName.EndsWith("+="))
                         return "op_AdditionAssignment";
                     if (opName.EndsWith("&="))
@@ -497,6 +503,10 @@ namespace TortaTec.Xml.Documentation
                 fullFunctionName += "``" + genericParameterAliases.GenericParameterCount;
 
             string parameters = getParameters(codeFunction, genericParameterAliases);
+
+            // A conversion operator is told apart by its return type: 'op_Implicit(A)~B'.
+            if (isConversionOperatorSpecialName(fullFunctionName))
+                parameters += "~" + getFullName(codeFunction.Type, codeFunction.Language, genericParameterAliases);
 
             return fullFunctionName + parameters;
         }
@@ -765,7 +775,7 @@ namespace TortaTec.Xml.Documentation
                     return false;
 
                 case EnvDteLanguage.CSharp:
-                    if (Regex.Match(paramText, @"\s*(ref|out)\s+").Success)
+                    if (Regex.Match(paramText, @"\s*\b(ref|out)\s+").Success)
                         return true;
                     return false;
             }
@@ -854,7 +864,7 @@ namespace TortaTec.Xml.Documentation
                     if (element != null)
                         projects.Add(project);
                 }
-                catch (COMException ex)
+                catch (Exception ex)
                 {
                     Trace.WriteLine(ex);
                 }
@@ -1053,9 +1063,9 @@ namespace TortaTec.Xml.Documentation
                     codeElements = codeNamespace.Members;
                 else
                 {
-                    CodeClass codeClass = codeElement as CodeClass;
-                    if (codeClass != null)
-                        codeElements = codeClass.Members;
+                    CodeType codeType = codeElement as CodeType;
+                    if (codeType != null)
+                        codeElements = codeType.Members;
                     else
                         codeElements = null;
                 }
@@ -1191,7 +1201,7 @@ namespace TortaTec.Xml.Documentation
 
                 string result = "";
 
-                MatchCollection matches = Regex.Matches(param, @"([A-Za-z_.]*)([^A-Za-z_.]*)");
+                MatchCollection matches = Regex.Matches(param, @"([A-Za-z0-9_.]*)([^A-Za-z0-9_.]*)");
 
                 foreach (Match m in matches)
                 {
