@@ -116,7 +116,11 @@ namespace AlneRio.Services.Reflector
 					// A fresh instance already got these files in the [AssemblyManager] section of
 					// the configuration named on its command line. Clearing them keeps
 					// openInExistingWindow from loading them a second time, and only the cref
-					// selection still runs.
+					// selection still runs. Their write times are recorded so that a rebuilt file
+					// sent later is unloaded first.
+					if (assemblyFiles != null)
+						foreach (string f in assemblyFiles)
+							reflectedFiles[f] = File.GetLastWriteTime(f);
 					assemblyFiles = null;
 				}
 			
