@@ -26,7 +26,9 @@ public class ProjectUtilities {
 		Guid iid = Guid.Parse("00000000-0000-0000-C000-000000000046");
 		IntPtr ppvObject; // receives an IUnknown pointer pointing to the interface described by riid
 		serviceProvider.QueryService(ref sid, ref iid, out ppvObject);
-		return Marshal.GetObjectForIUnknown(ppvObject);
+		object service = Marshal.GetObjectForIUnknown(ppvObject);
+		Marshal.Release(ppvObject);
+		return service;
 	}
 	Microsoft.VisualStudio.OLE.Interop.IServiceProvider serviceProvider;
 	IVsSolution solution;

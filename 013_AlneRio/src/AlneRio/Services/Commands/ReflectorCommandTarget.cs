@@ -189,6 +189,7 @@ namespace AlneRio.Services.Commands
             dte.ExecuteCommand("Edit.Copy", "");
             IDataObject data = System.Windows.Forms.Clipboard.GetDataObject();
             string text = (string)data.GetData(typeof(string));
+            if (text == null) return null;
             StringReader reader = new StringReader(text);
             while (true)
             {

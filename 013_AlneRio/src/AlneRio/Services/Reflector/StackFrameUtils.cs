@@ -41,6 +41,7 @@ namespace AlneRio.Services.Reflector {
 			}
 			finally {
 				AppDomain.Unload(sandbox);
+				Marshal.Release(stackFrameIPtr);
 			}
 		}
 

@@ -11,8 +11,12 @@ namespace AlneRio.Services.Reflector {
 			byte[] buffer = new byte[size];
 			using (Stream stream = zipFile.GetInputStream(zipEntry)) {
 				int n = 0;
-				while (n < size)
-					n += stream.Read(buffer, n, size - n);
+				while (n < size) {
+					int read = stream.Read(buffer, n, size - n);
+					if (read == 0)
+						throw new EndOfStreamException(zipEntry.Name);
+					n += read;
+				}
 			}
 			using (Stream stream = File.Create(file)) {
 				stream.Write(buffer, 0, size);
@@ -28,8 +32,12 @@ namespace AlneRio.Services.Reflector {
 					byte[] buffer = new byte[size];
 					using (Stream stream = zipFile.GetInputStream(zipEntry)) {
 						int n = 0;
-						while (n < size)
-							n += stream.Read(buffer, n, size - n);
+						while (n < size) {
+							int read = stream.Read(buffer, n, size - n);
+							if (read == 0)
+								throw new EndOfStreamException(zipEntry.Name);
+							n += read;
+						}
 					}
 					string outfile = GetOutputPath(dir, zipEntry.Name);
 					string outdir = Path.GetDirectoryName(outfile);
