@@ -139,6 +139,21 @@ namespace AlneRio.Tests.Coverage
 		}
 
 		[Fact]
+		public void TeamCoverageVerifiesStrongNamesAgainWhenTheRunThrows()
+		{
+			registerStandIns();
+			Directory.CreateDirectory(testDir);
+			foreach (string file in Directory.GetFiles(AdHocExampleDir, "AdHocExample.*"))
+				File.Copy(file, Path.Combine(testDir, Path.GetFileName(file)));
+			ITestRunner runner = (ITestRunner)site("TeamCoverage", "Enterprise");
+			addIn.Services.Remove(typeof(TypeMockService));
+
+			Assert.ThrowsAny<Exception>(() => runner.Run(recorder, recorder, Path.Combine(testDir, "AdHocExample.dll"), "M:AdHocExample.Examples.Passes"));
+			Assert.Contains("Verification entry added for assembly '*'", string.Join("\n", recorder.Lines));
+			Assert.DoesNotContain("*", File.ReadAllLines(Path.Combine(Stubs, "SDK", "bin", "sn.skip")));
+		}
+
+		[Fact]
 		public void PerformanceSetsTheProfilerOfTheVisualStudioVersion()
 		{
 			StringDictionary variables = new StringDictionary();

@@ -114,11 +114,12 @@ namespace AlneRio.TestRunner.Coverage {
 			string sn = Path.Combine(sdkBinDir, "sn.exe");
 			executeOutOfProc(traceListener, sn, new string [] { "-Vr", "*" }, true);
 
-			TestRunResult result = runOutOfProc (testListener, traceListener, assemblyPath, testPath);
-
-			executeOutOfProc(traceListener, sn, new string [] { "-Vu", "*" }, true);
-
-			return result;
+			try {
+				return runOutOfProc (testListener, traceListener, assemblyPath, testPath);
+			}
+			finally {
+				executeOutOfProc(traceListener, sn, new string [] { "-Vu", "*" }, true);
+			}
 		}
 
 		private TestRunResult runOutOfProc(ITestListener testListener, ITraceListener traceListener, 
