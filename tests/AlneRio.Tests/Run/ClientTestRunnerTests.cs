@@ -1,6 +1,9 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Runtime.Remoting.Channels;
 using System.Threading;
 using System.Xml;
 using AlneRio.Configuration;
@@ -137,6 +140,30 @@ namespace AlneRio.Tests.Run
 			finally
 			{
 				Registry.CurrentUser.DeleteSubKeyTree(key);
+			}
+		}
+
+		[Theory]
+		[InlineData("GetFullTcpChannel")]
+		[InlineData("GetFullHttpChannel")]
+		public void TheRemotingChannelsListenOnTheLoopbackAddressOnly(string channelMethod)
+		{
+			Type channelUtils = typeof(ClientTestRunner).Assembly.GetType("TortaTec.Remoting.ChannelUtils", true);
+			IDictionary properties = new Hashtable { { "name", "" }, { "port", 0 } };
+			IChannelReceiver channel = (IChannelReceiver)channelUtils.GetMethod(channelMethod, new[] { typeof(IDictionary) }).Invoke(null, new object[] { properties });
+			try
+			{
+				// The kernel's table of listening sockets: the channel's port is bound to 127.0.0.1 alone.
+				int port = new Uri(channel.GetUrlsForUri("AlneRio.Tests")[0]).Port;
+				string[] listening = new[] { "/proc/net/tcp", "/proc/net/tcp6" }.Where(File.Exists).SelectMany(File.ReadAllLines)
+					.Select(line => line.Split((char[]) null, StringSplitOptions.RemoveEmptyEntries))
+					.Where(fields => fields[1].EndsWith(":" + port.ToString("X4")) && fields[3] == "0A")
+					.Select(fields => fields[1]).ToArray();
+				Assert.Equal(new[] { "0100007F:" + port.ToString("X4") }, listening);
+			}
+			finally
+			{
+				channel.StopListening(null);
 			}
 		}
 	}

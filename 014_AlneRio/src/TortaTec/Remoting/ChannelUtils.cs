@@ -16,9 +16,10 @@ namespace TortaTec.Remoting {
 		}
 
 		/// <summary>
-		/// Gets a full-level TCP channel with the specified properties.
+		/// Gets a full-level TCP channel with the specified properties, listening on the loopback address only.
 		/// </summary>
 		public static TcpChannel GetFullTcpChannel(IDictionary properties) {
+			properties["bindTo"] = "127.0.0.1";
 
 			// Build a binary client sink provider
 			IClientChannelSinkProvider clientSinkProvider = new BinaryClientFormatterSinkProvider();
@@ -43,9 +44,10 @@ namespace TortaTec.Remoting {
 		}
 
 		/// <summary>
-		/// Gets a full-level HTTP channel with the specified properties.
+		/// Gets a full-level HTTP channel with the specified properties, listening on the loopback address only.
 		/// </summary>
 		public static HttpChannel GetFullHttpChannel(IDictionary properties) {
+			properties["bindTo"] = "127.0.0.1";
 			// Build a soap client sink provider
 			IClientChannelSinkProvider clientSinkProvider = new SoapClientFormatterSinkProvider();
 			
