@@ -106,5 +106,16 @@ namespace AlneRio.Tests.DevEnv
 
 			Assert.Equal(cref, Assert.Single(findTargets()).Cref);
 		}
+
+		[Fact]
+		public void APropertyThatIsNotAStringReadsAsNull()
+		{
+			shell.Execute("select Calculator");
+			Properties properties = Assert.Single(findTargets()).Project.ConfigurationManager.ActiveConfiguration.Properties;
+			System.Reflection.MethodInfo getPropertyString = typeof(TestTarget).Assembly.GetType("TortaTec.EnvDte.PropertyUtils", true).GetMethod("GetPropertyString");
+
+			Assert.NotNull(getPropertyString.Invoke(null, new object[] { properties, "OutputPath" }));
+			Assert.Null(getPropertyString.Invoke(null, new object[] { properties, "EnableUnmanagedDebugging" }));
+		}
 	}
 }

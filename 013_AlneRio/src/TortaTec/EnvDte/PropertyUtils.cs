@@ -11,7 +11,7 @@ class PropertyUtils {
 	public static string GetPropertyString(Properties properties, string name) {
 		Property property = GetProperty(properties, name);
 		if(property == null) return null;
-		return (string)property.Value;
+		return property.Value as string;
 	}
 
 	public static Property GetProperty(Properties properties, string name) {

@@ -17,7 +17,7 @@ namespace TortaTec.EnvDte
 			Property property = GetProperty(properties, name);
 			if (property == null)
 				return null;
-			return (string) property.Value;
+			return property.Value as string;
 		}
 
 		/// <summary>
