@@ -113,7 +113,8 @@ namespace AlneRio.TestRunner {
 				this._environmentVariables = new StringDictionary();
 				string values = environmentVariablesAttribute.Value;
 				foreach( string value in values.Split( ';' ) ) {
-					string[] pair = value.Split( '=' );
+					string[] pair = value.Split( new char[] { '=' }, 2 );
+					if( pair.Length < 2 ) continue;
 					string name = pair[0];
 					string v = pair[1];
 					_environmentVariables[ name ] = v;

@@ -14,6 +14,7 @@ namespace AlneRio.TestRunner {
 				Type t = typeof(RemoteDTEInitializer);
 				remoteDTEInit = (RemoteDTEInitializer) domain.CreateInstanceFromAndUnwrap(t.Assembly.CodeBase, t.FullName);
 				remoteDTEInit.SetUp(pUnk);
+				Marshal.Release(pUnk);
 			}
 		}
 

@@ -83,8 +83,8 @@ namespace AlneRio.TestRunner
 			try {
 				EnvDTE.Property debuggerTypeProperty = project.ConfigurationManager.ActiveConfiguration.Properties.Item("DebuggerType");
 				switch ((DebuggerType) debuggerTypeProperty.Value) {
-					case DebuggerType.NativeOnly:
 					case DebuggerType.ManagedOnly:
+					case DebuggerType.Mixed:
 						break;
 					default:
 						traceListener.WriteLine("Try using a 'Debugger Type' of 'Managed Only' or 'Mixed Only'", "INFO");

@@ -22,33 +22,35 @@ namespace AlneRio.TestRunner.Coverage {
 
 		public Version Version {
 			get {
-				RegistryKey ncoverexplorerKey = findNCoverExplorerKey();
-				if (ncoverexplorerKey==null) {
-					Trace.WriteLine("Couldn't find NCoverExplorer registry key.");
-					return null;
+				using (RegistryKey ncoverexplorerKey = findNCoverExplorerKey()) {
+					if (ncoverexplorerKey==null) {
+						Trace.WriteLine("Couldn't find NCoverExplorer registry key.");
+						return null;
+					}
+					string version = (string) ncoverexplorerKey.GetValue("CurrentVersion");
+					if (version==null) {
+						Trace.WriteLine("Couldn't find '" + ncoverexplorerKey.Name + "|CurrentVersion'");
+						return null;
+					}
+					return new Version(version);
 				}
-				string version = (string) ncoverexplorerKey.GetValue("CurrentVersion");
-				if (version==null) {
-					Trace.WriteLine("Couldn't find '" + ncoverexplorerKey.Name + "|CurrentVersion'");
-					return null;
-				}
-				return new Version(version);
 			}
 		}
 
 		public string Application {
 			get {
-				RegistryKey ncoverexplorerKey = findNCoverExplorerKey();
-				if (ncoverexplorerKey==null) {
-					Trace.WriteLine("Couldn't find NCoverExplorer registry key.");
-					return null;
+				using (RegistryKey ncoverexplorerKey = findNCoverExplorerKey()) {
+					if (ncoverexplorerKey==null) {
+						Trace.WriteLine("Couldn't find NCoverExplorer registry key.");
+						return null;
+					}
+					string application = (string) ncoverexplorerKey.GetValue("Application");
+					if (application==null) {
+						Trace.WriteLine("Couldn't find '" + ncoverexplorerKey.Name + "|Application'");
+						return null;
+					}
+					return application;
 				}
-				string application = (string) ncoverexplorerKey.GetValue("Application");
-				if (application==null) {
-					Trace.WriteLine("Couldn't find '" + ncoverexplorerKey.Name + "|Application'");
-					return null;
-				}
-				return application;
 			}
 		}
 

@@ -243,8 +243,10 @@ namespace AlneRio.TestRunner.Coverage {
                 }
                 catch (Exception e) {
                     Trace.WriteLine(e);
+                    return null;
                 }
                 finally {
+                    if (testRunnerProcess != null) testRunnerProcess.Dispose();
                     testRunnerProcess = null;
                 }
                 TestRunResult testRunResult = new TestRunResult();

@@ -155,8 +155,10 @@ namespace AlneRio.TestRunner.Coverage {
 				}
 				catch (Exception exception) {
 					System.Diagnostics.Debug.WriteLine (exception);
+					return null;
 				}
 				finally {
+					if (testRunnerProcess != null) testRunnerProcess.Dispose();
 					testRunnerProcess = null;
 				}
 
@@ -250,15 +252,15 @@ namespace AlneRio.TestRunner.Coverage {
 			if (showOutput) psi.RedirectStandardOutput = true;
 			psi.UseShellExecute = false;
 			psi.CreateNoWindow = true;    
-			Process process = Process.Start(psi);
+			using (Process process = Process.Start(psi)) {
+				if (showOutput) {
+					string stdOut = process.StandardOutput.ReadToEnd();
+					if (traceListener != null) traceListener.WriteLine(stdOut);
+				}
 
-			if (showOutput) {
-				string stdOut = process.StandardOutput.ReadToEnd();
-				if (traceListener != null) traceListener.WriteLine(stdOut);
+				process.WaitForExit();
+				return process.ExitCode;
 			}
-
-			process.WaitForExit();
-			return process.ExitCode;
 		}
 
 		private static string flattenArgs(string [] args) {
