@@ -1,5 +1,5 @@
 // The registry entries that an installer of AlneRio.NET writes for the product's own test runners that no framework
-// assembly carries: 008's MSTest runner (MSTest ships no .tdnet), the ad-hoc runner (002's AdHocTestRunner, resident,
+// assembly carries: the MSTest runner (MSTest ships no .tdnet), the ad-hoc runner (AlneRio.AdHoc's AdHocTestRunner, resident,
 // for every assembly, tried after the framework runners), and the known framework the ad-hoc runner warns about. (The
 // custom runner needs no entry: the AlneRio.Framework.dll.tdnet beside AlneRio.Framework.dll registers it during a run.)
 // Run from the folder that holds bin/, after building:  csharp setup/register-runners.csx
@@ -14,7 +14,7 @@ using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\TortaTec\A
 	key.SetValue("TypeName_Resident", "AlneRio.AdHoc.TestRunner.AdHocTestRunner");
 	key.SetValue("TargetFrameworkAssemblyName", "*");
 }
-// 008's MSTest runner (TipUnitTestRunner: the engine is Visual Studio 2010's, MSTest 10.0) for every assembly that
+// AlneRio.MSTestRunner's MSTest runner (TipUnitTestRunner: the engine is Visual Studio 2010's, MSTest 10.0) for every assembly that
 // references or sits beside MSTest's attributes assembly, tried before the ad-hoc runner.
 using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\TortaTec\AlneRio.NET\TestRunners\AlneRio MSTest")) {
 	key.SetValue(null, "50");

@@ -13,7 +13,7 @@ namespace AlneRio.Tests.Build
 {
 	/// <summary>
 	/// Run Test(s) through the MSBuild path: the add-in loaded in the stand-in IDE as Visual Studio 2005, whose Client
-	/// runner's configuration names a targets file, builds the classic project tests/MSBuildExample with 005's
+	/// runner's configuration names a targets file, builds the classic project tests/MSBuildExample with AlneRio.Services.2.0's
 	/// MSBuildSolutionBuilder (Mono's Microsoft.Build.Engine) on a copy, then runs the built assembly.
 	/// </summary>
 	public class MSBuildRunTests : IDisposable

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace AlneRio.Tests.MSTest
 {
-	// Which tests 008's runner picks: by namespace, type, method, and the categories the options put in the AppDomain.
+	// Which tests the MSTest runner picks: by namespace, type, method, and the categories the options put in the AppDomain.
 	[Collection("MSTest")]
 	public class FilterTests
 	{

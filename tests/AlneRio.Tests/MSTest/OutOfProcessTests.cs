@@ -17,7 +17,7 @@ using Xunit;
 namespace AlneRio.Tests.MSTest
 {
 	/// <summary>
-	/// Run Test(s) on MSTest tests out of process: ClientTestRunner as TestRunnersService creates it, with 008's runner
+	/// Run Test(s) on MSTest tests out of process: ClientTestRunner as TestRunnersService creates it, with AlneRio.MSTestRunner's runner
 	/// registered for Microsoft.VisualStudio.QualityTools.UnitTestFramework as setup/register-runners.csx writes it, and
 	/// the General options' categories in the registry as the options page stores them.
 	/// </summary>

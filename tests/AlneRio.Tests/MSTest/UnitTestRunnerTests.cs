@@ -7,7 +7,7 @@ using Xunit;
 
 namespace AlneRio.Tests.MSTest
 {
-	// 008's runners on tests written with MSTest's attributes (tests/MSTestExample), run through MSTest's engine.
+	// AlneRio.MSTestRunner's runners on tests written with MSTest's attributes (tests/MSTestExample), run through MSTest's engine.
 	[Collection("MSTest")]
 	public class UnitTestRunnerTests
 	{

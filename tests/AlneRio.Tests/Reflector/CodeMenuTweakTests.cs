@@ -7,7 +7,7 @@ using Xunit;
 
 namespace AlneRio.Tests.Reflector
 {
-	/// <summary>012's CodeMenuTweak started from its .AddIn in the stand-in IDE, with Reflector Pro's add-in registered as the options page does.</summary>
+	/// <summary>AlneRio.Reflector's CodeMenuTweak started from its .AddIn in the stand-in IDE, with Reflector Pro's add-in registered as the options page does.</summary>
 	public class CodeMenuTweakTests
 	{
 		static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;

@@ -8,7 +8,7 @@ using Xunit;
 namespace AlneRio.Tests.Reflector
 {
 	/// <summary>
-	/// 012's DocumentationKey (internal, reached by reflection): a cref resolved in Reflector's code model (here the
+	/// AlneRio.Reflector's DocumentationKey (internal, reached by reflection): a cref resolved in Reflector's code model (here the
 	/// stand-in's, over this assembly) and the cref of that declaration, which Go To Source Code sends to Visual Studio.
 	/// </summary>
 	public class DocumentationKeyTests

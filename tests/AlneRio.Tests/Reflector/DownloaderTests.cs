@@ -11,7 +11,7 @@ using Xunit;
 namespace AlneRio.Tests.Reflector
 {
 	/// <summary>
-	/// 013's Downloader and WebDownload getting Reflector: the version file, then the file it names. The machine's
+	/// The add-in's Downloader and WebDownload getting Reflector: the version file, then the file it names. The machine's
 	/// proxy setting points at a server on the loopback address, which answers instead of the Internet.
 	/// </summary>
 	public class DownloaderTests : IDisposable

@@ -13,7 +13,7 @@ namespace AlneRio.Tests.Reflector
 	/// <summary>
 	/// The Reflector command in the stand-in IDE on the README's example solution: ReflectorService finds Reflector.exe
 	/// (the stand-in, copied to a folder of its own and registered in the options), writes its Reflector.cfg and starts
-	/// it; and 012's Go To Source Code coming back into the IDE through the add-in's GoToCref command.
+	/// it; and AlneRio.Reflector's Go To Source Code coming back into the IDE through the add-in's GoToCref command.
 	/// </summary>
 	public class ReflectorCommandTests : IDisposable
 	{
@@ -88,7 +88,7 @@ namespace AlneRio.Tests.Reflector
 
 		/// <summary>
 		/// What follows on Windows, where ReflectorService gets the window: Reflector, started with the configuration the
-		/// code wrote, loads 012's package (its buttons on the browser's menus) and selects what RemoteController sends.
+		/// code wrote, loads AlneRio.Reflector's package (its buttons on the browser's menus) and selects what RemoteController sends.
 		/// </summary>
 		[Fact]
 		public void StartedReflector_LoadsThePackageAndSelectsTheCrefSentToItsWindow()

@@ -57,7 +57,7 @@ namespace AlneRio.Tests.Run
 			}
 		}
 
-		/// <summary>Registers 008's TipUnitTestRunner under the key for assemblies that use MSTest's attributes, as the
+		/// <summary>Registers AlneRio.MSTestRunner's TipUnitTestRunner under the key for assemblies that use MSTest's attributes, as the
 		/// README's setup script does.</summary>
 		public static void RegisterMSTestRunner(string key)
 		{

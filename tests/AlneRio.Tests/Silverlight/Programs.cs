@@ -7,7 +7,7 @@ using System.Threading;
 namespace AlneRio.Tests.Silverlight
 {
 	/// <summary>
-	/// Starts 001's and 007's programs as a user does, with the machine registry of Mono (MONO_REGISTRY_PATH) in a
+	/// Starts SilverlightExecute's and SilverlightExecute.TestRunner's programs as a user does, with the machine registry of Mono (MONO_REGISTRY_PATH) in a
 	/// folder of the test's own, holding the Silverlight plug-in's registration or not.
 	/// </summary>
 	internal static class Programs
