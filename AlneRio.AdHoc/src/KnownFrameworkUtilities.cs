@@ -21,22 +21,22 @@ namespace AlneRio.AdHoc
 		/// Returns the known framework for the given <see cref="MemberInfo" />, or
 		/// null if the <see cref="MemberInfo" /> doesn't reference a known framework.
 		/// </summary>
-		/// <param name="method">The <see cref="MemberInfo" /> to check.</param>
-		public static KnownFramework FindKnownFramework(MemberInfo method)
+		/// <param name="member">The <see cref="MemberInfo" /> to check.</param>
+		public static KnownFramework FindKnownFramework(MemberInfo member)
 		{
 			KnownFramework[] knownFrameworks = GetKnownFrameworks(KnownFrameworksKey);
-			return FindKnownFramework(method, knownFrameworks);
+			return FindKnownFramework(member, knownFrameworks);
 		}
 
 		/// <summary>
 		/// Returns the known framework for the given <see cref="MemberInfo" />, or
 		/// null if the <see cref="MemberInfo" /> doesn't reference a known framework.
 		/// </summary>
-		/// <param name="method">The <see cref="MemberInfo" /> to check.</param>
+		/// <param name="member">The <see cref="MemberInfo" /> to check.</param>
 		/// <param name="knownFrameworks">The known frameworks.</param>
-		public static KnownFramework FindKnownFramework(MemberInfo method, KnownFramework[] knownFrameworks)
+		public static KnownFramework FindKnownFramework(MemberInfo member, KnownFramework[] knownFrameworks)
 		{
-			object[] attributes = method.GetCustomAttributes(false);
+			object[] attributes = member.GetCustomAttributes(false);
 
 			foreach (object attribute in attributes)
 			{
