@@ -30,13 +30,13 @@ namespace AlneRio.Services.Build
 			if (!match.Success)
 				return null;
 
-			string project = match.Groups["file"].Value;
+			string file = match.Groups["file"].Value;
 			int line = int.Parse(match.Groups["line"].Value);
 			int column = int.Parse(match.Groups["column"].Value);
 			string type = match.Groups["type"].Value;
 			string code = match.Groups["code"].Value;
 			string description = match.Groups["description"].Value;
-			return new BuildTask(project, line, column, type, code, description);
+			return new BuildTask(file, line, column, type, code, description);
 		}
 
 		public BuildTask(
