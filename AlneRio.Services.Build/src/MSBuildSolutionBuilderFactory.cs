@@ -12,14 +12,14 @@ namespace AlneRio.Services.Build
 		{
 			// Determine MSBuild verbosity
 			EnvDTE.Properties properties =
-				(EnvDTE.Properties)dte.get_Properties("Environment", "ProjectsAndSolution");
+				dte.get_Properties("Environment", "ProjectsAndSolution");
 			EnvDTE.Property buildVerbosityInfo = properties.Item("MSBuildOutputVerbosity");
 			Microsoft.Build.Framework.LoggerVerbosity verbosity =
 				(Microsoft.Build.Framework.LoggerVerbosity) buildVerbosityInfo.Value;
 
 			// Determine solution path
-			Solution solution = (Solution)dte.Solution;				
-			string solutionFileName = ((_Solution) solution).FileName;
+			Solution solution = dte.Solution;				
+			string solutionFileName = solution.FileName;
 			
 			IHostFeedback hostFeedback = new HostFeedback(outputWindowPane, taskItems);
 			return new MSBuildSolutionBuilder(hostFeedback, verbosity, solutionFileName);
