@@ -41,8 +41,8 @@ namespace AlneRio.UnitTesting.Frameworks.VSTT
 			// carry the attribute, the last one assigned wins.
 			foreach(MethodInfo method in fixtureType.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.Static | BindingFlags.Public))
 			{
-				object[] classInitializeAttributes = CompatibleAttributeUtilities.GetCustomAttributes(method, typeof(ClassInitializeAttribute), false);
-				foreach(ClassInitializeAttribute classInitializeAttribute in classInitializeAttributes)
+				object[] attributes = CompatibleAttributeUtilities.GetCustomAttributes(method, typeof(ClassInitializeAttribute), false);
+				foreach(ClassInitializeAttribute classInitializeAttribute in attributes)
 				{
 					ITestCase[] testCases = classInitializeAttribute.CreateTests(this, method);
 
@@ -52,8 +52,8 @@ namespace AlneRio.UnitTesting.Frameworks.VSTT
 					}
 				}
 
-				classInitializeAttributes = CompatibleAttributeUtilities.GetCustomAttributes(method, typeof(ClassCleanupAttribute), false);
-				foreach(ClassCleanupAttribute classCleanupAttribute in classInitializeAttributes)
+				attributes = CompatibleAttributeUtilities.GetCustomAttributes(method, typeof(ClassCleanupAttribute), false);
+				foreach(ClassCleanupAttribute classCleanupAttribute in attributes)
 				{
 					ITestCase[] testCases = classCleanupAttribute.CreateTests(this, method);
 
