@@ -112,12 +112,12 @@ namespace AlneRio.TestRunner {
 			if( environmentVariablesAttribute != null ) {
 				this._environmentVariables = new StringDictionary();
 				string values = environmentVariablesAttribute.Value;
-				foreach( string value in values.Split( ';' ) ) {
-					string[] pair = value.Split( new char[] { '=' }, 2 );
+				foreach( string entry in values.Split( ';' ) ) {
+					string[] pair = entry.Split( new char[] { '=' }, 2 );
 					if( pair.Length < 2 ) continue;
 					string name = pair[0];
-					string v = pair[1];
-					_environmentVariables[ name ] = v;
+					string value = pair[1];
+					_environmentVariables[ name ] = value;
 				}
 			}
 
@@ -192,8 +192,8 @@ namespace AlneRio.TestRunner {
 
 		static StringDictionary combineEnvironmentVariables( StringDictionary newEnvironmentVariables ) {
 			StringDictionary environmentVariables = new StringDictionary();
-			foreach( DictionaryEntry var in Environment.GetEnvironmentVariables() )
-				environmentVariables[ (string) var.Key ] = (string) var.Value;
+			foreach( DictionaryEntry variable in Environment.GetEnvironmentVariables() )
+				environmentVariables[ (string) variable.Key ] = (string) variable.Value;
 
 			if( newEnvironmentVariables != null ) {
 				foreach( DictionaryEntry entry in newEnvironmentVariables )

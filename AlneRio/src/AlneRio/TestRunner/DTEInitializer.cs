@@ -11,8 +11,8 @@ namespace AlneRio.TestRunner {
 			object comObject = tryGetDTE(serviceProvider);
 			if (comObject != null) {
 				IntPtr pUnk = Marshal.GetIUnknownForObject(comObject);
-				Type t = typeof(RemoteDTEInitializer);
-				remoteDTEInit = (RemoteDTEInitializer) domain.CreateInstanceFromAndUnwrap(t.Assembly.CodeBase, t.FullName);
+				Type remoteType = typeof(RemoteDTEInitializer);
+				remoteDTEInit = (RemoteDTEInitializer) domain.CreateInstanceFromAndUnwrap(remoteType.Assembly.CodeBase, remoteType.FullName);
 				remoteDTEInit.SetUp(pUnk);
 				Marshal.Release(pUnk);
 			}

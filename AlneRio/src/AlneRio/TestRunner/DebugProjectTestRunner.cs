@@ -22,8 +22,8 @@ namespace AlneRio.TestRunner
 		private EnvDTE.Project currentProject;
 
 		public object Create(object parent, object configContext, XmlNode section) {
-			XmlAttribute att = section.Attributes["testRunnerConfigPath"];
-			if (att != null) _testRunnerConfigPath = att.Value;
+			XmlAttribute attribute = section.Attributes["testRunnerConfigPath"];
+			if (attribute != null) _testRunnerConfigPath = attribute.Value;
 			return this;
 		}
 
@@ -44,10 +44,10 @@ namespace AlneRio.TestRunner
 				object[] methodArgs = new object[] {testListenerUrl, traceListenerUrl, assemblyPath, testPath, _testRunnerConfigPath};
 				EnvDTE.DTE dte = (EnvDTE.DTE) GetService(typeof(EnvDTE.DTE));
 				EnvDTE.Project project = currentProject;
-				bool isNative64Bit = TortaTec.EnvDte.ProjectUtils.Is32Bit(project);
+				bool is32Bit = TortaTec.EnvDte.ProjectUtils.Is32Bit(project);
 
 				MethodInfo method = new RunDelegate(OutOfProc.Run).Method;
-				using (ProcessInvoker processInvoker = new ProcessInvoker(isNative64Bit, null, method, methodArgs)) {
+				using (ProcessInvoker processInvoker = new ProcessInvoker(is32Bit, null, method, methodArgs)) {
 					ProcessStartInfo startInfo = processInvoker.StartInfo;
 					debugProgram(project, traceListener, startInfo.FileName, startInfo.Arguments);
 					TestRunResult testRunResult = new TestRunResult();

@@ -5,8 +5,8 @@ namespace AlneRio.TestRunner {
 
 		public override bool Available {
 			get {
-				string type = RegistryUtilities.FindHKMU(@"SOFTWARE\TypeMock\TypeMock.NET", "InstallDir");
-				if (type == null) return false;
+				string installDir = RegistryUtilities.FindHKMU(@"SOFTWARE\TypeMock\TypeMock.NET", "InstallDir");
+				if (installDir == null) return false;
 				return base.Available;
 			}
 		}
