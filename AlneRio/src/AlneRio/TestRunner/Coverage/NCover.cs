@@ -108,8 +108,8 @@ namespace AlneRio.TestRunner.Coverage {
 		}
 
 		static RegistryKey findNCoverExplorerKey() {
-			RegistryKey nce = RegistryUtilities.FindHKMUSoftware32KeyWithFile("Gnoso\\NCoverExplorer", "Application");
-			if (nce!=null) return nce;
+			RegistryKey gnosoKey = RegistryUtilities.FindHKMUSoftware32KeyWithFile("Gnoso\\NCoverExplorer", "Application");
+			if (gnosoKey!=null) return gnosoKey;
 			return RegistryUtilities.FindHKMUSoftware32KeyWithFile("KiwiNova\\NCoverExplorer", "Application");
 		}
 	}
@@ -280,8 +280,8 @@ namespace NCoverExplorer.Core.Utilities {
             return message;
         }
 
-        public static bool Send(IntPtr intPtr, string message) {
-            if (intPtr!=IntPtr.Zero) {
+        public static bool Send(IntPtr hWnd, string message) {
+            if (hWnd!=IntPtr.Zero) {
                 char[] messageChars = message.ToCharArray();
 
                 CopyDataStruct copyData;
@@ -290,7 +290,7 @@ namespace NCoverExplorer.Core.Utilities {
                 copyData.Buffer = Marshal.AllocHGlobal(copyData.Size);
             
                 Marshal.Copy(messageChars, 0, copyData.Buffer, messageChars.Length);
-                bool isSuccessful = SendMessage(intPtr, WM_COPYDATA, IntPtr.Zero, ref copyData);
+                bool isSuccessful = SendMessage(hWnd, WM_COPYDATA, IntPtr.Zero, ref copyData);
                 Marshal.FreeHGlobal(copyData.Buffer);
                 return isSuccessful;
             }

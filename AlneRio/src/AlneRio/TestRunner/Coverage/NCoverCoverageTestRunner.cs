@@ -145,9 +145,9 @@ namespace AlneRio.TestRunner.Coverage {
 
             string filePath = Path.Combine(ncoverInfo.InstallDir, "NCover.Console.exe");
             if (is32Bit == false && filePath.IndexOf(" (x86)") != -1) {
-                string _64PathTextFile = filePath.Replace(" (x86)", "");
-                if (File.Exists(_64PathTextFile)) {
-                    filePath = _64PathTextFile;
+                string filePath64 = filePath.Replace(" (x86)", "");
+                if (File.Exists(filePath64)) {
+                    filePath = filePath64;
                 }
                 else {
                     traceListener.WriteLine("NOTE: NCover Enterprise Edition (64-bit) is required to profile a 64-bit process.", "INFO");
@@ -185,15 +185,15 @@ namespace AlneRio.TestRunner.Coverage {
                             startInfo.Arguments += string.Format(" //p \"{0}\"", solutionName);
                     }
 
-                    string s = null;
+                    string assembliesArgument = null;
                     if (ncoverInfo.Version >= new Version("3.0.6"))
-                        s = " //ias " + string.Join(";", assemblyNames).Replace(".", "[.]");
+                        assembliesArgument = " //ias " + string.Join(";", assemblyNames).Replace(".", "[.]");
                     else if (ncoverInfo.Version >= new Version("1.5"))
-                        s = " //a " + string.Join(";", assemblyNames);
-                    if (s != null) {
+                        assembliesArgument = " //a " + string.Join(";", assemblyNames);
+                    if (assembliesArgument != null) {
                         int MAX_ARGS_ASSEMBLIES_SIZE = (ncoverInfo.Version < new Version("2.0")) ? 1500 : 10000;
-                        if (s.Length <= MAX_ARGS_ASSEMBLIES_SIZE)
-                            startInfo.Arguments += s;
+                        if (assembliesArgument.Length <= MAX_ARGS_ASSEMBLIES_SIZE)
+                            startInfo.Arguments += assembliesArgument;
                         else
                             traceListener.WriteLine(string.Format("NOTE: Showing coverage for all assemblies (constraining assembies would have exceeded {0} character limit).", MAX_ARGS_ASSEMBLIES_SIZE), "INFO");
                     }
@@ -366,8 +366,8 @@ namespace AlneRio.TestRunner.Coverage {
                 progIdKeyName = @"Software\Classes\" + profilerProgID;
                 using (RegistryKey progId = Registry.CurrentUser.CreateSubKey(progIdKeyName)) {
                     progId.SetValue(null, "NCover Profiler");
-                    using (RegistryKey devClId = progId.CreateSubKey("CLSID")) {
-                        devClId.SetValue(null, profilerCLSID);
+                    using (RegistryKey clsid = progId.CreateSubKey("CLSID")) {
+                        clsid.SetValue(null, profilerCLSID);
                     }
                 }
             }
