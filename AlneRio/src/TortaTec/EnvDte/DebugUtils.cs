@@ -9,8 +9,8 @@ namespace TortaTec.EnvDte {
     }
 
     public static void DebugProgram (EnvDTE.Project project, string program, string workingDirectory, string arguments) {
-      DebugProgramCommand dpc = new DebugProgramCommand (project, program, workingDirectory, arguments);
-      dpc.Exec ();
+      DebugProgramCommand command = new DebugProgramCommand (project, program, workingDirectory, arguments);
+      command.Exec ();
     }
 
     private partial class DebugProgramCommand {

@@ -49,8 +49,8 @@ namespace TortaTec.EnvDte
 				if (outputFileName == null)
 					return null;
 
-				string projName = GetProjectDirectory(project);
-				string dllName = Path.Combine(projName, outputPath);
+				string projectDir = GetProjectDirectory(project);
+				string dllName = Path.Combine(projectDir, outputPath);
 				dllName = Path.Combine(dllName, outputFileName);
 				return Path.GetFullPath(dllName);
 			} catch (System.Runtime.InteropServices.COMException ex) {
@@ -77,9 +77,9 @@ namespace TortaTec.EnvDte
 		private static string slowGetProjectItemName(EnvDTE.Project project, string solutionName) {
 			Solution solution = project.DTE.Solution;
 			foreach (EnvDTE.Project childProject in solution) {
-				string s = slowGetProjectItemName(project, solutionName, childProject);
-				if (s != null)
-					return s;
+				string name = slowGetProjectItemName(project, solutionName, childProject);
+				if (name != null)
+					return name;
 			}
 			return null;
 		}
@@ -92,9 +92,9 @@ namespace TortaTec.EnvDte
 				EnvDTE.Project subChildProject = subItem.Object as EnvDTE.Project;
 				if (subChildProject == null)
 					continue;
-				string s = slowGetProjectItemName(project, fullPath, subChildProject);
-				if (s != null)
-					return s;
+				string name = slowGetProjectItemName(project, fullPath, subChildProject);
+				if (name != null)
+					return name;
 			}
 			return null;
 		}
@@ -122,9 +122,9 @@ namespace TortaTec.EnvDte
 			while (true) {
 				if (folder.Length != 0)
 					folder = "\\" + folder;
-				string n = project.Name;
-				n = toShortProjectName(n);
-				folder = n + folder;
+				string name = project.Name;
+				name = toShortProjectName(name);
+				folder = name + folder;
 				if (project.ParentProjectItem == null)
 					break;
 				project = project.ParentProjectItem.ContainingProject;

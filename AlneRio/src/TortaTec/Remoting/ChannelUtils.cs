@@ -29,8 +29,8 @@ namespace TortaTec.Remoting {
 			try {
 				IDictionary props = new Hashtable();
 				props["typeFilterLevel"] = "Full";
-				ICollection col = new ArrayList();
-				sinkProvider = new BinaryServerFormatterSinkProvider(props, col);
+				ICollection providerData = new ArrayList();
+				sinkProvider = new BinaryServerFormatterSinkProvider(props, providerData);
 			} catch (System.Runtime.Remoting.RemotingException) {
 				// This fails for CLR 1.0 so we fall back to the default provider
 				sinkProvider = new BinaryServerFormatterSinkProvider();
@@ -56,8 +56,8 @@ namespace TortaTec.Remoting {
 			try {
 				IDictionary props = new Hashtable();
 				props["typeFilterLevel"] = "Full";
-				ICollection col = new ArrayList();
-				sinkProvider = new SoapServerFormatterSinkProvider(props, col);
+				ICollection providerData = new ArrayList();
+				sinkProvider = new SoapServerFormatterSinkProvider(props, providerData);
 			} catch (System.Runtime.Remoting.RemotingException) {
 				sinkProvider = new SoapServerFormatterSinkProvider();
 			}
