@@ -19,8 +19,7 @@ namespace AlneRio.TestRunner {
 	public class DebugTestRunner : IConfigurationSectionHandler {
 		public object Create(object parent, object configContext, XmlNode section) {
 			IConfigurationSectionHandler testRunner;
-			string systemVersion = RuntimeEnvironment.GetSystemVersion();
-			if (systemVersion.StartsWith("v1.")) {
+			if (RuntimeEnvironment.GetSystemVersion().StartsWith("v1.")) {
 				testRunner = new DebugProjectTestRunner();
 			}
 			else {

@@ -21,8 +21,7 @@ namespace AlneRio.TestRunner
 			TcpChannel channel = EnsureChannelRegistered();
 			string key = Guid.NewGuid().ToString();
 			RemotingServices.Marshal(ob, key);
-			string url = channel.GetUrlsForUri(key)[0];
-			return url;
+			return channel.GetUrlsForUri(key)[0];
 		}
 	}
 }

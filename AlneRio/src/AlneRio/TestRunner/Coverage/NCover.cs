@@ -55,8 +55,7 @@ namespace AlneRio.TestRunner.Coverage {
 		}
 
 		public void Open(string[] files) {
-			bool result = openInExistingWindow(files);
-			if (result) return;
+			if (openInExistingWindow(files)) return;
 			openInNewWindow(files);
 		}
 
@@ -173,8 +172,7 @@ namespace AlneRio.TestRunner.Coverage {
 
 			if (environment.IsDotNet2Available()) return packagedNCover15; 
 			if (targetRuntimeVersion=="v1.1.4322") {
-				NCoverInfo packagedNCover13 = environment.FindPackagedNCover13();
-				return packagedNCover13;
+				return environment.FindPackagedNCover13();
 			}
 			return null;
 		}
@@ -275,9 +273,7 @@ namespace NCoverExplorer.Core.Utilities {
 
             byte[] buffer = new byte[copyData.Size];
             Marshal.Copy(copyData.Buffer, buffer, 0, copyData.Size);
-            string message = System.Text.Encoding.Unicode.GetString(buffer);
-
-            return message;
+            return System.Text.Encoding.Unicode.GetString(buffer);
         }
 
         public static bool Send(IntPtr hWnd, string message) {

@@ -41,8 +41,7 @@ namespace AlneRio.TestRunner.Coverage {
             NCoverEnvironment environment = new NCoverEnvironment();
             NCoverInfo ncoverInfo = NCoverUtilities.FindPreferredNCover(environment, frameworkVersion);
             if (ncoverInfo == null) {
-                NCoverEnvironment e = new NCoverEnvironment();
-                if (RuntimeEnvironment.GetSystemVersion() == "v1.0.3705" && !e.IsDotNet2Available()) {
+                if (RuntimeEnvironment.GetSystemVersion() == "v1.0.3705" && !environment.IsDotNet2Available()) {
                     traceListener.WriteLine("NCover can be used with VS2002 if .NET 2.0 is installed.", "INFO");
                     return null;
                 }

@@ -92,11 +92,9 @@ namespace AlneRio.TestRunner.Coverage {
 				return null;
 			}
 
-			TestRunResult result = executeWithCoverage (testListener, traceListener, 
+			return executeWithCoverage (testListener, traceListener, 
 				assemblyPath, testPath, 
 				perfToolsDir, sdkBinDir);
-																		
-			return result;
 		}
 
 		private TestRunResult executeWithCoverage(ITestListener testListener, ITraceListener traceListener, 
@@ -133,9 +131,7 @@ namespace AlneRio.TestRunner.Coverage {
 			
 			bool is32Bit = ImageUtilities.Is32Bit(assemblyPath);
 
-			RunDelegate runDelegate = new RunDelegate(run);
-
-			MethodInfo runMethod = runDelegate.Method;
+			MethodInfo runMethod = new RunDelegate(run).Method;
 
 			using (ProcessInvoker invoker = new ProcessInvoker(is32Bit, 
 				null, runMethod, parms)) 
