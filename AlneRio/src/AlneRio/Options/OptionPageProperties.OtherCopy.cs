@@ -75,10 +75,10 @@ namespace AlneRio.Options {
 					return null;
 
 				ArrayList filtered = new ArrayList();
-				foreach (string s in list) {
-					string[] split = s.Split(";".ToCharArray());
-					foreach (string s2 in split) {
-						string filter = s2.Trim();
+				foreach (string entry in list) {
+					string[] split = entry.Split(";".ToCharArray());
+					foreach (string part in split) {
+						string filter = part.Trim();
 						if (filter == "") {
 							continue;
 						}
