@@ -44,7 +44,7 @@ namespace AlneRio.Services.Build
 				if( testTargets == null ) return true;
 
 				string[] projectItemNames = toProjectItemNames( testTargets );
-				string solutionConfiguration = ((_Solution)dte.Solution).SolutionBuild.ActiveConfiguration.Name;
+				string solutionConfiguration = dte.Solution.SolutionBuild.ActiveConfiguration.Name;
 				return buildProjects( projectItemNames, solutionConfiguration, buildGlobalProperties, targetPaths );
 			}
 			finally
