@@ -64,8 +64,8 @@ public class ProjectUtilities {
 		VSLangProj.VSProject vsproject = project.Object as VSLangProj.VSProject;
 		if(vsproject == null) return false;
 
-		foreach(VSLangProj.Reference ref1 in vsproject.References) {
-			EnvDTE.Project childProject = ref1.SourceProject;
+		foreach(VSLangProj.Reference reference in vsproject.References) {
+			EnvDTE.Project childProject = reference.SourceProject;
 			if(childProject == null) continue;
 
 			if(cachingIsBuildRequired(childProject)) return true;

@@ -25,7 +25,7 @@ namespace AlneRio.Services.Build
 		public VisualStudioSolutionBuilder( DTE dte )
 		{
 			this.dte = dte;
-			window = dte.Windows.Item( guidWindowKindThatVS2005NormallyDoes );
+			window = dte.Windows.Item( guidWindowKindSolutionExplorer );
 			hierarchy = (UIHierarchy)window.Object;
 		}
 
@@ -185,7 +185,7 @@ namespace AlneRio.Services.Build
 			return true;
 		}
       
-		const string guidWindowKindThatVS2005NormallyDoes = "{3AE79031-E1BC-11D0-8F78-00A0C9110057}";
+		const string guidWindowKindSolutionExplorer = "{3AE79031-E1BC-11D0-8F78-00A0C9110057}";
 		// Taken from vsshlids.h for the VSStd97CmdID command
 		private const int cmdidBuild = 892;
 		private const string guidVSStd97CmdID = "{5EFC7975-14BC-11CF-9B2B-00AA00573819}";
