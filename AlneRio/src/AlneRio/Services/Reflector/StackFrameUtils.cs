@@ -45,8 +45,8 @@ namespace AlneRio.Services.Reflector {
 			}
 		}
 
-		bool getAssemblyFileAndCref(IntPtr stackFramePrt, out string assemblyFile, out string cref) {
-			EnvDTE.StackFrame stackFrame = (EnvDTE.StackFrame)Marshal.GetObjectForIUnknown(stackFramePrt);
+		bool getAssemblyFileAndCref(IntPtr stackFramePtr, out string assemblyFile, out string cref) {
+			EnvDTE.StackFrame stackFrame = (EnvDTE.StackFrame)Marshal.GetObjectForIUnknown(stackFramePtr);
 			try {
 				return getAssemblyFileAndCref(stackFrame, out assemblyFile, out cref);
 			} finally {
@@ -69,21 +69,21 @@ namespace AlneRio.Services.Reflector {
 		}
 
 		private MemberInfo getMember(EnvDTE.StackFrame stackFrame) {
-			bool found = false;
+			bool isInstance = false;
 			string typeName = null;
 			foreach (Expression expression in stackFrame.Locals) {
-				string this_;
+				string thisKeyword;
 				switch (stackFrame.Language) {
 					case "Basic":
-						this_ = "Me";
+						thisKeyword = "Me";
 						break;
 					case "C#":
 					default:
-						this_ = "this";
+						thisKeyword = "this";
 						break;
 				}
-				if (expression.Name == this_) {
-					found = true;
+				if (expression.Name == thisKeyword) {
+					isInstance = true;
 					typeName = expression.Type;
 					int bracketIndex = typeName.IndexOf(" {");
 					if (bracketIndex != -1)
@@ -113,7 +113,7 @@ namespace AlneRio.Services.Reflector {
 			methodName = trimGenericArguments(methodName, stackFrame.Language, out genericArgumentsCount);
 
 			bool isConstructor = findIsConstructor(typePath, methodName, stackFrame.Language);
-			return findMember(assembly, typePath, methodName, genericArgumentsCount, (string[])argNames.ToArray(typeof(string)), (string[])argTypes.ToArray(typeof(string)), found, isConstructor);
+			return findMember(assembly, typePath, methodName, genericArgumentsCount, (string[])argNames.ToArray(typeof(string)), (string[])argTypes.ToArray(typeof(string)), isInstance, isConstructor);
 		}
 
 		static bool findIsConstructor(string typePath, string methodName, string language) {
