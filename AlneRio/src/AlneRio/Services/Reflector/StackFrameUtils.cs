@@ -487,8 +487,7 @@ namespace AlneRio.Services.Reflector {
 			PropertyInfo p = type.GetType().GetProperty("IsGenericParameter");
 			if (p == null)
 				return false;
-			bool val = (bool)p.GetValue(type, null);
-			return val;
+			return (bool)p.GetValue(type, null);
 		}
 
 		static Type findType(Assembly assembly, string typePath) {

@@ -64,8 +64,7 @@ public class TextPointUtilities {
 			string matchText = editPoint.GetText(matchStart);
 			Match m = Regex.Match(matchText, namePattern);
 			memberType = m.Groups[1].Value;
-			string name = m.Groups[3].Value;
-			memberName = name.Trim('`');
+			memberName = m.Groups[3].Value.Trim('`');
 			parameters = m.Groups[6].Value.Trim();
 		}
 	}
@@ -100,8 +99,7 @@ public class TextPointUtilities {
 
 		string matchText = editPoint.GetText(matchStart);
 		Match m = Regex.Match(matchText, namePattern);
-		string result = m.Groups[1].Value.Replace("``", "");
-		return result;
+		return m.Groups[1].Value.Replace("``", "");
 	}
 }
 }
