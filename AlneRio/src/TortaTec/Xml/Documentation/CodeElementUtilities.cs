@@ -584,10 +584,10 @@ namespace TortaTec.Xml.Documentation
                 if (openIndex == -1)
                     return fullName;
 
-                string p = fullName.Substring(openIndex + 1, fullName.Length - openIndex - 2);
-                string[] ps = p.Split(",".ToCharArray());
+                string typeParameters = fullName.Substring(openIndex + 1, fullName.Length - openIndex - 2);
+                string[] typeParameterNames = typeParameters.Split(",".ToCharArray());
                 fullName = fullName.Substring(0, openIndex);
-                fullName += "`" + ps.Length;
+                fullName += "`" + typeParameterNames.Length;
             }
 
             return fullName;
@@ -601,10 +601,10 @@ namespace TortaTec.Xml.Documentation
                 if (openIndex == -1)
                     return fullName;
 
-                string p = fullName.Substring(openIndex + 1, fullName.Length - openIndex - 2);
-                string[] ps = p.Split(",".ToCharArray());
+                string typeParameters = fullName.Substring(openIndex + 1, fullName.Length - openIndex - 2);
+                string[] typeParameterNames = typeParameters.Split(",".ToCharArray());
                 fullName = fullName.Substring(0, openIndex);
-                fullName += "`" + ps.Length;
+                fullName += "`" + typeParameterNames.Length;
             }
 
             return fullName;
@@ -1256,15 +1256,15 @@ namespace TortaTec.Xml.Documentation
                 addGenericParameterAliases((CodeElement)codeClass, "`", ref genericTypeCount);
             }
 
-            private void addGenericParameterAliases(CodeElement codeFunction, string aliasPrefix, ref int count)
+            private void addGenericParameterAliases(CodeElement codeElement, string aliasPrefix, ref int count)
             {
-                string name = codeFunction.FullName;
+                string name = codeElement.FullName;
 
                 if (!name.EndsWith(close))
                     return;
 
-                string codeFunctionName = codeFunction.Name;
-                string start = codeFunctionName + open;
+                string codeElementName = codeElement.Name;
+                string start = codeElementName + open;
                 int offset = 0;
 
                 if (!name.StartsWith(start))
@@ -1275,15 +1275,15 @@ namespace TortaTec.Xml.Documentation
                         return;
                 }
 
-                string p1 = name.Substring(offset + start.Length, name.Length - offset - start.Length - close.Length);
+                string typeParameters = name.Substring(offset + start.Length, name.Length - offset - start.Length - close.Length);
 
-                string[] ps = p1.Split(",".ToCharArray());
+                string[] typeParameterNames = typeParameters.Split(",".ToCharArray());
 
-                foreach (string p in ps)
+                foreach (string typeParameterName in typeParameterNames)
                 {
-                    string p2 = p.Trim();
+                    string trimmedName = typeParameterName.Trim();
                     string alias = aliasPrefix + count;
-                    genericTypeAliases.Add(p2, alias);
+                    genericTypeAliases.Add(trimmedName, alias);
                     count++;
                 }
             }
