@@ -85,14 +85,14 @@ namespace AlneRio.Options
 				foreach( string s in strings )
 				{
 					string[] splitStrings = s.Split( ";".ToCharArray() );
-					foreach( string s2 in splitStrings )
+					foreach( string splitString in splitStrings )
 					{
-						string s3 = s2.Trim();
+						string assembly = splitString.Trim();
 
-						if( s3 == "" )
+						if( assembly == "" )
 							continue;
 
-						list.Add( s3 );
+						list.Add( assembly );
 					}
 				}
 				return (string[])list.ToArray( typeof( string ) );
