@@ -80,8 +80,8 @@ class ProjectUtils {
 		// Look for child projects
 		foreach(ProjectItem projectItem in childProject.ProjectItems) {
 			if(!(projectItem.Object is Project)) continue;
-			Project childProject2 = (Project)projectItem.Object;
-			string result = slowGetProjectItemName(project, fullPath, childProject2);
+			Project subProject = (Project)projectItem.Object;
+			string result = slowGetProjectItemName(project, fullPath, subProject);
 			if(result != null) return result;
 		}
 
