@@ -12,13 +12,13 @@ namespace AlneRio.Services.Build
 	public interface ISolutionBuilder
 	{
 		/// <summary>
-		/// Builds the projects. Throws BuildException on failure.
+		/// Builds the projects.
 		/// </summary>
 		/// <param name="projectNames"></param>
 		/// <param name="solutionConfiguration"></param>
 		/// <param name="properties">Solution level named properties.</param>
 		/// <param name="targetPaths">Output.</param>
-		/// <returns>True if building produced warnings.</returns> 
+		/// <returns>True if the build succeeded.</returns> 
 		bool BuildProjects(string[] projectNames, string solutionConfiguration,
 			IDictionary properties, IDictionary targetPaths);
 	}
