@@ -247,9 +247,9 @@ namespace TortaTec.ManagedAddIns
 			return disp;
 		} 
 
-		public static stdole.IPictureDisp GetIPictureDispFromImage2(Image pr_Image)
+		public static stdole.IPictureDisp GetIPictureDispFromImage2(Image image)
 		{
-			return GraphicsConverter.GetIPictureDispFromImage(pr_Image);
+			return GraphicsConverter.GetIPictureDispFromImage(image);
 		}
 
 		private class GraphicsConverter : System.Windows.Forms.AxHost
@@ -259,9 +259,9 @@ namespace TortaTec.ManagedAddIns
 
 			private GraphicsConverter() : base(KM_BITMAPGUID){}
 
-			public static stdole.IPictureDisp GetIPictureDispFromImage(Image pr_Image)
+			public static stdole.IPictureDisp GetIPictureDispFromImage(Image image)
 			{
-				return (stdole.IPictureDisp)GetIPictureDispFromPicture(pr_Image);
+				return (stdole.IPictureDisp)GetIPictureDispFromPicture(image);
 			}
 		}     
 	}                                                                        

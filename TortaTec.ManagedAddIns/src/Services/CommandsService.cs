@@ -96,9 +96,9 @@ namespace TortaTec.ManagedAddIns.Services {
 		}
 
 		private string toLocalName(string fullName) {
-			int idotInd = fullName.LastIndexOf('.');
-			if (idotInd == -1) throw new ApplicationException("Expected '.' in full command name");
-			return fullName.Substring(idotInd + 1);
+			int dotIndex = fullName.LastIndexOf('.');
+			if (dotIndex == -1) throw new ApplicationException("Expected '.' in full command name");
+			return fullName.Substring(dotIndex + 1);
 		}
 		
 		private void initNamedCommands(CommandsSection section) {
@@ -203,12 +203,12 @@ namespace TortaTec.ManagedAddIns.Services {
 				if (position < 1) position = 1; 
 				else if (position > numParentChildren) position = numParentChildren;
 				
-				object obj = addControl(
+				object control = addControl(
 					commandComponent.Command,
 					parent.WrappedObject, 
 					position);
 
-				button = (ICommandBarButton) CommandBarControlFactory.Wrap(obj);
+				button = (ICommandBarButton) CommandBarControlFactory.Wrap(control);
 
 				button.Tag = _addIn.ProgID;
 				button.BeginGroup = beginGroup;
@@ -241,7 +241,7 @@ namespace TortaTec.ManagedAddIns.Services {
 			string guid = command.Guid;
 			int id = command.ID;
 
-			Commands eco = command.Collection;
+			Commands commands = command.Collection;
 
 			ICommandBarControls parentChildren = parent.Controls;
 
@@ -255,7 +255,7 @@ namespace TortaTec.ManagedAddIns.Services {
 						string controlGuid;
 						int controlId;
 
-						eco.CommandInfo(currButton.WrappedObject, out controlGuid, out controlId);
+						commands.CommandInfo(currButton.WrappedObject, out controlGuid, out controlId);
 
 						if (controlGuid == guid && controlId == id)
 							return currButton;
@@ -351,9 +351,9 @@ namespace TortaTec.ManagedAddIns.Services {
 
 			public bool Available {
 				get {
-					IDynamicCommand dynamicCommi = _commandTarget as IDynamicCommand;
-					if (dynamicCommi == null) return true;
-					return dynamicCommi.Available;
+					IDynamicCommand dynamicCommand = _commandTarget as IDynamicCommand;
+					if (dynamicCommand == null) return true;
+					return dynamicCommand.Available;
 				}
 			}
 			
@@ -448,9 +448,9 @@ namespace TortaTec.ManagedAddIns.Services {
 
 							if (VariantIn == null) methodParams = new object[] {};
 							else if (VariantIn is Array) {
-								Array varairr = (Array) VariantIn;
-								System.Collections.ArrayList al = new System.Collections.ArrayList(varairr);
-								methodParams = (object[]) al.ToArray(typeof(object));
+								Array variantArray = (Array) VariantIn;
+								System.Collections.ArrayList variantList = new System.Collections.ArrayList(variantArray);
+								methodParams = (object[]) variantList.ToArray(typeof(object));
 							} else methodParams = new object[] {VariantIn};
 								
 							VariantOut = meth.Invoke(_target, methodParams);

@@ -86,8 +86,8 @@ namespace TortaTec.ManagedAddIns.Services {
 					IconComponent iconComponent = new IconComponent(image);
 					_iconsContainer.Add(iconComponent, nameAttr.Value);
 
-				} catch (Exception e2) {
-					Debug.WriteLine(e2);
+				} catch (Exception e) {
+					Debug.WriteLine(e);
 				}
 			}
 		}
@@ -107,10 +107,10 @@ namespace TortaTec.ManagedAddIns.Services {
 			} else { 
 				Image localColorImg = IconUtilities.PrepareImage(image, Color.FromArgb(236, 233, 216));
 
-				Image img = IconUtilities.PrepareMask(localColorImg);
+				Image mask = IconUtilities.PrepareMask(localColorImg);
 
 				button.Picture = localColorImg;
-				button.Mask = img;
+				button.Mask = mask;
 			}
 		}
 
