@@ -215,8 +215,7 @@ namespace TortaTec.ManagedAddIns
 						return null;
 					string path = System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory();
 					string fullPath = Path.Combine(path, name + ".dll");
-					Assembly assembly = Assembly.LoadFrom(fullPath); 
-					return assembly;
+					return Assembly.LoadFrom(fullPath);
 				}
 				catch (Exception e)
 				{

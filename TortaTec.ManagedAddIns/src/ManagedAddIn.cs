@@ -36,7 +36,7 @@ namespace TortaTec.ManagedAddIns
 
 		public object GetService(Type serviceType)
 		{
-			return ((IServiceProvider)_serviceConfiguration).GetService(serviceType);
+			return _serviceConfiguration.GetService(serviceType);
 		}
 
 		#endregion

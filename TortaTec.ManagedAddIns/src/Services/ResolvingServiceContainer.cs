@@ -68,9 +68,7 @@ namespace TortaTec.ManagedAddIns.Services
 
 		protected override object GetService(Type serviceType)
 		{
-			object result = _serviceContainer.GetService(serviceType);
-
-			return result;
+			return _serviceContainer.GetService(serviceType);
 		}
 
 		private class ServiceResolver

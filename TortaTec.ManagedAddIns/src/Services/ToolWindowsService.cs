@@ -89,7 +89,7 @@ namespace TortaTec.ManagedAddIns.Services
 					ref o); // ControlObj
 
 				// set the window icon if it was provided
-				if (sw.icon != null) _iconsService.SetTabPicture(w as EnvDTE.Window, sw.icon);
+				if (sw.icon != null) _iconsService.SetTabPicture(w, sw.icon);
 			}
 			return w;
 		}
