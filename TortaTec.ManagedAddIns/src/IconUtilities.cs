@@ -52,8 +52,8 @@ namespace TortaTec.ManagedAddIns
 		public static Bitmap PrepareImage(Image image, Color transparentColor)
 		{
 			Bitmap source = new Bitmap(image);
-			Bitmap result = new Bitmap( IconUtilities.SHGFI_USEFILEATTRIBUTES 
-									  , IconUtilities.SHGFI_USEFILEATTRIBUTES 
+			Bitmap result = new Bitmap( 16 
+									  , 16 
 									 	 ,System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 		
 			Color sourceTransparentColor = guessTransparentColor(source);
@@ -88,8 +88,8 @@ namespace TortaTec.ManagedAddIns
 		public static Bitmap PrepareImage(Image image)                             
 		{
 			Bitmap source = new Bitmap(image);                                   
-			Bitmap result = new Bitmap( IconUtilities.SHGFI_USEFILEATTRIBUTES  
-				, IconUtilities.SHGFI_USEFILEATTRIBUTES 
+			Bitmap result = new Bitmap( 16  
+				, 16 
 				,System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
 			Color sourceTransparentColor = guessTransparentColor(source);
@@ -119,8 +119,8 @@ namespace TortaTec.ManagedAddIns
 		public static Bitmap PrepareMask(Image image)
 		{
 			Bitmap source = new Bitmap(image);
-			Bitmap result = new Bitmap( IconUtilities.SHGFI_USEFILEATTRIBUTES
-									  , IconUtilities.SHGFI_USEFILEATTRIBUTES 
+			Bitmap result = new Bitmap( 16
+									  , 16 
 									  , System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 
 			Color sourceTransparentColor = guessTransparentColor(source);
