@@ -110,7 +110,7 @@ namespace TortaTec.ManagedAddIns.Services
 	
 		private EnvDTE.Window Window
 		{
-			get {return this._dte.Windows.Item(@"{34E76E81-EE4A-11D0-AE2E-00A0C90FFFC3}"); }
+			get {return this._dte.Windows.Item(Constants.vsWindowKindOutput); }
 		}
 
 		private class NamedOutputWindowPane : OutputWindowPane	
