@@ -60,14 +60,14 @@ namespace AlneRio.Configuration {
 			using (var testRunnersKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(registryName)) {
 				if (testRunnersKey != null) addTestRunners(testRunnersKey, testRunners);
 			}
-			var wow6432Node = registryName;
+			var machineRegistryName = registryName;
 			// An 8-byte pointer means a 64-bit process, so the machine key is read from the
 			// Wow6432Node view: each SOFTWARE\ segment gains Wow6432Node\. The per-user key above
 			// keeps the plain path.
 			if (Marshal.SizeOf(typeof(IntPtr)) == 8) {
-				wow6432Node = wow6432Node.Replace(@"SOFTWARE\", @"SOFTWARE\Wow6432Node\");
+				machineRegistryName = machineRegistryName.Replace(@"SOFTWARE\", @"SOFTWARE\Wow6432Node\");
 			}
-			using (var testRunnersKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(wow6432Node)) {
+			using (var testRunnersKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(machineRegistryName)) {
 				if (testRunnersKey != null) addTestRunners(testRunnersKey, testRunners);
 			}
 			// Sorting uses TestRunnerInfo's IComparable: ascending priority, with ties ordered by

@@ -184,18 +184,18 @@ namespace AlneRio.Configuration {
             // The clause text comes from TargetFrameworkInfo.ToString, and the value name carries
             // the resolution mode. None and Hybrid both use the plain name, and "*" is written
             // when there is no framework.
-            var targetFrameworkAssemblyName = testRunner.TargetFramework;
-            if (targetFrameworkAssemblyName != null) {
-                var targetFramework = targetFrameworkAssemblyName.ToString();
+            var targetFramework = testRunner.TargetFramework;
+            if (targetFramework != null) {
+                var targetFrameworkAssemblyName = targetFramework.ToString();
                 switch (testRunner.TargetResolution) {
                     case TargetResolution.Reference:
-                        testRunnerKey.SetValue("TargetFrameworkAssemblyName_Reference", targetFramework);
+                        testRunnerKey.SetValue("TargetFrameworkAssemblyName_Reference", targetFrameworkAssemblyName);
                         break;
                     case TargetResolution.Directory:
-                        testRunnerKey.SetValue("TargetFrameworkAssemblyName_Directory", targetFramework);
+                        testRunnerKey.SetValue("TargetFrameworkAssemblyName_Directory", targetFrameworkAssemblyName);
                         break;
                     default:
-                        testRunnerKey.SetValue("TargetFrameworkAssemblyName", targetFramework);
+                        testRunnerKey.SetValue("TargetFrameworkAssemblyName", targetFrameworkAssemblyName);
                         break;
                 }
             } else {

@@ -122,19 +122,19 @@ namespace AlneRio.Options {
 			}
 		}
 
-		private bool getValue(string category, string name, bool deflt) {
+		private bool getValue(string category, string name, bool defaultValue) {
 			string subKeyName = Path.Combine(optionsRegistryRoot, category);
 			RegistryKey key = null;
 			try {
 				key = Registry.CurrentUser.OpenSubKey(subKeyName, false);
 				if (key == null) {
-					return deflt;
+					return defaultValue;
 				}
 				object rawValue = key.GetValue(name);
 				// A value not stored as an integer, such as a hand-written string, yields the
 				// default; any nonzero integer, e.g. 5, reads as true.
 				if (rawValue == null || !(rawValue is int)) {
-					return deflt;
+					return defaultValue;
 				}
 				//Convert.ToInt32 is very expensive so we sacrifice nice design for speed
 				int value = (int)rawValue;
@@ -202,16 +202,16 @@ namespace AlneRio.Options {
 			}
 		}
 
-		private string[] getValue(string category, string name, string[] deflt) {
+		private string[] getValue(string category, string name, string[] defaultValue) {
 			string subKeyName = Path.Combine(optionsRegistryRoot, category);
 			RegistryKey key = null;
 			try {
 				key = Registry.CurrentUser.OpenSubKey(subKeyName, false);
 				if (key == null) {
-					// A missing subkey yields null whatever deflt holds.
+					// A missing subkey yields null whatever defaultValue holds.
 					return null;
 				}
-				object value = key.GetValue(name, deflt);
+				object value = key.GetValue(name, defaultValue);
 				if (value == null) {
 					return null;
 				}
