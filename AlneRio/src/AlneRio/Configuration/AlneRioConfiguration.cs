@@ -73,8 +73,7 @@ namespace AlneRio.Configuration {
 			// Sorting uses TestRunnerInfo's IComparable: ascending priority, with ties ordered by
 			// name, so runners without a priority value (-1) come first.
 			testRunners.Sort();
-			var list = (TestRunnerInfo[])testRunners.ToArray(typeof(TestRunnerInfo));
-			return list;
+			return (TestRunnerInfo[])testRunners.ToArray(typeof(TestRunnerInfo));
 		}
 
 		static void addTestRunners(Microsoft.Win32.RegistryKey testRunnersKey, ArrayList testRunnerList) {

@@ -34,12 +34,10 @@ namespace AlneRio.Configuration {
 					// makes System.Version throw.
 					var versions = version.Split('-');
 					if (versions.Length > 0) {
-						var v1 = versions[0];
-						assemblyName.Version = new System.Version(v1);
+						assemblyName.Version = new System.Version(versions[0]);
 					}
 					if (versions.Length > 1) {
-						var v2 = versions[1];
-						maxVersion = new System.Version(v2);
+						maxVersion = new System.Version(versions[1]);
 					}
 				}
 			} else {

@@ -232,8 +232,7 @@ namespace AlneRio.Configuration {
         /// </summary>
         public static TestRunnerInfo Create(RegistryKey testRunnerKey, string testRunnerName) {
             var friendlyName = (string)testRunnerKey.GetValue("FriendlyName", testRunnerName);
-            var assemblyMatchText = (string)testRunnerKey.GetValue("AssemblyPath");
-            var assemblyPath = assemblyMatchText;
+            var assemblyPath = (string)testRunnerKey.GetValue("AssemblyPath");
 
             // TypeName_Resident wins over TypeName; with neither, the runner is still returned,
             // with a null type name and type None.

@@ -39,8 +39,7 @@ namespace AlneRio.Options {
             this.dte = dte;
             properties = new OptionPageProperties(@"Software\TortaTec\AlneRio.NET\Options");
             installDirectoryTextBox.Text = findApplication();
-            var reflectorPro = ReflectorService.Utilities.FindReflectorProApplication() != null;
-            reflectorProCheckBox.Checked = reflectorPro;
+            reflectorProCheckBox.Checked = ReflectorService.Utilities.FindReflectorProApplication() != null;
         }
 
         /// <summary>

@@ -34,8 +34,7 @@ namespace AlneRio.Options {
 			AlneRioConfiguration config = new AlneRioConfiguration();
 			foreach (TestRunnerInfo testRunner in config.TestRunners) {
 				if (testRunner.Priority < 0) continue;
-				TestRunnerItem item = new TestRunnerItem(testRunner);
-				items.Add(item);
+				items.Add(new TestRunnerItem(testRunner));
 			}
 			// The list is built only at construction, so the grid reflects the configuration as it
 			// was when the page was created.
@@ -76,8 +75,7 @@ namespace AlneRio.Options {
 					// A runner with no target framework shows "*" here and an empty cell under
 					// Version.
 					if (framework == null) return "*";
-					AssemblyName name = framework.AssemblyName;
-					return name.Name;
+					return framework.AssemblyName.Name;
 				}
 			}
 			public string Version {
