@@ -37,7 +37,7 @@ namespace AlneRio.Options {
         /// </summary>
         public void OnAfterCreated(DTE dte) {
             this.dte = dte;
-            properties = new OptionPageProperties(@"Software\TortaTec\AlneRio.NET\Options");
+            properties = new OptionPageProperties(OptionPageProperties.OptionsRegistryRoot);
             installDirectoryTextBox.Text = findApplication();
             reflectorProCheckBox.Checked = ReflectorService.Utilities.FindReflectorProApplication() != null;
         }
