@@ -11,10 +11,10 @@ namespace AlneRio
 			// to log output to the VS Output Window, we must use DefaultTraceListener 
 			// instead.
 
-			string rsharp = "JetBrains.Application.ShellTraceListener";
-			string defaul = "System.Diagnostics.DefaultTraceListener";
+			string reSharperListener = "JetBrains.Application.ShellTraceListener";
+			string defaultListener = "System.Diagnostics.DefaultTraceListener";
 
-			if (isListenerActive(rsharp) && !isListenerActive(defaul))
+			if (isListenerActive(reSharperListener) && !isListenerActive(defaultListener))
 			{
 				DefaultTraceListener listener = new DefaultTraceListener();
 				listener.AssertUiEnabled = false;
