@@ -116,11 +116,11 @@ namespace AlneRio.Services.Commands
                 {
                     // Force the selection of the expression in the 'Dissasembly' view
                     Command showCodeBytesCommand = dte.Commands.Item("{C9DD4A59-47FB-11D2-83E7-00C04F9902C1}", 32769);
-                    object value = null;
                     object customIn = null;
+                    object customOut = null;
                     if (showCodeBytesCommand.IsAvailable)
                     {
-                        dte.Commands.Raise(showCodeBytesCommand.Guid, showCodeBytesCommand.ID, ref value, ref customIn);
+                        dte.Commands.Raise(showCodeBytesCommand.Guid, showCodeBytesCommand.ID, ref customIn, ref customOut);
                     }
                 }
 
