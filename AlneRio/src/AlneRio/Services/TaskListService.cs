@@ -40,9 +40,9 @@ namespace AlneRio.Services {
 
 		/// <summary>Clears all the tasks we have created.</summary>
 		public void Clear() {
-			foreach (TaskItem tweet in taskList.TaskItems) {
-				if (tweet.Category == TestCategory)
-					tweet.Delete();
+			foreach (TaskItem taskItem in taskList.TaskItems) {
+				if (taskItem.Category == TestCategory)
+					taskItem.Delete();
 			}
 			hasNew = false;
 		}
