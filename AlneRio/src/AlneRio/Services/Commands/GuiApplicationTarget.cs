@@ -167,7 +167,7 @@ namespace AlneRio.Services.Commands
                 {
                     if (toVersion(frameworkVersion) < toVersion(testRunnerInfo.ApplicationRuntimeVersion))
                     {
-                        if (!isRuntimeAvilable(testRunnerInfo.ApplicationRuntimeVersion))
+                        if (!isRuntimeAvailable(testRunnerInfo.ApplicationRuntimeVersion))
                         {
                             warningListener.WriteLine("This application requires .NET " + testRunnerInfo.ApplicationRuntimeVersion + " to run.");
                             return;
@@ -189,7 +189,7 @@ namespace AlneRio.Services.Commands
             }
         }
 
-        private static bool isRuntimeAvilable(string runtimeVersion)
+        private static bool isRuntimeAvailable(string runtimeVersion)
         {
             string runtimeDirectory = RuntimeEnvironment.GetRuntimeDirectory();
             runtimeDirectory = Path.Combine(runtimeDirectory, @"..\" + runtimeVersion);
