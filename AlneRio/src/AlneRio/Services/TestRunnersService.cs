@@ -101,16 +101,16 @@ namespace AlneRio.Services
 					throw new ApplicationException(
 						"typeName attribute not specified in testRunner with name '" + name + "'");
 				
-				object o = Activator.CreateInstanceFrom(
+				object instance = Activator.CreateInstanceFrom(
 					toFullPath(assemblyFileAttribute.Value), typeNameAttribute.Value).Unwrap();
 				
-				if (o is IConfigurationSectionHandler)
+				if (instance is IConfigurationSectionHandler)
 				{
-					IConfigurationSectionHandler configSectionHandler = (IConfigurationSectionHandler) o;
-					o = configSectionHandler.Create(this, null, testRunnerSection);
+					IConfigurationSectionHandler configSectionHandler = (IConfigurationSectionHandler) instance;
+					instance = configSectionHandler.Create(this, null, testRunnerSection);
 				}
 
-				testRunner = o as ITestRunner;
+				testRunner = instance as ITestRunner;
 				if (testRunner == null)
 					throw new ApplicationException("testRunner '" + testRunnerNameAttribute.Value + "' does not derive from " + typeof(ITestRunner).AssemblyQualifiedName);
 				_testRunnerDictionary[name] = testRunner;

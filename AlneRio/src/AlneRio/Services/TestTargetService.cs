@@ -75,11 +75,11 @@ namespace AlneRio.Services {
 
    CodeElement codeElement = CodeElementUtilities.TryGetCodeElementAt(fileCodeModel, topPoint);
    if (codeElement == null) return null;
-   string cref1 = CodeElementUtilities.GetNameForMember(codeElement);
-   if (cref1 == null) {
+   string memberCref = CodeElementUtilities.GetNameForMember(codeElement);
+   if (memberCref == null) {
     return null;
    }
-   return new TestTarget(codeElement, cref1);
+   return new TestTarget(codeElement, memberCref);
   }
 
   private static TextPoint tryGetSelectionTopPoint(TextDocument textDocument) {
@@ -122,8 +122,8 @@ namespace AlneRio.Services {
   private static void collectProjectItem(ArrayList targetList, ProjectItem projectItem) {
    if (projectItem.Kind == "{6BB5F8EF-4483-11D3-8BCF-00C04F8EC28C}") {
     ArrayList innerList = new ArrayList();
-    foreach (ProjectItem item2 in projectItem.ProjectItems) {
-     collectProjectItem(innerList, item2);
+    foreach (ProjectItem childItem in projectItem.ProjectItems) {
+     collectProjectItem(innerList, childItem);
     }
     string ns = consolidateTestTargetNamespace(innerList);
     if (ns != null) {
@@ -148,10 +148,10 @@ namespace AlneRio.Services {
    string previous = null;
    foreach (TestTarget testTarget in testTargets) {
     string cref = testTarget.Cref;
-    string ns2 = getNamespaceFromCref(cref);
+    string crefNamespace = getNamespaceFromCref(cref);
     if (previous == null) {
-     previous = ns2;
-    } else if (ns2 != previous) {
+     previous = crefNamespace;
+    } else if (crefNamespace != previous) {
      return null;
     }
    }
@@ -263,15 +263,15 @@ namespace AlneRio.Services {
     }
    }
 
-   private ProjectVisitedEventHandler d;
+   private ProjectVisitedEventHandler projectVisited;
    protected void OnProjectVisited(Project project) {
-    if (d != null) d(project);
+    if (projectVisited != null) projectVisited(project);
    }
    public event ProjectVisitedEventHandler ProjectVisited {
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-    add { d += value; }
+    add { projectVisited += value; }
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-    remove { d -= value; }
+    remove { projectVisited -= value; }
    }
   }
 

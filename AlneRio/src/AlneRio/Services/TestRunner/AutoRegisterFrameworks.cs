@@ -33,13 +33,13 @@ namespace AlneRio.Services.TestRunner {
 
 			string originalNameAndVersion = reference.Name + ", Version=" + reference.Version;
 
-			PrivateConfiguration.TargetFrameworkInfo fi = new PrivateConfiguration.TargetFrameworkInfo(originalNameAndVersion);
-			PrivateConfiguration.TestRunnerInfo ti = PrivateConfiguration.TestRunnerInfo.Load(configurationPath, fi);
+			PrivateConfiguration.TargetFrameworkInfo frameworkInfo = new PrivateConfiguration.TargetFrameworkInfo(originalNameAndVersion);
+			PrivateConfiguration.TestRunnerInfo testRunnerInfo = PrivateConfiguration.TestRunnerInfo.Load(configurationPath, frameworkInfo);
 
 			string fileName = Path.GetFileName(configurationPath);
 			string subkeyName = Path.Combine(@"SOFTWARE\TortaTec\AlneRio.NET\TestRunners", fileName);
 			using (RegistryKey subkey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(subkeyName)) {
-				PrivateConfiguration.TestRunnerInfo.Write(subkey, ti);
+				PrivateConfiguration.TestRunnerInfo.Write(subkey, testRunnerInfo);
 				subkeys.Add(subkeyName);
 			}
 		}

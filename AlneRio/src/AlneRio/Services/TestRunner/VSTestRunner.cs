@@ -89,15 +89,15 @@ namespace AlneRio.Services.TestRunner
                 }
                 catch (System.Reflection.TargetInvocationException ex)
                 {
-                    Exception iex = ex.InnerException;
-                    if (iex is ThreadAbortException)
+                    Exception innerException = ex.InnerException;
+                    if (innerException is ThreadAbortException)
                     {
                         vsTestRunner.OnAborted();
                     }
                     else
                     {
                         Trace.WriteLine(ex);
-                        vsTestRunner.OnException(iex);
+                        vsTestRunner.OnException(innerException);
                     }
                 }
                 finally
@@ -354,8 +354,8 @@ namespace AlneRio.Services.TestRunner
             }
             else
             {
-                vsWindowType testType = dte.ActiveWindow.Type;
-                testTargets = testTargetService.FindTestTargets(testType);
+                vsWindowType windowType = dte.ActiveWindow.Type;
+                testTargets = testTargetService.FindTestTargets(windowType);
             }
 
             IDictionary targetPaths = null;
@@ -456,9 +456,9 @@ namespace AlneRio.Services.TestRunner
             try
             {
                 CandidateContext candidateContext = new CandidateContext(assemblyPath);
-                AlneRioConfiguration tdc = new AlneRioConfiguration();
+                AlneRioConfiguration configuration = new AlneRioConfiguration();
 
-                foreach (TestRunnerInfo testRunnerInfo in tdc.TestRunners)
+                foreach (TestRunnerInfo testRunnerInfo in configuration.TestRunners)
                 {
                     if (testRunnerInfo.Priority < 0) continue;
                     if (testRunnerInfo.TargetFramework == null) continue; /* supports all frameworks */

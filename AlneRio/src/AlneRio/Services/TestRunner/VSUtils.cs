@@ -139,14 +139,14 @@ namespace AlneRio.Services.TestRunner
 			{
 				foreach (string baseDir in baseDirs)
 				{
-					string baseDir2 = baseDir;
-					if (!baseDir2.EndsWith(Path.DirectorySeparatorChar + ""))
-						baseDir2 += Path.DirectorySeparatorChar;
+					string baseDirWithSeparator = baseDir;
+					if (!baseDirWithSeparator.EndsWith(Path.DirectorySeparatorChar + ""))
+						baseDirWithSeparator += Path.DirectorySeparatorChar;
 
 					if (file.ToLower(CultureInfo.InvariantCulture).StartsWith(
-						baseDir2.ToLower(CultureInfo.InvariantCulture)))
+						baseDirWithSeparator.ToLower(CultureInfo.InvariantCulture)))
 					{
-						string candidateName = file.Substring(baseDir2.Length);
+						string candidateName = file.Substring(baseDirWithSeparator.Length);
 						if (isUnique(baseDirs, candidateName))
 							return candidateName;
 						break;
