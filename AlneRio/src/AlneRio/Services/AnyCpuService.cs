@@ -59,8 +59,7 @@ namespace AlneRio.Services
 			if (processorArchitectureProperty == null) return ProcessorArchitecture.None;
 
 			AssemblyName assemblyName = AssemblyName.GetAssemblyName(file);
-			ProcessorArchitecture processorArchitecture = (ProcessorArchitecture)processorArchitectureProperty.GetValue(assemblyName, null);
-			return processorArchitecture;
+			return (ProcessorArchitecture)processorArchitectureProperty.GetValue(assemblyName, null);
 		}
 	}
 }

@@ -29,8 +29,7 @@ namespace AlneRio.Services
 
 			if (codeClassList.Count == 0) return null;
 
-			CodeElement firstClass = (CodeElement)codeClassList[0];
-			return firstClass;
+			return (CodeElement)codeClassList[0];
 		}
 
 		private class CodeClassVisitor

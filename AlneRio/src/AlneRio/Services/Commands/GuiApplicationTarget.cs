@@ -203,7 +203,7 @@ namespace AlneRio.Services.Commands
             bool is32Bit = anyCpuService.Is32Bit(assemblyPath);
 
             // Do we prefer the 86 app
-            if (testRunnerInfo.Application86 != null && is32Bit != false)
+            if (testRunnerInfo.Application86 != null && is32Bit)
             {
                 return testRunnerInfo.Application86;
             }

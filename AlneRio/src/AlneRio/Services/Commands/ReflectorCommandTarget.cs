@@ -179,8 +179,7 @@ namespace AlneRio.Services.Commands
             {  
                 value = projectItem.Object;
             }
-            VSLangProj.Reference reference = value as VSLangProj.Reference;
-            return reference;
+            return value as VSLangProj.Reference;
         }
 
         private static string[] findModules(DTE dte)

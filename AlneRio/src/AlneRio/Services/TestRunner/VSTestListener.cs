@@ -74,8 +74,7 @@ namespace AlneRio.Services.TestRunner {
     if (runSuiteCount > 1) {
      DateTime runEnded = DateTime.Now;
      TimeSpan span = runEnded - runStarted;
-     string s = string.Format("========== Total Tests: {0} passed, {1} failed, {2} skipped, took {3:F2} seconds ==========", runSuccessCount, runFailureCount, runSkippedCount, span.TotalSeconds);
-     output.WriteLine(s);
+     output.WriteLine(string.Format("========== Total Tests: {0} passed, {1} failed, {2} skipped, took {3:F2} seconds ==========", runSuccessCount, runFailureCount, runSkippedCount, span.TotalSeconds));
     }
     if (errorListService.ActivePointAtEndOfDocument) {
      errorListService.MoveToLastError();
