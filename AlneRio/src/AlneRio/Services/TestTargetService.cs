@@ -206,7 +206,7 @@ namespace AlneRio.Services {
       return false;
      }
      string uniqueName = project.UniqueName;
-     SolutionContext solutionContext = ((Solution) project.DTE.Solution).SolutionBuild.ActiveConfiguration.SolutionContexts.Item(uniqueName);
+     SolutionContext solutionContext = project.DTE.Solution.SolutionBuild.ActiveConfiguration.SolutionContexts.Item(uniqueName);
      return solutionContext.ShouldBuild;
     } catch (Exception e) {
      Trace.WriteLine(e);
