@@ -67,15 +67,15 @@ namespace AlneRio.Services.TestRunner
 			{
 				string wordAtAlternation = wordAt;
 				if (wordAtAlternation != defaultWordAt)
-					wordAtAlternation += "|at";
-				wordAtAlternation += "|à";
+					wordAtAlternation += "|" + defaultWordAt;
+				wordAtAlternation += "|" + frenchWordAt;
 				string noFileInfoFragment = String.Format(@"(\s*({0})) (?<methodName>[^\\]+)", wordAtAlternation);
 				frameWithoutFileInfoRegex = new Regex("^" + noFileInfoFragment + "$");
 
 				string fileInfoAlternation = "(" + wordsInLine + ")";
 				if (wordsInLine != defaultWordsInLine)
-					fileInfoAlternation += "|(in {0}:line {1})";
-				fileInfoAlternation += "|(dans {0}:ligne {1})|(in {0}:{1} ?)";
+					fileInfoAlternation += "|(" + defaultWordsInLine + ")";
+				fileInfoAlternation += "|(" + frenchWordsInLine + ")|(in {0}:{1} ?)";
 
 				fileInfoAlternation = String.Format(
 					fileInfoAlternation, "(?<fileName>.+)", @"(?<lineNumber>\d+)");
