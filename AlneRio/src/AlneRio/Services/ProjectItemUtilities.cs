@@ -13,8 +13,7 @@ namespace AlneRio.Services
 
 			FileCodeModel fileCodeModel = projectItem.FileCodeModel;
 			if (fileCodeModel == null) return null;
-			const string vsViewKindPrimary = "{00000000-0000-0000-0000-000000000000}";
-			projectItem.Open(vsViewKindPrimary);
+			projectItem.Open(Constants.vsViewKindPrimary);
 
 			CodeElement codeClass = findFirstClass(fileCodeModel.CodeElements);
 			if (codeClass == null) return null;

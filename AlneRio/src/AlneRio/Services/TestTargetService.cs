@@ -120,7 +120,7 @@ namespace AlneRio.Services {
   }
 
   private static void collectProjectItem(ArrayList targetList, ProjectItem projectItem) {
-   if (projectItem.Kind == "{6BB5F8EF-4483-11D3-8BCF-00C04F8EC28C}") {
+   if (projectItem.Kind == Constants.vsProjectItemKindPhysicalFolder) {
     ArrayList innerList = new ArrayList();
     foreach (ProjectItem childItem in projectItem.ProjectItems) {
      collectProjectItem(innerList, childItem);
@@ -178,7 +178,7 @@ namespace AlneRio.Services {
   }
 
   private static UIHierarchy getUIHierarchy(DTE dte) {
-   Window window = dte.Windows.Item("{3AE79031-E1BC-11D0-8F78-00A0C9110057}");
+   Window window = dte.Windows.Item(Constants.vsWindowKindSolutionExplorer);
    return (UIHierarchy) window.Object;
   }
 

@@ -316,7 +316,7 @@ namespace AlneRio.Services.TestRunner
                     threadRunner = new ThreadRunner(this);
 
                     windowActivator = new WindowActivator(dte, new string[] { "{4A9B7E51-AA16-11D0-A8C5-00A0C921A4D2}" /* TaskList */,
-                    "{D78612C7-9962-4B83-95D9-268046DAD23A}" /* ErrorList */, "{34E76E81-EE4A-11D0-AE2E-00A0C90FFFC3}" /* Output */ });
+                    "{D78612C7-9962-4B83-95D9-268046DAD23A}" /* ErrorList */, Constants.vsWindowKindOutput });
 
                     optionPageProperties = (OptionPageProperties)GetService(typeof(OptionPageProperties));
                     if (optionPageProperties == null) optionPageProperties = new OptionPageProperties("Software\\TortaTec\\AlneRio.NET\\Options");
