@@ -24,8 +24,7 @@ namespace AlneRio.Services.Commands
         {
             VSTestRunner testRunner = (VSTestRunner)GetService(typeof(VSTestRunner));
 
-            bool activeConfigOnly = runLastTargets;
-            testRunner.Start(testRunnerName, activeConfigOnly);
+            testRunner.Start(testRunnerName, runLastTargets);
 
             handled = true;
         }
