@@ -8,7 +8,7 @@ namespace AlneRio.Services.Commands
 	public class AbortCommandTarget: Component, IDTCommandTarget
 	{
 		/// <summary>
-		/// Called when visusal studio needs to determine the status of the abort
+		/// Called when visual studio needs to determine the status of the abort
 		/// command target.
 		/// </summary>
 		public void QueryStatus( string CmdName, vsCommandStatusTextWanted NeededText, ref vsCommandStatus StatusOption, ref object CommandText )

@@ -21,7 +21,7 @@ namespace AlneRio.Services.Commands
             public const string Modules = "{37ABA9BE-445A-11D3-9949-00C04F68FD0A}";
             public const string Document = "{8E7B96A8-E33D-11D0-A6D5-00C04FB67F6A}";
             public const string CallStack = "{0504FF91-9D61-11D0-A794-00A0C9110051}";
-            public const string Dissasembly = "{CF577B8C-4134-11D2-83E5-00C04F9902C1}";
+            public const string Disassembly = "{CF577B8C-4134-11D2-83E5-00C04F9902C1}";
             public const string Output = Constants.vsWindowKindOutput;
 
             public const string Document_2010 = "{3FEB14CF-2D26-4904-B898-17D463356A34}";
@@ -110,11 +110,11 @@ namespace AlneRio.Services.Commands
                 }
             }
 
-            if (objectKind == ObjectKinds.CallStack || objectKind == ObjectKinds.Dissasembly)
+            if (objectKind == ObjectKinds.CallStack || objectKind == ObjectKinds.Disassembly)
             {
                 if (objectKind == ObjectKinds.CallStack)
                 {
-                    // Force the selection of the expression in the 'Dissasembly' view
+                    // Force the selection of the expression in the 'Disassembly' view
                     Command showCodeBytesCommand = dte.Commands.Item("{C9DD4A59-47FB-11D2-83E7-00C04F9902C1}", 32769);
                     object customIn = null;
                     object customOut = null;
