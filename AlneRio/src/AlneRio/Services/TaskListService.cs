@@ -121,9 +121,9 @@ namespace AlneRio.Services {
 		}
 
 		static CodeElement findCodeElement(DTE dte, string cref) {
-			CodeElement e = CodeElementUtilities.FindCodeElement(dte, cref);
-			if (e != null)
-				return e;
+			CodeElement element = CodeElementUtilities.FindCodeElement(dte, cref);
+			if (element != null)
+				return element;
 
 			// If it has parameters, it must match exactly.  Give
 			// up if that fails
@@ -131,9 +131,9 @@ namespace AlneRio.Services {
 				return null;
 
 			// Try to find one that matches on name and type only
-			e = CodeElementUtilities.FindCodeElement(dte, cref, false);
-			if (e != null)
-				return e;
+			element = CodeElementUtilities.FindCodeElement(dte, cref, false);
+			if (element != null)
+				return element;
 			return null;
 		}
 

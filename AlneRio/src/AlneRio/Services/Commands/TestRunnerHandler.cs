@@ -15,8 +15,8 @@ namespace AlneRio.Services.Commands
             if (testRunnerAttribute != null) testRunner = testRunnerAttribute.Value;
 
             bool runLastTargets = false;
-            string s = elem.GetAttribute("runLastTargets");
-            if (s != null && s.Length > 0) runLastTargets = Boolean.Parse(s);
+            string runLastTargetsValue = elem.GetAttribute("runLastTargets");
+            if (runLastTargetsValue != null && runLastTargetsValue.Length > 0) runLastTargets = Boolean.Parse(runLastTargetsValue);
 
             return new TestRunnerTarget(testRunner, runLastTargets);
         }

@@ -64,8 +64,8 @@ namespace AlneRio.Services.TestRunner {
     taskListService.Clear();
     errorListService.ClearLastError();
     dte.StatusBar.Clear();
-   } catch (Exception e1) {
-    Trace.WriteLine(e1);
+   } catch (Exception ex) {
+    Trace.WriteLine(ex);
    }
   }
 
@@ -88,8 +88,8 @@ namespace AlneRio.Services.TestRunner {
      message+=" (see 'Task List' for details)";
     }
     dte.StatusBar.Text=message;
-   } catch (Exception e1) {
-    Trace.WriteLine(e1);
+   } catch (Exception ex) {
+    Trace.WriteLine(ex);
    }
   }
 
@@ -114,8 +114,8 @@ namespace AlneRio.Services.TestRunner {
     skippedCount = 0;
     dte.StatusBar.Text = "Testing Started";
     dte.StatusBar.Animate(true, vsStatusAnimation.vsStatusAnimationGeneral);
-   } catch (Exception e1) {
-    Trace.WriteLine(e1);
+   } catch (Exception ex) {
+    Trace.WriteLine(ex);
    }
   }
 
@@ -129,8 +129,8 @@ namespace AlneRio.Services.TestRunner {
     runSkippedCount+=skippedCount;
     dte.StatusBar.Progress(false, "", 0, 1);
     dte.StatusBar.Animate(false, vsStatusAnimation.vsStatusAnimationGeneral);
-   } catch (Exception e1) {
-    Trace.WriteLine(e1);
+   } catch (Exception ex) {
+    Trace.WriteLine(ex);
    }
   }
 
@@ -162,8 +162,8 @@ namespace AlneRio.Services.TestRunner {
      ++successCount;
      dte.StatusBar.Text = e.Name + " (passed)";
     }
-   } catch (Exception e1) {
-    Trace.WriteLine(e1);
+   } catch (Exception ex) {
+    Trace.WriteLine(ex);
    }
   }
 
@@ -195,8 +195,8 @@ namespace AlneRio.Services.TestRunner {
     if (e.Category != "INFO") {
      ShowOutputWindowIfHidden();
     }
-   } catch (Exception e1) {
-    Trace.WriteLine(e1);
+   } catch (Exception ex) {
+    Trace.WriteLine(ex);
    }
   }
 
