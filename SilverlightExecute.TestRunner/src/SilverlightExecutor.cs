@@ -56,16 +56,16 @@ namespace SilverlightExecute.TestRunner
 
 			string directory = Path.GetDirectoryName(assemblyFile);
 
-			string htmlFile_ = "Default.html";
-			htmlFile = Path.Combine(directory, htmlFile_);
-			ResourceUtilities.Copy(GetType(), htmlFile_, htmlFile);
+			string htmlFileName = "Default.html";
+			htmlFile = Path.Combine(directory, htmlFileName);
+			ResourceUtilities.Copy(GetType(), htmlFileName, htmlFile);
 
-			string scriptFile_ = "Silverlight.js";
-			scriptFile = Path.Combine(directory, scriptFile_);
-			ResourceUtilities.Copy(GetType(), scriptFile_, scriptFile);
+			string scriptFileName = "Silverlight.js";
+			scriptFile = Path.Combine(directory, scriptFileName);
+			ResourceUtilities.Copy(GetType(), scriptFileName, scriptFile);
 
-			string proxyApplicationFile_ = "SilverlightExecute.ProxyApplication.xap";
-			proxyApplicationFile = Path.Combine(directory, proxyApplicationFile_);
+			string proxyApplicationFileName = "SilverlightExecute.ProxyApplication.xap";
+			proxyApplicationFile = Path.Combine(directory, proxyApplicationFileName);
 			// XapFile opens with FileMode.CreateNew, which throws if a package from an earlier run
 			// is still there.
 			if (File.Exists(proxyApplicationFile)) {
