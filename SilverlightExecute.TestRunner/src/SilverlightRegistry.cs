@@ -31,8 +31,7 @@ namespace SilverlightExecute.TestRunner
 			string npctrlFile = findNpctrlFile();
 			if (npctrlFile == null) return null;
 
-			string datadirectory = Path.GetDirectoryName(npctrlFile);
-			return datadirectory;
+			return Path.GetDirectoryName(npctrlFile);
 		}
 
 		private static string findNpctrlFile()
