@@ -41,11 +41,11 @@ namespace SilverlightExecute.TestRunner
 			if (!line.StartsWith(prefix)) return null;
 			
 			TestResultSummary result = new TestResultSummary();
-			string nvps = line.Substring(prefix.Length);
-			foreach (string nvp in nvps.Split("&".ToCharArray())) {
+			string nameValuePairs = line.Substring(prefix.Length);
+			foreach (string nameValuePair in nameValuePairs.Split("&".ToCharArray())) {
 				// Splits on the first '=' only, so values may themselves contain '='; names that
 				// are not listed below are ignored.
-				string[] parts = nvp.Split("=".ToCharArray(), 2);
+				string[] parts = nameValuePair.Split("=".ToCharArray(), 2);
 				string name = parts[0];
 				string value = parts[1];
 				switch (name) {
