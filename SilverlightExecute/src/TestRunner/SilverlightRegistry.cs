@@ -33,9 +33,7 @@ namespace SilverlightExecute.TestRunner
       if (npctrlFile == null)
         return null;
 
-      string directory = System.IO.Path.GetDirectoryName(npctrlFile);
-
-      return directory;
+      return System.IO.Path.GetDirectoryName(npctrlFile);
     }
 
     private static string findNpctrlFile()
