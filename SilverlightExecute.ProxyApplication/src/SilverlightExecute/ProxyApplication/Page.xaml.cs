@@ -31,7 +31,6 @@ namespace SilverlightExecute.ProxyApplication
 
         void Page_Loaded(object sender, EventArgs e)
         {
-            UIElement root = (UIElement)sender;
             HtmlPage.RegisterScriptableObject("basic", this);
         }
 
@@ -47,7 +46,6 @@ namespace SilverlightExecute.ProxyApplication
         [ScriptableMember]
         public int TestInvoke(string assemblyFullName, string cref)
         {
-            string[] args = new string[0];
             return testInvoke(assemblyFullName, cref);
         }
 
