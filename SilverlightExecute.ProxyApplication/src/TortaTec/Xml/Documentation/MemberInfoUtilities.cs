@@ -96,10 +96,10 @@ namespace TortaTec.Xml.Documentation
                 name += getParameters(method.GetParameters());
                 if (method is MethodInfo)
                 {
-                    MethodInfo mi = method as MethodInfo;
-                    if (isCast(mi))
+                    MethodInfo methodInfo = method as MethodInfo;
+                    if (isCast(methodInfo))
                     {
-                        name += '~' + getTypeFullName(mi.ReturnType);
+                        name += '~' + getTypeFullName(methodInfo.ReturnType);
                     }
                 }
                 return name;
