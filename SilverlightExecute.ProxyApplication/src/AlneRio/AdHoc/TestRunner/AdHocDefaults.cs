@@ -84,8 +84,7 @@ namespace AlneRio.AdHoc.TestRunner
             object[] parameters = new object[parameterInfos.Length];
             for (int i = 0; i < parameterInfos.Length; i++)
             {
-                ParameterInfo info = parameterInfos[i];
-                parameters[i] = getDefaultParameter(info);
+                parameters[i] = getDefaultParameter(parameterInfos[i]);
             }
             return parameters;
         }
