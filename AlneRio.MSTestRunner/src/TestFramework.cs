@@ -210,8 +210,7 @@ namespace AlneRio.MSTestRunner {
                 return null;
             }
 
-            string description = (string) descriptionProperty.GetValue(descriptionAttribute, null);
-            return description;
+            return (string) descriptionProperty.GetValue(descriptionAttribute, null);
         }
 
         public string FindHostType(MethodInfo method) {
@@ -221,8 +220,7 @@ namespace AlneRio.MSTestRunner {
                 return null;
             }
 
-            string hostType = (string) hostTypeProperty.GetValue(hostTypeAttribute, null);
-            return hostType;
+            return (string) hostTypeProperty.GetValue(hostTypeAttribute, null);
         }
 
 
