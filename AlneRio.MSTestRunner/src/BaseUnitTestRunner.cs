@@ -198,9 +198,9 @@ namespace AlneRio.MSTestRunner
 
             public override System.Runtime.Remoting.Messaging.IMessage Invoke(System.Runtime.Remoting.Messaging.IMessage request)
             {
-                System.Runtime.Remoting.Messaging.IMethodCallMessage methodCalMessage = (System.Runtime.Remoting.Messaging.IMethodCallMessage)request;
+                System.Runtime.Remoting.Messaging.IMethodCallMessage methodCallMessage = (System.Runtime.Remoting.Messaging.IMethodCallMessage)request;
                 object value;
-                switch (methodCalMessage.MethodName)
+                switch (methodCallMessage.MethodName)
                 {
                     case "get_RunConfig":
                         value = runConfig;
@@ -215,12 +215,12 @@ namespace AlneRio.MSTestRunner
                         break;
 
                     default:
-                        SystemTrace.WriteLine("Unknown MethodName: " + methodCalMessage.MethodName);
+                        SystemTrace.WriteLine("Unknown MethodName: " + methodCallMessage.MethodName);
                         value = typeof(void);
                         break;
                 }
 
-                return new System.Runtime.Remoting.Messaging.ReturnMessage(value, new object[0], 0, methodCalMessage.LogicalCallContext, methodCalMessage);
+                return new System.Runtime.Remoting.Messaging.ReturnMessage(value, new object[0], 0, methodCallMessage.LogicalCallContext, methodCallMessage);
             }
 
             private IResultSink resultSink;

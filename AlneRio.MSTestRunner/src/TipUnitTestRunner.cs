@@ -28,9 +28,9 @@ namespace AlneRio.MSTestRunner {
 
                 bool ignored = getIgnored(testElement);
                 IList<string> testCategories = getTestCategories(testElement);
-                bool rdt = (testElement.HostType != null);
+                bool hasHostType = (testElement.HostType != null);
 
-                AssignIsRunnable(testElement, ignored, categoryFilter, testCategories, rdt);
+                AssignIsRunnable(testElement, ignored, categoryFilter, testCategories, hasHostType);
                 result.Add(testElement);
             }
             return result;

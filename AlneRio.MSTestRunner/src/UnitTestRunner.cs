@@ -156,13 +156,13 @@ namespace AlneRio.MSTestRunner {
                     bool isIgnored = ignored || ignoredMethod;
 
                     IList<string> testCategories = getTestCategories(testFramework, method);
-                    bool isRdt = (testFramework.FindHostType(method) != null);
+                    bool hasHostType = (testFramework.FindHostType(method) != null);
                     IList<TestFramework.DeploymentItem> methodDeploymentItems = testFramework.FindDeploymentItems(method);
 
                     addDeploymentItems (testElement, classDeploymentItems);
                     addDeploymentItems(testElement, methodDeploymentItems);
 
-                    AssignIsRunnable(testElement, isIgnored, categoryFilter, testCategories, isRdt);
+                    AssignIsRunnable(testElement, isIgnored, categoryFilter, testCategories, hasHostType);
 
                     result.Add(testElement);
                 }
