@@ -42,9 +42,7 @@ namespace AlneRio.Reflector
 				}
 				catch (COMException ce)
 				{
-					int err = ce.ErrorCode;
-	
-					if (err == -2147221231)
+					if (ce.ErrorCode == -2147221231)
 					{
 						binder = new CorSymBinder();
 						ISymUnmanagedBinder oldBinder = (ISymUnmanagedBinder) binder;
@@ -87,7 +85,7 @@ namespace AlneRio.Reflector
 			if (reader != null)
 			{
 				ISymUnmanagedMethod m = null;
-				int qq = reader.GetMethod((uint) token, ref m);
+				reader.GetMethod((uint) token, ref m);
 
 				if (m != null)
 				{
@@ -750,9 +748,7 @@ namespace AlneRio.Reflector
 			
 			int hwnd = Int32.Parse(value);
 			
-			DTE dte = VisualStudioUtilities.FindDTEByWindowHandle(hwnd);
-
-			return dte;
+			return VisualStudioUtilities.FindDTEByWindowHandle(hwnd);
 		}
 
 		private Image ToggleBreakpointImage
