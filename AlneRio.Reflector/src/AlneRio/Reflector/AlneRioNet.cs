@@ -31,14 +31,14 @@ namespace AlneRio.Reflector
 			{
 				IMetaDataImport metadata = new MetaDataImport();
 				
-				int r = 0;
+				int hr = 0;
 	
 				try
 				{
 					newBinder = new CorSymBinder2();
 					ISymUnmanagedBinder2 binder2 = (ISymUnmanagedBinder2) newBinder;
 				
-					r = binder2.GetReaderForFile2(metadata, location, searchPath, CorSymSearchPolicyAttributes.AllowOriginalPathAccess | CorSymSearchPolicyAttributes.AllowReferencePathAccess, out reader);
+					hr = binder2.GetReaderForFile2(metadata, location, searchPath, CorSymSearchPolicyAttributes.AllowOriginalPathAccess | CorSymSearchPolicyAttributes.AllowReferencePathAccess, out reader);
 				}
 				catch (COMException ce)
 				{
@@ -47,13 +47,13 @@ namespace AlneRio.Reflector
 						binder = new CorSymBinder();
 						ISymUnmanagedBinder oldBinder = (ISymUnmanagedBinder) binder;
 					
-						r = oldBinder.GetReaderForFile(metadata, location, null, out reader);
+						hr = oldBinder.GetReaderForFile(metadata, location, null, out reader);
 					}
 					else
 						throw;
 				}
 				
-				if (r == -2140340204)
+				if (hr == -2140340204)
 				{
 					//	look for a .PDB file beside the assembly
 					if (File.Exists(System.IO.Path.ChangeExtension(location, ".pdb")))
@@ -62,9 +62,9 @@ namespace AlneRio.Reflector
 					}
 				}
 				
-				if (r != 0 && r != -2140340219)
+				if (hr != 0 && hr != -2140340219)
 				{
-					throw new COMException(String.Format(CultureInfo.InvariantCulture, "Symbol Reader COM error '{0}'", r.ToString("X8", CultureInfo.InvariantCulture)));
+					throw new COMException(String.Format(CultureInfo.InvariantCulture, "Symbol Reader COM error '{0}'", hr.ToString("X8", CultureInfo.InvariantCulture)));
 				}
 			}
 			finally
@@ -84,12 +84,12 @@ namespace AlneRio.Reflector
 				
 			if (reader != null)
 			{
-				ISymUnmanagedMethod m = null;
-				reader.GetMethod((uint) token, ref m);
+				ISymUnmanagedMethod method = null;
+				reader.GetMethod((uint) token, ref method);
 
-				if (m != null)
+				if (method != null)
 				{
-					ISymUnmanagedScope scope = m.GetRootScope();
+					ISymUnmanagedScope scope = method.GetRootScope();
 					
 					if (scope != null)
 					{
@@ -97,7 +97,7 @@ namespace AlneRio.Reflector
 						Marshal.ReleaseComObject(scope);
 					}
 
-					Marshal.ReleaseComObject(m);
+					Marshal.ReleaseComObject(method);
 				}
 
 				Marshal.ReleaseComObject(reader);
@@ -110,22 +110,22 @@ namespace AlneRio.Reflector
 		private static SequencePoint[] ReadSequencePoints(ISymUnmanagedScope scope)
 		{
 			ISymUnmanagedMethod method = scope.GetMethod();
-			uint n = method.GetSequencePointCount();
+			uint count = method.GetSequencePointCount();
 			
-			uint[] offsets = new uint[n];
-			IntPtr[] docs = new IntPtr[n];
-			uint[] lines = new uint[n];
-			uint[] columns = new uint[n];
-			uint[] endLines = new uint[n];
-			uint[] endColumns = new uint[n];
+			uint[] offsets = new uint[count];
+			IntPtr[] docs = new IntPtr[count];
+			uint[] lines = new uint[count];
+			uint[] columns = new uint[count];
+			uint[] endLines = new uint[count];
+			uint[] endColumns = new uint[count];
 			
-			uint k;
+			uint length;
 			
-			method.GetSequencePoints(n, out k, offsets, docs, lines, columns, endLines, endColumns);
+			method.GetSequencePoints(count, out length, offsets, docs, lines, columns, endLines, endColumns);
 			
-			SequencePoint[] sequencePoints = new SequencePoint[n];
+			SequencePoint[] sequencePoints = new SequencePoint[count];
 			
-			for (int i = 0; i < n; i++)
+			for (int i = 0; i < count; i++)
 			{
 				SequencePoint sequencePoint = new SequencePoint();
 				
@@ -597,11 +597,11 @@ namespace AlneRio.Reflector
 					{
 						seqpt = findFirstSequencePoint(assemblyBrowser.ActiveItem, searchPath);
 					}
-					catch (Exception x2)
+					catch (Exception ex)
 					{
-						Trace.WriteLine(x2);
+						Trace.WriteLine(ex);
 
-						System.Windows.Forms.MessageBox.Show(x2.Message, "Source Code Not Found");
+						System.Windows.Forms.MessageBox.Show(ex.Message, "Source Code Not Found");
 						return;
 					}
 
@@ -724,12 +724,12 @@ namespace AlneRio.Reflector
 				if (methodInfo.GetParameters().Length != 0)
 					continue;
 
-				int valueT = (int) methodInfo.Invoke(methodDeclaration, null);
+				int token = (int) methodInfo.Invoke(methodDeclaration, null);
 
-				if ((valueT & 0xFF000000) != mdtMethodDef)
+				if ((token & 0xFF000000) != mdtMethodDef)
 					continue;
 
-				return valueT;
+				return token;
 			}
 			
 			return -1;
