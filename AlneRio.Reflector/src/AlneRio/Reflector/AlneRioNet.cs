@@ -739,7 +739,7 @@ namespace AlneRio.Reflector
 
 		private static DTE findParentDTE()
 		{
-			string value = Environment.GetEnvironmentVariable("DTE_MainWindow");
+			string value = Environment.GetEnvironmentVariable(ReflectorShared.WINDOW_HANDLE_VARIABLE_NAME);
 
 			if (value == null)
 			{
